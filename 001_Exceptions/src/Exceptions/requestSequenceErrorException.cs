@@ -1,0 +1,11 @@
+using System;
+
+namespace Fenvilia.UDS
+{
+	public class requestSequenceErrorException : Exception
+	{
+		public requestSequenceErrorException() : base()
+		{
+		}
+	}
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Fenvilia.UDS
+{
+	public class responsePendingException : Exception
+	{
+		public responsePendingException() : base()
+		{
+		}
+	}
+}

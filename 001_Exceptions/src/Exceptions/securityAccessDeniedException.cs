@@ -1,0 +1,11 @@
+using System;
+
+namespace Fenvilia.UDS
+{
+	public class securityAccessDeniedException : Exception
+	{
+		public securityAccessDeniedException() : base()
+		{
+		}
+	}
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Fenvilia.UDS
+{
+	public class transferDataSuspendedException : Exception
+	{
+		public transferDataSuspendedException() : base()
+		{
+		}
+	}
+}

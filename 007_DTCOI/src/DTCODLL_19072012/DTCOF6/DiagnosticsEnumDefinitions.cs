@@ -1,0 +1,66 @@
+namespace Fenvilia.DTCO
+{
+	public enum AuthenticationStatus
+	{
+		AuthenticationNotInProgress = 250,
+		AuthenticationInterrupted = 251,
+		AuthenticationProceed = 252,
+		AuthenticationStepsTerminated = 253,
+		AuthenticationCompleted = 254
+	}
+
+	public enum CalendarDayStatus
+	{
+		DownloadNotStarted = 1,
+		DownloadStartedButNotCompleted = 2,
+		DownloadCompleted = 3
+	}
+
+	enum Card
+	{
+        noCard = 0,
+        card1 = 1,
+		card2 = 2,
+        bothCard = 3
+	}
+
+	public enum DataInputType
+	{
+		Specific = 1,
+		PeriodStart = 2,
+		PeriodEnd	= 3
+	}
+
+	public enum DiagnosticSessionType
+	{
+		noActiveSession	= 0x00,
+		defaultSession	= 0x01,
+		ECUProgrammingSession	= 0x02,
+		ECUExtendedDiagnosticSession = 0x03,
+		remoteSession	= 0x7E
+	}
+	public enum DownloadResponse
+	{
+        DownloadFailed = 1,
+		DownloadInterrupted = 2,
+        DownloadFailedForSocketException = 3,
+        DownloadFailedForSocketTimeoutException = 4,
+        DownloadFailedForRequestSequenceError = 5,
+        DownloadCompletedWithoutDriverCard1 = 0xFB,
+        DownloadCompletedWithoutDriverCard2 = 0xFC,
+        DownloadCompletedPartially = 0xFD,
+		DownloadCompleted = 0xFE
+	}
+
+	public enum TransferDataType
+	{
+		TerminateDataTransfer = 0,
+		Overview = 1,
+		Activities = 2,
+		EventsAndFaults = 3,
+        DetailedSpeed = 4,
+        TechnicalData = 5,
+        CardDownload1 = 6,
+        CardDownload2 = 7
+	}
+}

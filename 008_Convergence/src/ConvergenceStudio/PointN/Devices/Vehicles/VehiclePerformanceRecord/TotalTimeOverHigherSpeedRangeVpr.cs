@@ -1,0 +1,86 @@
+using System;
+using System.Collections.Generic;
+
+namespace Fenvilia.Convergence.VehiclePerformanceRecord
+{
+    public class TotalTimeOverHigherSpeedRangeVpr : VprEngine
+    {
+		#region Members...
+            private long _threshold = long.MaxValue;
+		#endregion
+
+		#region Constructor...
+        public TotalTimeOverHigherSpeedRangeVpr(Dictionary<string, Object> calibrationParams)
+            : base (calibrationParams)
+        {
+            _signalAbstraction.UseSignal("CCVS.wheel_vehicle_speed", 10, 
+            new SignalEntity.SignalAbstractionEventHandler(OnSignalReceived));
+            _attributes["um"] = "sec";
+	    _attributes["valueLimit"] = _threshold.ToString();
+	    _attributes["umLimit"] = "km/h";
+            _vprType = typeof(long);
+        }
+        #endregion
+		
+        #region Initialization...
+        protected override void ReInitThresholds()
+	{
+	    _threshold = GetThreshold("HighThresholdSpeedRange", long.MaxValue);
+	    _attributes["valueLimit"] = _threshold.ToString();
+
+        }
+        #endregion
+
+        #region Property...
+	#region Value...
+	public override string Value
+        {
+            get
+            {
+                long temp = 0;
+                lock (this)
+                {
+                    temp = (_vprValue.lValue / 1000);
+                    return temp.ToString();
+                }
+            }
+            set
+            {
+				base.Value = value;
+                lock (this)
+                {
+                    _vprValue.lValue = (_vprValue.lValue * 1000);
+                }
+            }
+        }
+	#endregion
+	#endregion
+
+	#region Event handlers...
+
+	#region OnSignalReceived...
+        public override void OnSignalReceived(SignalVal e)
+		{
+            base.OnSignalReceived(e);
+            int enableTime = System.Environment.TickCount;
+
+            if ((long)e > (long)_threshold)
+            {
+				
+                if (_lastTickCount != 0)
+                {
+                    lock (this)
+                    {
+                        _vprValue.lValue += enableTime - Math.Abs(_lastTickCount);
+                    }
+                }
+                _lastTickCount = enableTime;
+            }
+            else
+                _lastTickCount = -enableTime;
+            CheckForOverflow();
+        }
+        #endregion
+		#endregion
+    }
+}

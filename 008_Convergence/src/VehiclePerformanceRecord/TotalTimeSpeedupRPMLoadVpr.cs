@@ -1,0 +1,108 @@
+using System;
+using System.Collections.Generic;
+using Microsoft.Automotive;
+using Fenvilia.Convergence.Logging;
+
+namespace Fenvilia.Convergence.VehiclePerformanceRecord
+{
+    public class TotalTimeSpeedupRPMLoadVpr : VprEngine
+    {
+        private long _lowThresholdRPMLoadMap = long.MinValue;
+        private long _highThresholdFuelRateLoadMap = long.MaxValue;
+
+        // Contructor
+        public TotalTimeSpeedupRPMLoadVpr(Dictionary<string, object> calibrationParams)
+            : base(calibrationParams)
+        {
+            _signalAbstraction.UseSignal("FUELE.t_fuel_rate");
+            _signalAbstraction.UseSignal("EEC1.engine_speed", 50, OnSignalReceived);
+
+            // Add vpr attributes
+            _attributes["um"] = "sec";
+            _attributes["valueLimitRPM"] = _lowThresholdRPMLoadMap.ToString();
+            _attributes["umLimit1"] = "rpm";
+            _attributes["valueLimitFuelRate"] = _highThresholdFuelRateLoadMap.ToString();
+            _attributes["umLimit2"] = "l/h";
+
+            // VPR basic type (string, double or long)
+            _vprType = typeof(long);           
+        }
+
+        // Reinitialize thresholds from calibration profile instance
+        protected override void ReInitThresholds()
+        {
+            _lowThresholdRPMLoadMap = GetThreshold("LowThresholdRPMLoadMap", 1500);
+            _highThresholdFuelRateLoadMap = GetThreshold("HighThresholdFuelRateLoadMap", 18);
+
+            _attributes["valueLimitRPM"] = _lowThresholdRPMLoadMap.ToString();
+            _attributes["valueLimitFuelRate"] = _highThresholdFuelRateLoadMap.ToString();
+        } 
+
+        // Get the vpr string representation
+        // the value is recorded on miliseconds, for this get method divide it seconds
+        public override string Value
+        {
+            get
+            {
+                long tmp;
+                lock (this)
+                {
+                    // User expects time in seconds
+                    tmp = _vprValue.lValue / 1000;
+                }
+                return tmp.ToString();
+            }
+            set
+            {
+                // Set will contain vpr attributes on it format.
+                base.Value = value;
+
+                // Use _vprValue to separate in parts vpr
+                lock (this)
+                {
+                    // store value in miliseconds
+                    _vprValue.lValue *= 1000;
+                }
+            }
+        }
+        
+        // send signal to process
+        public override void OnSignalReceived(SignalVal e)
+        {
+            base.OnSignalReceived(e);            
+
+            int currentTickCount = Environment.TickCount;
+
+            SignalVal signalFuelRate = _signalAbstraction.GetSignalValue("FUELE.t_fuel_rate");
+
+            if (null == signalFuelRate)
+                return;            
+
+            // e = engine speed
+            long actualRPM = (long)e;
+
+            // check
+            if (actualRPM > 100 && actualRPM < _lowThresholdRPMLoadMap && (double)signalFuelRate >= _highThresholdFuelRateLoadMap)
+            {
+                // detection
+                if (_lastTickCount != 0)
+                {
+                    lock (this)
+                    {
+                        _vprValue.lValue += (currentTickCount - Math.Abs(_lastTickCount));
+                    }
+                }
+
+                _lastTickCount = currentTickCount;
+            }
+            else
+            {
+                // reset timer
+                _lastTickCount = -currentTickCount;
+            }
+
+            // check overflow
+            CheckForOverflow();
+        }        
+    }
+}

@@ -1,0 +1,10 @@
+namespace BRARITIA.Utils
+{
+    public struct DataToSendStruct
+    {
+        public string Data;
+        public string DestApplication;
+        public string SrcApplication;
+        public int NumberOfAttempt;
+    }
+}

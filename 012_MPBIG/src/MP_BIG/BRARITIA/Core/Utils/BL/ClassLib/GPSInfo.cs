@@ -1,0 +1,8 @@
+namespace BRARITIA.Utils
+{
+    public struct GpsDataSaved
+    {
+        public double LastGoodLatitude;
+        public double LastGoodLongitude;
+    }
+}

@@ -1,0 +1,8 @@
+namespace POTRApp
+{
+	public struct EngineOnOffAndBestodometer
+	{
+		public hTriggerId EngOnOffTriggerId;
+		public double BestOdometer;
+	}
+}

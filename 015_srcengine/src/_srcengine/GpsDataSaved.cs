@@ -1,0 +1,8 @@
+namespace POTRApp
+{
+	public struct GpsDataSaved
+	{
+		public double LastGoodLatitude;
+		public double LastGoodLongitude;
+	}
+}

@@ -1,0 +1,13 @@
+using System;
+
+namespace POTRApp
+{
+    public struct MissionReceivedData
+    {
+        public string Description;
+        public string Id;
+        public DateTime StartTime;
+        public DateTime EndTime;
+        public bool IsRead;
+    }
+}

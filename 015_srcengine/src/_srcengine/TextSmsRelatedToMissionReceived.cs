@@ -1,0 +1,9 @@
+namespace POTRApp
+{
+	public struct TextSmsRelatedToMissionReceived
+	{
+		public TextSmsReceived TextSms;
+		public string Id;
+		public bool bIsRead;
+	}
+}

@@ -1,0 +1,8 @@
+namespace POTRApp
+{
+	public enum hTypeOfNotice
+	{
+		ACOUSTIC = 0, 
+		ANNOUNCED = 1
+	}
+}

@@ -1,0 +1,10 @@
+namespace Fenvilia.UDS
+{
+    /// <summary>
+    /// Input Output Control
+    /// </summary>
+    public interface IInputOutputControl
+    {
+        void InputOutputControlByidentifier();
+    }
+}

@@ -1,0 +1,8 @@
+namespace Fenvilia.UDS
+{
+    public struct SecurityAccessResponseData
+    {
+        public uint securityAccessType;
+        public byte[] securitySeed;
+    }
+}

@@ -1,0 +1,8 @@
+namespace Fenvilia.UDS
+{
+    public struct TransferDataResponseData
+    {
+        public uint blockSequenceCounter;
+        public byte[] transferResponseParameterRecord;
+    }
+}

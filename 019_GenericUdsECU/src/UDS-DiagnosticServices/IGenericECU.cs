@@ -1,0 +1,13 @@
+namespace Fenvilia.ECU
+{
+    public interface IGenericECU
+    {
+        UDS.IGenericUdsECU udsECU { get; }
+
+        string GetEcuName();
+
+        string GetEcuVersion();
+
+        string GetEcuImplementation();
+    }
+}

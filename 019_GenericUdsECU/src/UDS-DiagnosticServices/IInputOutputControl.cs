@@ -1,0 +1,7 @@
+namespace Fenvilia.UDS
+{
+    public interface IInputOutputControl
+    {
+        void InputOutputControlByidentifier();
+    }
+}

@@ -1,0 +1,7 @@
+namespace Fenvilia.UDS
+{
+    public interface IRemoteActivationOfRoutine
+    {
+        RoutineControlResponseData[] RoutineControl(RoutineControlTypeEnum subFunctionId, uint routineId, byte[] routineControlOptionRecord);
+    }
+}
