@@ -61,7 +61,7 @@ namespace Fenvilia.UDS
 					
 				case 0x22: // Conditions not correct
 					Logger.Write("Conditions not correct ...beccata", TraceEventType.Information);
-					if (OriginalCommand == 0x76) throw new conditionsNotCorrectException();
+					if (OriginalCommand == 0x36) throw new conditionsNotCorrectException();
 					else if (!_manageableExceptions.ConditionsNotCorrect) behaviour = UdsBehaviour.WaitAndRetry;
 					else throw new conditionsNotCorrectException();
 					break;

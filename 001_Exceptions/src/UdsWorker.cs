@@ -345,7 +345,7 @@ namespace Fenvilia.UDS
 										{
 											itStream.Write(new byte[] {0x10, 0x7e}, 0, 2);
 											byte[] dummyResponseBuffer = new byte[maxResponseByteSize];
-											responseBytes = itStream.ReadWithTimestamp(dummyResponseBuffer, 0, 4095, ref returnCode);
+											responseBytes = itStream.ReadWithTimestamp(dummyResponseBuffer, 0, 4095, out returnCode);
 											broadcastRequest = false;
 										}
 										
@@ -362,9 +362,9 @@ namespace Fenvilia.UDS
 								
 								try
 								{
-									responseBytes = itStream.ReadWithTimestamp(responseBuffer, 0, 4095, ref returnCode);
+									responseBytes = itStream.ReadWithTimestamp(responseBuffer, 0, 4095, out returnCode);
 
-									PowerStates systemPowerState = AutomotivePowerNotifications.GetSystemPowerState (ref connection, ref eapsDetails);
+									PowerStates systemPowerState = AutomotivePowerNotifications.GetSystemPowerState (out connection, out eapsDetails);
 									if (((systemPowerState & PowerStates.POWER_STATE_ON) == PowerStates.POWER_STATE_ON) && ((eapsDetails == ExtendedAutomotivePowerState.Off) || (eapsDetails == ExtendedAutomotivePowerState.Unknown)))
 									{
 										// power is off although the POWER_STATE_ON bit is still set: treat it as a timeout
@@ -377,7 +377,7 @@ namespace Fenvilia.UDS
 									// no response: build a fake negative response 0x7f 0x00 <code>
 									responseBytes = 3;
 									responseBuffer[0] = 0x7f;
-									responseBuffer[1] = 0x00;
+									responseBuffer[1] = _request.requestContent[0];
 								
 									if (_se.ErrorCode == 10060) // Timeout
 									{
@@ -462,6 +462,7 @@ namespace Fenvilia.UDS
 		public void Run()
 		{
 			Thread _mainThread = new Thread(UdsWorkerThread);
+			_mainThread.IsBackground = true;
 			_mainThread.Start();
 		}
 	}

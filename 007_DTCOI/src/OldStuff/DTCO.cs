@@ -6,7 +6,6 @@ using System.Xml.Serialization;
 using System.IO;
 using System.Net.Sockets;
 using System.Threading;
-using System.Windows.Forms;
 
 using Fenvilia.UDS;
 using Fenvilia.Transport;
@@ -19,6 +18,7 @@ using Microsoft.Win32;
 using Fenvilia.Convergence.RegistryManager;
 using Microsoft.Automotive.VehicleNetworking.SignalService;
 using Microsoft.Automotive.VehicleNetworking.SignalService.ConvergenceMaps;
+using ConvergenceMaps = Microsoft.Automotive.VehicleNetworking.SignalService.ConvergenceMaps;
 using Microsoft.Automotive.Power;
 
 
@@ -1428,7 +1428,7 @@ namespace Fenvilia.DTCO
             // retry transfer data if there is a key on/off - start
             while (normalEnd == false)
             {
-                if (interruptAuthenticationRequested == true) throw new ClearRequestedException();
+                if (interruptDataDownloadRequested == true) throw new ClearRequestedException();
                 
                 this.openRemoteDiagnosticSession();
 

@@ -29,7 +29,9 @@ namespace Fenvilia.UDS
         reportMostRecentConfirmedDTC                                 = 0x0E,
         reportNumberOfDTCBySeverityMaskRecord                        = 0x07,
         reportDTCBySeverityMaskRecord                                = 0x08,
-        reportSeverityInformationOfDTC                               = 0x09
+        reportSeverityInformationOfDTC                               = 0x09,
+        reportDTCExtDataRecordByDTCNumber                            = reportDTCExtendedDataRecordByDTCNumber,
+        reportMirrorMemoryDTCExtDataRecordByDTCNumber                = reportMirrorMemoryDTCExtendedDataRecordByDTCNumber
     }
 
     public interface IStoredDataTransmission

@@ -7,6 +7,7 @@ namespace Fenvilia.UDS
     {
         StartRoutine          = 0x1,
         StopRoutine           = 0x2,
-        RequestRoutineResults = 0x3
+        RequestRoutineResults = 0x3,
+        startRoutine          = StartRoutine
     }
 }

@@ -16,6 +16,7 @@ namespace Fenvilia.UDS
         public byte[] timingParameterResponseRecord;
     }
 
+#if GENERICUDSECU_V1_DUPLICATES // built once, from GenericUdsECU/
     public struct SecurityAccessResponseData
     {
         public uint securitySeedRequest;
@@ -56,6 +57,7 @@ namespace Fenvilia.UDS
     {
         public byte[] transferResponseParameterRecord;
     }
+#endif
 
     #endregion Structures
 
@@ -81,6 +83,7 @@ namespace Fenvilia.UDS
         clearDynamicallyDefinedDataIdentifier
     }
 
+#if GENERICUDSECU_V1_DUPLICATES // built once, from GenericUdsECU/
     public enum RoutineControlTypeEnum
     {
         startRoutine,
@@ -102,6 +105,7 @@ namespace Fenvilia.UDS
         zeroSubFunction,
         zeroSubFunctionSuppressResponse
     }
+#endif
 
     #endregion enums
 

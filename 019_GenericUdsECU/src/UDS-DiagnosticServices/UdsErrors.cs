@@ -142,11 +142,13 @@ namespace Fenvilia.UDS
         public DTCExtendedDataRecord[] dtcExtendedDataRecordArray;
     }
 
+#if GENERICUDSECU_V1_DUPLICATES // built once, from GenericUdsECU/DTCComponents.cs
     public struct DTCSnapshotRecordStruct
     {
         public UInt32 dtcSnapshotRecordNumber;
         public DTCSnapshotRecordIdentification[] dtcSnapshotRecordIdentificationArray;
     }
+#endif
     
     public struct DTCResponseType04
     {
@@ -164,11 +166,13 @@ namespace Fenvilia.UDS
         public byte[] dtcSnapshotRecordByteArray;
     }
 
+#if GENERICUDSECU_V1_DUPLICATES // built once, from GenericUdsECU/DTCComponents.cs
     public struct DTCStatusAndSnapshotRecordStruct
      {
      	public DTCAndStatusRecord dtcAndStatusRecord;
      	public DTCSnapshotRecordStruct[] dtcSnapshotRecordStructArray;
      };
+#endif
 
     public struct DTCResponseType05
      {

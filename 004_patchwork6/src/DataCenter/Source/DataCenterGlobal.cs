@@ -49,7 +49,26 @@ namespace Fenvilia.DataCenter
         /// <summary>NetworkError</summary>
         NetworkError = 19,
         /// <summary>NoError</summary>
-        NoError = 200
+        NoError = 200,
+
+        // The names the TachographApplication and the client use for the codes above
+        NoClear = NoError,
+        _UndefinedError = Unknown,
+        DataCorruption = WrongChecksum,
+        ChecksumError = WrongChecksum,
+        QFVClearError = WrongSequenceNumber,
+        SequenceNumberError = WrongSequenceNumber,
+        MITClearRequestMissing = UnexpectedCommand,
+        NormalEnd = ClearRequested,
+        SessionCannotBeFinalised = DownloadFailed,
+        IncorrectDriverCardData = DownloadedDataCorrupted,
+        KeyRequired = AuthenticationFailedDueToKeyOff,
+        CardDownloadingProcessFailed = AuthenticationFailed,
+        DriverCardAuthenticationProtocolError = AuthenticationFailed,
+        SensorAuthenticationProtocolError = AuthenticationFailedNotAborted,
+        AuthentiticationProtocolError = AuthenticationNotAbortedDuringDeactivation,
+        MonitorCommunicationLost = NetworkError,
+        MitCardDataSavedInTheMonitor = CompanyCardBusy
     }
 
     /// <summary>
@@ -135,7 +154,19 @@ namespace Fenvilia.DataCenter
         /// <summary>Clear_I</summary>
         ClearI = 7,
         /// <summary>Unknown</summary>
-        Unknown = 255
+        Unknown = 255,
+
+        // The names the TachographApplication uses for the commands above
+        Call = CallR,
+        SigV = CallC_KeyC,
+        Key = KeyR,
+        CompleteAuthentication = AuthenticatedI,
+        AuthenticatedConfirm = AuthenticatedC,
+        ResultDownload = DownloadI,
+        DataDownload = DownloadC,
+        ExecuteClear = ClearR,
+        InvalidateAuthentication = ClearC,
+        CInit = ClearI_bis
     };
 
     /// <summary>
@@ -184,7 +215,11 @@ namespace Fenvilia.DataCenter
         /// <summary>Ack</summary>
         Ack = (byte)8,
         /// <summary>Error</summary>
-        Error = (byte)7
+        Error = (byte)7,
+        /// <summary>Clear.R</summary>
+        Clear = (byte)7,
+        /// <summary>Authentication Completed (Key.R)</summary>
+        AuthenticationCompleted = (byte)4
     };
 	
     /// <summary>

@@ -48,6 +48,8 @@ namespace Fenvilia.DataCenter
             updatedMessage.Data = (byte[])Data.Clone();
             updatedMessage.Checksum = Checksum;
             updatedMessage.Direction = Direction;
+            updatedMessage.NumberOfFragments = NumberOfFragments;
+            updatedMessage._rawMessageData.AddRange(_rawMessageData);
 
             return updatedMessage;
         }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Fenvilia.Logging;
 using Fenvilia.Convergence;
+using RegistryManager = Fenvilia.Convergence.RegistryManager;
 using Fenvilia.DiagnosticsUtilities;
 
 namespace Fenvilia.DataCenter
@@ -130,7 +131,7 @@ namespace Fenvilia.DataCenter
                     else if (cmdReceived.SequenceNumber == (_rxSequence+1))
                     {
                         _rxSequence = (byte)((cmdReceived.SequenceNumber + (cmdReceived.NumberOfFragments - 1)));
-                        if (_rxSequence > 15) _rxSequence -= 15;
+                        if (_rxSequence > 15) _rxSequence -= 16;
                         WriteSequenceNumbersToRegistry();
                         return true;
                     }
@@ -158,7 +159,7 @@ namespace Fenvilia.DataCenter
                     else if (cmdReceived.SequenceNumber == (_rxSequence + 1))
                     {
                         _rxSequence++;
-                        if (_rxSequence > 15) _rxSequence -= 15;
+                        if (_rxSequence > 15) _rxSequence -= 16;
                         WriteSequenceNumbersToRegistry();
                         return true;
                     }
@@ -316,15 +317,15 @@ namespace Fenvilia.DataCenter
             RegistryManager.RegistryMgr.ReadRegistry(Microsoft.Win32.Registry.LocalMachine,
                        "Software\\Fenvilia\\TachoApplication",
                        "Session",
-                       ref data);
+                       out data);
             RegistryManager.RegistryMgr.ReadRegistry(Microsoft.Win32.Registry.LocalMachine,
                        "Software\\Fenvilia\\TachoApplication",
                        "RxSeq",
-                       ref rxseq);
+                       out rxseq);
             RegistryManager.RegistryMgr.ReadRegistry(Microsoft.Win32.Registry.LocalMachine,
                        "Software\\Fenvilia\\TachoApplication",
                        "TxSeq",
-                       ref txseq);
+                       out txseq);
             _rxSequence = Byte.Parse((string)rxseq);
             _txSequence = Byte.Parse((string)txseq);
 

@@ -9,11 +9,22 @@ namespace Fenvilia.DTCO
 		AuthenticationCompleted = 254
 	}
 
+	/// <summary>
+	/// The authentication step results under the names of the data center protocol
+	/// </summary>
+	public static class AuthenticationStepResult
+	{
+		public const AuthenticationStatus Y0 = AuthenticationStatus.AuthenticationCompleted;
+		public const AuthenticationStatus Y1 = AuthenticationStatus.AuthenticationProceed;
+		public const AuthenticationStatus Y2 = AuthenticationStatus.AuthenticationStepsTerminated;
+	}
+
 	public enum CalendarDayStatus
 	{
 		DownloadNotStarted = 1,
 		DownloadStartedButNotCompleted = 2,
-		DownloadCompleted = 3
+		DownloadCompleted = 3,
+		DownloadInterruptedDuringProcessing = DownloadStartedButNotCompleted
 	}
 
 	enum Card
@@ -28,7 +39,9 @@ namespace Fenvilia.DTCO
 	{
 		Specific = 1,
 		PeriodStart = 2,
-		PeriodEnd	= 3
+		PeriodEnd	= 3,
+		DriverActivityRequest = PeriodStart,
+		WorkshopActivityRequest = PeriodEnd
 	}
 
 	public enum DiagnosticSessionType
@@ -49,7 +62,9 @@ namespace Fenvilia.DTCO
         DownloadCompletedWithoutDriverCard1 = 0xFB,
         DownloadCompletedWithoutDriverCard2 = 0xFC,
         DownloadCompletedPartially = 0xFD,
-		DownloadCompleted = 0xFE
+		DownloadCompleted = 0xFE,
+		Ok = DownloadCompleted,
+		KeyOff = 6
 	}
 
 	public enum TransferDataType
@@ -61,6 +76,8 @@ namespace Fenvilia.DTCO
         DetailedSpeed = 4,
         TechnicalData = 5,
         CardDownload1 = 6,
-        CardDownload2 = 7
+        CardDownload2 = 7,
+        jobCompleted = TerminateDataTransfer,
+        vehicleUnitDownloadData = 8
 	}
 }

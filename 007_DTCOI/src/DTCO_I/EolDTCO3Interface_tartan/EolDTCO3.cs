@@ -2,10 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 
-using EolCommon;
-using FmtcCommon;
-using n_EolDrv_EolDTCO3;
-using Microsoft.AutoFX.Services;
 
 namespace Fenvilia.DTCO
 {

@@ -5,11 +5,13 @@ using Fenvilia.DiagnosticsUtilities;
 
 namespace Fenvilia.DataCenter
 {
+#if PATCHMESSAGECONTAINER_DUPLICATE // built once, from DataCenterGlobal.cs
     struct MessageMatrixItem
     {
         public List<byte> session;
         public List<PatchSms> smsInSession;
     }
+#endif
 
 
     public class PatchMessageContainer

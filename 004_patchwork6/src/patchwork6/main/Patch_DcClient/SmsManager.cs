@@ -278,6 +278,8 @@ namespace Fenvilia.DataCenter
                                         PatchSms sms = new PatchSms();
                                         sms.SetRawPayload(smsData);
                                         bool check = sms.IsChecksumValid();
+                                        if (!check)
+                                            WrongChecksumEvent(this, new ClearEventArgs(sms.Session, (byte)ClearReasonCodeEnum.WrongChecksum, sms.SequenceNumber, smsData));
 
                                         _msgContainter.InsertNewSms(sms);
                                     }
