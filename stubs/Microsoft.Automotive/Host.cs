@@ -13,6 +13,16 @@ namespace Microsoft.Automotive
         static readonly Queue<System.Action> _work = new Queue<System.Action>();
         static readonly List<string> _lines = new List<string>();
         static Thread _uiThread;
+
+        /// <summary>Each stand-in type with a static RegisterCommands() adds its console commands here.</summary>
+        static Host()
+        {
+            foreach (Type t in typeof(Host).Assembly.GetTypes())
+            {
+                System.Reflection.MethodInfo m = t.GetMethod("RegisterCommands", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public);
+                if (m != null && m.GetParameters().Length == 0) m.Invoke(null, null);
+            }
+        }
         static bool _quit;
 
         /// <summary>Every line the unit printed (display:, speech:, sms-out ...), for tests.</summary>

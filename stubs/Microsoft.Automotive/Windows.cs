@@ -8,7 +8,7 @@ using System.Threading;
 using Microsoft.Automotive.Threading;
 using Microsoft.Automotive.Windows.Input;
 
-namespace Microsoft.Automotive
+namespace Microsoft.Automotive.Windows
 {
     public class CultureChangedEventArgs : EventArgs
     {

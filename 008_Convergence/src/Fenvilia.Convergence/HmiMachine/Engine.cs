@@ -18,7 +18,6 @@ using Microsoft.Automotive.Windows.Controls;
 using Microsoft.Automotive.Shell;
 
 // For keyboard events
-using Microsoft.Automotive.Events;
 
 
 namespace Fenvilia.Convergence.HmiMachine

@@ -6,7 +6,6 @@ using System.Globalization;
 // Convergence specific components
 using Fenvilia.Convergence.Logging;
 
-using Microsoft.AutoFX.VehicleNetworking;
 
 namespace Fenvilia.Convergence.VehiclePerformanceRecord
 {

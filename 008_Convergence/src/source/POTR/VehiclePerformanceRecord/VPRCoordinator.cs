@@ -5,7 +5,6 @@ using System.Xml.Schema;
 using Fenvilia.Convergence.Logging;
 using System.IO;
 using System.Collections.Generic;
-using Microsoft.Automotive.Devices;
 using System.Runtime.CompilerServices;
 
 namespace Fenvilia.Convergence.VehiclePerformanceRecord

@@ -757,7 +757,7 @@ namespace Fenvilia.Convergence.Dtco
             {
                 String sInputData = "";
                 ExtendedAutomotivePowerState extEAPState;
-                AutomotivePowerNotifications.GetSystemPowerState(ref sInputData, out extEAPState);
+                AutomotivePowerNotifications.GetSystemPowerState(out sInputData, out extEAPState);
                 if (extEAPState == ExtendedAutomotivePowerState.AccOff || extEAPState == ExtendedAutomotivePowerState.EngineOff_WrongKeyStatus)
                     return true;
                 else

@@ -1,0 +1,156 @@
+// Stand-in for Microsoft.Automotive.Windows.Controls, .Shell and .Serialization: resource panels, the main menu
+// (console "menu <id>" / "menu-voice <id>", printed as "menu:") and the panel XML parser.
+// Panel XML, the plainest form:
+//   <NonVisualPanel>
+//     <DisplayMessage Key="HMI_001"><DisplayConfig Layout="SingleCentered"><DisplayLine>text</DisplayLine></DisplayConfig></DisplayMessage>
+//     <String Key="TTS_001">text</String>
+//     <Grammar Key="GRM_001"><Rule Id="1">phrase</Rule></Grammar>
+//     <MenuItem Key="MNU_SERVICES" Id="89">Services</MenuItem>
+//   </NonVisualPanel>
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Xml;
+using Microsoft.Automotive.Display;
+using Microsoft.Automotive.Shell;
+using Microsoft.Automotive.Speech;
+using Microsoft.Automotive.Windows.Controls;
+using Microsoft.Automotive.Windows.Input;
+
+namespace Microsoft.Automotive.Windows.Controls
+{
+    public class ResourceDictionary : Dictionary<string, object>
+    {
+        public new object this[string key]
+        {
+            get { object v; return TryGetValue(key, out v) ? v : null; }
+            set { base[key] = value; }
+        }
+    }
+
+    public class NonVisualPanel
+    {
+        public NonVisualPanel() { Resources = new ResourceDictionary(); }
+        public ResourceDictionary Resources { get; private set; }
+        public event KeyEventHandler KeyDown;
+        public event KeyEventHandler KeyUp;
+
+        public object FindResource(string key) { return Resources[key]; }
+
+        internal void RaiseKey(Key key)
+        {
+            KeyEventHandler down = KeyDown, up = KeyUp;
+            if (down != null) down(this, new KeyEventArgs(key));
+            if (up != null) up(this, new KeyEventArgs(key));
+        }
+
+        internal static void RegisterCommands()
+        {
+            Host.Register("key", args =>
+            {
+                Key key = (Key)Enum.Parse(typeof(Key), args[0], true);
+                if (Application.Current != null && Application.Current.RaiseHotkey(key)) return;
+                Window w = Window.Active;
+                NonVisualPanel p = w != null ? w.Content as NonVisualPanel : null;
+                if (p != null) p.RaiseKey(key);
+            });
+        }
+    }
+}
+
+namespace Microsoft.Automotive.Shell
+{
+    public class MenuItemEventArgs : EventArgs
+    {
+        public MenuItemEventArgs(bool voice) { VoiceActivated = voice; }
+        public bool VoiceActivated { get; private set; }
+    }
+
+    public delegate void MenuItemEventHandler(object sender, MenuItemEventArgs e);
+
+    public class MenuItem
+    {
+        public MenuItem() { }
+        public MenuItem(int id, string text) { Id = id; Text = text; }
+        public int Id { get; set; }
+        public string Text { get; set; }
+        public event MenuItemEventHandler Click;
+
+        internal void RaiseClick(bool voice)
+        {
+            MenuItemEventHandler h = Click;
+            if (h != null) h(this, new MenuItemEventArgs(voice));
+        }
+    }
+
+    public class MainMenu
+    {
+        static readonly MainMenu _current = new MainMenu();
+        public static MainMenu Current { get { return _current; } }
+        public List<MenuItem> MenuItems { get; private set; } = new List<MenuItem>();
+
+        public MenuItem FindItem(int id) { return MenuItems.Find(i => i.Id == id); }
+
+        public void Show(bool a, bool b)
+        {
+            Host.Print("menu:", string.Join(" | ", MenuItems.ConvertAll(i => i.Id + " " + i.Text).ToArray()));
+        }
+
+        internal static void RegisterCommands()
+        {
+            Action<string[], bool> click = (args, voice) =>
+            {
+                MenuItem item = _current.FindItem(int.Parse(args[0]));
+                if (item != null) item.RaiseClick(voice);
+            };
+            Host.Register("menu", args => click(args, false));
+            Host.Register("menu-voice", args => click(args, true));
+        }
+    }
+}
+
+namespace Microsoft.Automotive.Windows.Serialization
+{
+    public static class Parser
+    {
+        /// <summary>Reads a panel XML (see the header of this file) into a NonVisualPanel.</summary>
+        public static object LoadXml(Stream stream)
+        {
+            XmlDocument doc = new XmlDocument();
+            doc.Load(stream);
+            NonVisualPanel panel = new NonVisualPanel();
+            foreach (XmlNode n in doc.DocumentElement.ChildNodes)
+            {
+                XmlElement e = n as XmlElement;
+                if (e == null) continue;
+                string key = e.GetAttribute("Key");
+                switch (e.Name)
+                {
+                    case "String":
+                        panel.Resources[key] = e.InnerText;
+                        break;
+                    case "DisplayMessage":
+                        DisplayMessage m = new DisplayMessage();
+                        foreach (XmlElement c in e.SelectNodes("DisplayConfig"))
+                        {
+                            string layout = c.GetAttribute("Layout");
+                            DisplayConfig config = new DisplayConfig(layout.Length > 0 ? (InformationLayoutType)Enum.Parse(typeof(InformationLayoutType), layout) : InformationLayoutType.SingleCentered);
+                            foreach (XmlElement l in c.SelectNodes("DisplayLine")) config.Lines.Add(new DisplayLine(l.InnerText));
+                            m.Configs.Add(config);
+                        }
+                        panel.Resources[key] = m;
+                        break;
+                    case "Grammar":
+                        Grammar g = new Grammar();
+                        foreach (XmlElement r in e.SelectNodes("Rule")) g.Rules[int.Parse(r.GetAttribute("Id"))] = r.InnerText;
+                        panel.Resources[key] = g;
+                        break;
+                    case "MenuItem":
+                        panel.Resources[key] = new MenuItem(int.Parse(e.GetAttribute("Id")), e.InnerText);
+                        break;
+                }
+            }
+            return panel;
+        }
+    }
+}
