@@ -46,6 +46,7 @@ namespace Fenvilia.Convergence.VehiclePerformanceRecord
 
             set
             {
+                base.Value = value;
                 lock (this)
                 {
                     _vprValue.lValue *= 60000;

@@ -28,6 +28,14 @@ namespace Fenvilia.Convergence.VehiclePerformanceRecord
                 sValue = lValue.ToString();
                 return sValue;
             }
+            set
+            {
+                base.Value = value;
+                lock (this)
+                {
+                    _vprValue.lValue *= 1000;
+                }
+            }
         }
 
         protected override void ReInitThresholds()

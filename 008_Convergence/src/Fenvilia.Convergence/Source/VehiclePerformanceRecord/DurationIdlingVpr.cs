@@ -39,6 +39,7 @@ namespace Fenvilia.Convergence.VehiclePerformanceRecord
             }
             set
             {
+                base.Value = value;
                 lock (this)
                 {
                     _vprValue.lValue *= 60000;  // Milliseconds

@@ -246,7 +246,6 @@ namespace Fenvilia.Convergence.CanReflection
             string lSignalName = null;
             foreach (MySignal S in AvailableSignals_H)
             {
-                Device = "HEAVY";
                 for (int I = 0; I < RequestedSignals.Count; I++)
                 {
                     if (S.nomeSegnale == (string)RequestedSignals[I])
@@ -273,7 +272,6 @@ namespace Fenvilia.Convergence.CanReflection
             string lSignalName = null;
             foreach (MySignal S in AvailableSignals_L)
             {
-                Device = "LIGHT";
                 for (int I = 0; I < RequestedSignals.Count; I++)
                 {
                     if (S.nomeSegnale == (string)RequestedSignals[I])
