@@ -6,10 +6,16 @@ using System.IO;
 using System.Reflection;
 using System.Threading;
 using Fenvilia.Convergence.CanReflection;
+using Fenvilia.Convergence.ActivationManager;
 using Fenvilia.Convergence.Dtco;
+using Fenvilia.Convergence.HmiMachine;
+using Fenvilia.Convergence.InfoManager;
+using Fenvilia.Convergence.Logging;
+using Fenvilia.Convergence.TimeDispatcher;
 using Fenvilia.Convergence.VehiclePerformanceRecord;
 using Microsoft.Automotive;
 using Microsoft.Automotive.VehicleNetworking.SignalService;
+using Microsoft.Automotive.Windows.Controls;
 using Microsoft.Win32;
 using Xunit;
 
@@ -251,6 +257,279 @@ namespace BaseTests
                 POTRMessageMap.RequestedSignals.Clear();
                 POTRMessageMap.RequestedSignals.AddRange(requested);
             }
+        }
+    }
+
+    public class DtcoTests
+    {
+        const string Key = @"Software\Fenvilia\Fenvilia_Convergence";
+
+        /// <summary>The tachograph: answers each driver-id request with a BAM and the MPM frames of the id.</summary>
+        static void Tachograph(string request, string id, int answers)
+        {
+            for (int n = 0; n < answers; n++)
+            {
+                if (!Can.WaitFor(() => (double)SignalAbstraction.Instance.GetSignalValue(request) == 65131, 5000)) return;
+                SignalService.Set(request, null);
+                SignalService.Set("DTCO_BAM.DTCO_total_mess_pack", id.Length / 7);
+                for (int p = 0; p < id.Length / 7; p++)
+                {
+                    SignalService.Set("DTCO_MPM.DTCO_conf_seq_num", p + 1);
+                    for (int b = 0; b < 7; b++) SignalService.Set("DTCO_MPM.DTCO_byte" + (b + 2), id[p * 7 + b]);
+                }
+            }
+        }
+
+        [Fact]
+        public void DriverIdAndStatusComeFromTheTachograph()
+        {
+            Can.Start();
+            DTCODriverID d = DTCODriverID.Instance;
+            Can.Send("TCO1.driver1_ws", 0);
+            Can.Send("TCO1.driver_card_1", 0);
+            string newId = null;
+            List<int> statuses = new List<int>();
+            DTCODriverID.DriverChangeHandler idChanged = (id, old) => newId = id;
+            DTCODriverID.DriverStatusChangeHandler statusChanged = (st, old) => statuses.Add(st);
+            d.Driver1ChangeEvent += idChanged;
+            d.Driver1StatusChangeEvent += statusChanged;
+            string request = SignalAbstraction.Instance.DeviceType == "HEAVY" ? "REQUEST_PGN_Tele2DTCO.DTCO_requested" : "REQUEST_PGN_Tele2DTCO.PGN_requested";
+            Thread tacho = new Thread(() => Tachograph(request, "1234567890123*", 3)) { IsBackground = true };
+            tacho.Start();
+            try
+            {
+                Can.Send("TCO1.driver1_ws", 2);
+                Can.Send("TCO1.driver_card_1", 1);
+                Assert.True(Can.WaitFor(() => newId != null, 8000));
+                Assert.Equal("1234567890123", newId);
+                Assert.Equal("1234567890123", d.CurrentDriver1ID);
+                Assert.Equal(2, d.CurrentDriver1Status);
+                Assert.Equal(new List<int> { 2 }, statuses);
+                Assert.Equal(1, d.Card1Inserted);
+                Assert.Equal("1", Reg.Read(Key, "Card1Inserted"));
+            }
+            finally
+            {
+                d.Driver1ChangeEvent -= idChanged;
+                d.Driver1StatusChangeEvent -= statusChanged;
+                Can.Send("TCO1.driver1_ws", 0);
+                Can.Send("TCO1.driver_card_1", 0);
+                tacho.Join(6000);
+                foreach (string v in new[] { "CurrentDriver1ID", "CurrentDriver1Status", "Card1Inserted" }) Reg.Remove(Key, v);
+            }
+        }
+    }
+
+    /// <summary>The HMI machine of a program: the actions are the Engine's own.</summary>
+    public class MenuMachine : Engine
+    {
+        public MenuMachine(NonVisualPanel speech, NonVisualPanel hmi) : base(speech, hmi) { }
+    }
+
+    public class HmiTests
+    {
+        const string Panels = "<NonVisualPanel><DisplayMessage Key=\"HMI_WELCOME\"><DisplayConfig><DisplayLine>Welcome</DisplayLine></DisplayConfig></DisplayMessage>"
+            + "<DisplayMessage Key=\"HMI_NEXT\"><DisplayConfig><DisplayLine>Next page</DisplayLine></DisplayConfig></DisplayMessage>"
+            + "<String Key=\"TTS_WELCOME\">Hello driver</String></NonVisualPanel>";
+
+        const string Machine = "<StateMachineDescription MachineAssemblyName=\"Tests\">"
+            + "<State NameOfState=\"Idle\"><Transition EventOccurred=\"InitKeyboard\"><Action FunctionName=\"PrintDisplayAndStartTTS\" Parameter=\"HMI_WELCOME,TTS_WELCOME\"/>"
+            + "<ResultingState ActionReturnValue=\"Ok\">Speaking</ResultingState></Transition></State>"
+            + "<State NameOfState=\"Speaking\"><Transition EventOccurred=\"SpeakingEnded\"><Action FunctionName=\"DoNothing\" Parameter=\"x\"/>"
+            + "<ResultingState ActionReturnValue=\"Ok\">Menu</ResultingState></Transition></State>"
+            + "<State NameOfState=\"Menu\"><Transition EventOccurred=\"ShortKeyDown\"><Action FunctionName=\"PrintDisplay\" Parameter=\"HMI_NEXT\"/>"
+            + "<ResultingState ActionReturnValue=\"Ok\">Next</ResultingState></Transition></State>"
+            + "<State NameOfState=\"Next\"><Transition EventOccurred=\"ShortKeyCancel\"><Action FunctionName=\"ClearAndExitMenu\" Parameter=\"x\"/>"
+            + "<ResultingState ActionReturnValue=\"Ok\">Gone</ResultingState></Transition></State></StateMachineDescription>";
+
+        static NonVisualPanel Panel()
+        {
+            using (MemoryStream m = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(Panels)))
+                return (NonVisualPanel)Microsoft.Automotive.Windows.Serialization.Parser.LoadXml(m);
+        }
+
+        [Fact]
+        public void KeysAndSpeechDriveTheXmlStateMachine()
+        {
+            string file = Path.Combine(Path.GetTempPath(), "BaseTests_machine.xml");
+            File.WriteAllText(file, Machine);
+            Microsoft.Automotive.Windows.Application app = new Microsoft.Automotive.Windows.Application();
+            app.Start();
+            List<string> lines = new List<string>();
+            Action<string> output = l => { lock (lines) lines.Add(l); };
+            Host.Output += output;
+            try
+            {
+                NonVisualPanel panel = Panel();
+                MenuMachine machine = new MenuMachine(panel, panel);
+                machine.ParseXmlMachine(file);
+                Host.Invoke(() => { machine.Run("Idle", HmiEventsEnum.InitKeyboard); return null; });
+                Assert.True(Can.WaitFor(() => { lock (lines) return lines.Count >= 2; }, 2000));
+                app.Command("wait 50");
+                app.Command("key MenuDown");
+                app.Command("key MenuDown");
+                app.Command("key Back");
+                lock (lines) Assert.Equal(new List<string> { "display: Welcome", "speech: Hello driver", "display: Next page", "menu: " }, lines.ConvertAll(l => l.StartsWith("menu:") ? "menu: " : l));
+            }
+            finally
+            {
+                Host.Output -= output;
+                app.Stop();
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
+        public void AirConditionKeyIsTheTelEvent()
+        {
+            NonVisualPanel panel = Panel();
+            EventTranslator et = new EventTranslator(panel, panel, new Microsoft.Automotive.Speech.SpeechDialog(), null);
+            List<object> events = new List<object>();
+            et.UIEvent += e => events.Add(e);
+            et.RegisterNeededEvents(new[] { EventTranslator.EventFromName("ShortKeyTel") });
+            Microsoft.Automotive.Windows.Window w = new Microsoft.Automotive.Windows.Window { Content = panel };
+            w.RequestActivation();
+            Host.Execute("key AirCondition");
+            w.Hide();
+            Assert.Equal(new List<object> { HmiEventsEnum.ShortPressureKeyTel }, events);
+        }
+    }
+
+    public class TimeDispatcherTests
+    {
+        [Fact]
+        public void FirstValidTimeIsAnnouncedOnce()
+        {
+            Host.Execute("gps none");
+            TimeDispatcher td = new TimeDispatcher();
+            ((Thread)typeof(TimeDispatcher).GetField("_theThread", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).IsBackground = true;
+            Thread.Sleep(100);
+            List<ValidUTCTimeAvailableEventArgs> events = new List<ValidUTCTimeAvailableEventArgs>();
+            td.ValidUTCTimeAvailable += (s, e) => events.Add(e);
+            DateTime t = new DateTime(2012, 3, 4, 5, 6, 7, DateTimeKind.Utc);
+            td.SetCurrentDateTimeAndSource(t, hTimeSource.ConvCenter);
+            td.SetCurrentDateTimeAndSource(t.AddMinutes(1), hTimeSource.ConvCenter);
+            Assert.Single(events);
+            Assert.Equal(t, events[0].UTCTime);
+            Assert.Equal(hTimeSource.ConvCenter, events[0].Source);
+        }
+    }
+
+    public class RegistryTests
+    {
+        const string App = "BaseTestApp";
+
+        [Fact]
+        public void SetActivationRegistryWritesTheActiveFlag()
+        {
+            try
+            {
+                new SetActivationRegistry.SetActivationRegistry().SetStatus(App, true);
+                Assert.Equal("1", Reg.Read(@"Software\Fenvilia\" + App, "Active"));
+                new SetActivationRegistry.SetActivationRegistry().SetStatus(App, false);
+                Assert.Equal("0", Reg.Read(@"Software\Fenvilia\" + App, "Active"));
+            }
+            finally { Reg.Remove(@"Software\Fenvilia\" + App, "Active"); }
+        }
+
+        [Fact]
+        public void ActivationManagerKeepsTheActiveState()
+        {
+            try
+            {
+                Assert.False(ActivationManager.IsActive(App));
+                ActivationManager.SetStatus(App, true);
+                Assert.True(ActivationManager.IsActive(App));
+                ActivationManager.SetStatus(App, false);
+                Assert.False(ActivationManager.IsActive(App));
+            }
+            finally { Reg.Remove(@"Software\Fenvilia\" + App, "Active"); }
+        }
+
+        static void GetVer(string file)
+        {
+            Type.GetType("GetVer.GetAppVer, getver").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new[] { file } });
+        }
+
+        [Fact]
+        public void GetverWritesTheInstalledVersionThatInfoManagerReads()
+        {
+            bool made = !Directory.Exists("/UserData");
+            string dir = "/UserData/BaseTests";
+            Directory.CreateDirectory(dir);
+            string ver = typeof(ICSharpCode.SharpZipLib.Zip.ZipFile).Assembly.GetName().Version.ToString();
+            try
+            {
+                File.Copy(typeof(ICSharpCode.SharpZipLib.Zip.ZipFile).Assembly.Location, dir + "/Fenvilia_Convergence.dll");
+                GetVer("Fenvilia_Convergence.dll");
+                Assert.Equal(ver, Reg.Read(@"Software\Fenvilia\Fenvilia_Convergence", "Ver"));
+                Assert.Equal(ver, InfoManager.GetVer);
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+                if (made) Directory.Delete("/UserData");
+                Reg.Remove(@"Software\Fenvilia\Fenvilia_Convergence", "Ver");
+            }
+        }
+
+        [Fact]
+        public void GetverOfAMissingFileWritesAnEmptyVersion()
+        {
+            try
+            {
+                GetVer("BaseTestNone.exe");
+                Assert.Equal("", Reg.Read(@"Software\Fenvilia\BaseTestNone", "Ver"));
+            }
+            finally { Reg.Remove(@"Software\Fenvilia\BaseTestNone", "Ver"); }
+        }
+    }
+
+    public class LogTests
+    {
+        const string App = "BaseLogTest";
+
+        [Fact]
+        public void FileLogRotatesPastItsLimit()
+        {
+            try
+            {
+                LogManager.Initialize("POTR", "sub", App);
+                Assert.True(LogManager.HandleDebugMessage(App + " LOG ON 127.0.0.1 user pw"));
+                Assert.Equal("1\n127.0.0.1\nuser\npw\n", File.ReadAllText("/" + App + "/LogManager.txt").Replace("\r", ""));
+                string line = new string('x', 100);
+                for (int i = 0; i < 2600; i++) LogManager.WriteLine("line " + i + " " + line);
+                string rotated = "/" + App + "Log/" + App + "Log_000001.txt";
+                Assert.True(File.Exists(rotated));
+                Assert.Contains("line 0 ", File.ReadAllText(rotated));
+                Assert.True(new FileInfo(rotated).Length > LogManager.MaxLogFileLength);
+                Assert.Contains("line 2599 ", File.ReadAllText("/" + App + "/TempLog.txt"));
+                Assert.True(LogManager.HandleDebugMessage("LOG OFF"));
+                LogManager.WriteLine("after off");
+                Assert.DoesNotContain("after off", File.ReadAllText("/" + App + "/TempLog.txt"));
+            }
+            finally
+            {
+                LogManager.HandleDebugMessage("LOG OFF");
+                Directory.Delete("/" + App, true);
+                Directory.Delete("/" + App + "Log", true);
+            }
+        }
+    }
+
+    public class ConfigurationTests
+    {
+        [Fact]
+        public void AppSettingsComeFromTheProgramsAppConfig()
+        {
+            string file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App.config");
+            File.WriteAllText(file, "<configuration><appSettings><add key=\"ServerUrl\" value=\"http://127.0.0.1:8080/\"/><!-- note --></appSettings></configuration>");
+            try
+            {
+                Fenvilia.Configuration.ConfigurationSettings cs = new Fenvilia.Configuration.ConfigurationSettings(null);
+                Assert.Equal("http://127.0.0.1:8080/", cs.AppSettings.Get("ServerUrl"));
+            }
+            finally { File.Delete(file); }
         }
     }
 }
