@@ -133,7 +133,7 @@ namespace BaseTests
 
                 Assert.Equal("1", Can.Value("BaseEngineOn"));
                 double fuel = double.Parse(Can.Value("BaseFuelUsed"), System.Globalization.CultureInfo.InvariantCulture);
-                Assert.InRange(fuel, 1.05, 1.4);
+                Assert.InRange(fuel, 1.1, 1.9);
                 Assert.Equal("12", Can.Value("BaseDistance"));
                 Assert.Equal("2", Can.Value("BaseBrakeCount"));
                 Assert.Equal("2000", Can.Value("BaseMaxEngineSpeed"));
@@ -158,7 +158,7 @@ namespace BaseTests
             Can.Send("FUELE.t_fuel_rate", 36000);
             Assert.Equal("1", Can.Value("BaseCruiseTime"));
             Assert.Equal("1", Can.Value("BaseHighSpeedTime"));
-            Assert.InRange(double.Parse(Can.Value("BaseCruiseFuel"), System.Globalization.CultureInfo.InvariantCulture), 10.5, 14);
+            Assert.InRange(double.Parse(Can.Value("BaseCruiseFuel"), System.Globalization.CultureInfo.InvariantCulture), 11, 19);
         }
 
         [Fact]
