@@ -15,6 +15,8 @@ namespace Microsoft.Automotive
         static Thread _uiThread;
         static bool _quit;
 
+        static Host() { CanGrabberConsole.Register(); }
+
         /// <summary>Every line the unit printed (display:, speech:, sms-out ...), for tests.</summary>
         public static event Action<string> Output;
 
