@@ -29,7 +29,7 @@ using Fenvilia.Convergence.Logging;
 
 namespace BRARITIA.Utils
 {
-    public sealed class C3DateTime
+    public sealed partial class C3DateTime
     {
         private const int GpsFaultEvent = 1;
 

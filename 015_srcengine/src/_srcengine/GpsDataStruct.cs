@@ -8,5 +8,6 @@ namespace POTRApp
 		public float Heading;
 		public float GeoidalHeight;
 		public bool IsValid;
+		public int SatelliteCount;
 	}
 }

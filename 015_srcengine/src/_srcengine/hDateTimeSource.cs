@@ -5,6 +5,7 @@ namespace POTRApp
 		NOT_VALID = 0,
 		NETWORK = 1,
 		CONV_CENTER = 2,
-        GPS = 3
+        GPS = 3,
+		UNKNOWN = 0
 	}
 }

@@ -9,7 +9,7 @@ namespace BRARITIA.Diagnostic
 	/// <summary>
 	/// Class handler of CANGrabber.
 	/// </summary>
-	public class CANGrabber
+	public partial class CANGrabber
 	{
 		/// <summary>
 		/// Delegate of DM1EventHandler.

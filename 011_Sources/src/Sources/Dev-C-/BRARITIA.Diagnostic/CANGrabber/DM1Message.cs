@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 namespace BRARITIA.Diagnostic
 {
 	[StructLayout( LayoutKind.Sequential )]
-	public unsafe struct DM1Message
+	public unsafe partial struct DM1Message
 	{
 		private byte _ID_ECU;
 		private byte _NumOfFault;

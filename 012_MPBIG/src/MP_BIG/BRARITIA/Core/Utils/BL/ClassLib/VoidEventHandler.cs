@@ -1,0 +1,4 @@
+namespace BRARITIA.Utils
+{
+    public delegate void VoidEventHandler();
+}

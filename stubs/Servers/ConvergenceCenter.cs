@@ -1,0 +1,75 @@
+// Stand-in for the Convergence Center (CC): receives the units' FCCP HTTP POSTs on 127.0.0.1 (default port 8089,
+// "cc=<port>"), prints each request's headers and body, answers "X-Status: 200 OK"; a request for X-DstApp "get_time"
+// is answered with the current UTC time (dd/MM/yyyy HH:mm:ss) in the body.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Net;
+using System.Text;
+using System.Threading;
+
+namespace Servers
+{
+    public class ConvergenceCenter : IServer
+    {
+        public const int DefaultPort = 8089;
+        static readonly List<string> _requests = new List<string>();
+        HttpListener _listener;
+
+        public string Word { get { return "cc"; } }
+
+        /// <summary>Every request received so far, as printed (headers, blank line, body).</summary>
+        public static string[] Requests { get { lock (_requests) return _requests.ToArray(); } }
+
+        public void Start(string options)
+        {
+            int port = string.IsNullOrEmpty(options) ? DefaultPort : int.Parse(options);
+            _listener = new HttpListener();
+            _listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            _listener.Start();
+            Console.WriteLine("cc: listening on http://127.0.0.1:" + port + "/");
+            Thread t = new Thread(Serve);
+            t.IsBackground = true;
+            t.Start();
+        }
+
+        public void Stop() { _listener.Stop(); }
+
+        void Serve()
+        {
+            while (_listener.IsListening)
+            {
+                HttpListenerContext context;
+                try { context = _listener.GetContext(); }
+                catch (HttpListenerException) { return; }
+                catch (ObjectDisposedException) { return; }
+                try { Answer(context); }
+                catch (Exception ex) { Console.WriteLine("cc: error: " + ex.Message); }
+            }
+        }
+
+        static void Answer(HttpListenerContext context)
+        {
+            HttpListenerRequest request = context.Request;
+            string body;
+            using (StreamReader reader = new StreamReader(request.InputStream, Encoding.ASCII)) body = reader.ReadToEnd();
+            StringBuilder text = new StringBuilder(request.HttpMethod + " " + request.Url.PathAndQuery + "\n");
+            foreach (string name in request.Headers.AllKeys) text.Append(name + ": " + request.Headers[name] + "\n");
+            text.Append("\n" + body);
+            lock (_requests) _requests.Add(text.ToString());
+            Console.WriteLine("cc: " + text.ToString().Replace("\n", "\ncc: "));
+
+            string answer = request.Headers["X-DstApp"] == "get_time"
+                ? DateTime.UtcNow.ToString("dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture) : "";
+            byte[] bytes = Encoding.ASCII.GetBytes(answer);
+            HttpListenerResponse response = context.Response;
+            response.StatusCode = 200;
+            response.Headers.Add("X-Status", "200 OK");
+            response.ContentType = "text/xml";
+            response.ContentLength64 = bytes.Length;
+            response.OutputStream.Write(bytes, 0, bytes.Length);
+            response.Close();
+        }
+    }
+}
