@@ -6,13 +6,12 @@ using System.Xml.Serialization;
 using Microsoft.Win32;
 using System.Threading;
 
-using Microsoft.Automotive.Telephone;
 using Microsoft.Automotive.LocationServices;
 using Microsoft.Automotive.AutoDateTimeSignal;
 
 using Fenvilia.Convergence.RegistryManager;
-using Fenvilia.Convergence.ConnectionManager;
 using Fenvilia.Convergence.Logging;
+using POTRApp;
 
 /*
  INTERFACE:
@@ -473,7 +472,7 @@ namespace BRARITIA.Utils
                     {
                         object rOut = new object();
                         RegistryMgr.ReadRegistry(Registry.LocalMachine, "Software\\Fenvilia\\" + ApplicationName,
-                                                    "PreviousDiff", ref rOut);
+                                                    "PreviousDiff", out rOut);
                         if (rOut != null && !string.IsNullOrEmpty(((string)rOut)))
                         {
                             try
@@ -619,7 +618,7 @@ namespace BRARITIA.Utils
                         GPSD.Latitude = _dlLastPositionLatitude;
                         GPSD.Longitude = _dlLastPositionLongitude;
                         GPSD.Quality = 4;
-                        GPSD.SatelliteCount = gpsService.CurrentFix.SatelliteCount;
+                        GPSD.SatelliteCount = gpsService.CurrentFix != null ? gpsService.CurrentFix.SatelliteCount : 0;
                         if (!_bOldCoordinatesAvailable)
                         {
                             LogManager.WriteLine("[C3DateTime::ActualGPSPosition] No old coordinates !!! Using unknown data !!!");
@@ -1508,7 +1507,7 @@ namespace BRARITIA.Utils
             {
                 object retVal = default(object);
                 RegistryMgr.ReadRegistry(Registry.LocalMachine, "Software\\Fenvilia\\" + ApplicationName,
-                                            "OdometerAtLastFix", ref retVal);
+                                            "OdometerAtLastFix", out retVal);
                 if (retVal != null)
                 {
                     return double.Parse((string)retVal,CultureInfo.InvariantCulture);
@@ -1522,7 +1521,7 @@ namespace BRARITIA.Utils
             {
                 object retVal = default(object);
                 RegistryMgr.ReadRegistry(Registry.LocalMachine, "Software\\Fenvilia\\" + ApplicationName,
-                                            "OdometerAtLastFix", ref retVal);
+                                            "OdometerAtLastFix", out retVal);
                 if (retVal != null)
                 {
                     if (double.Parse((string)retVal, CultureInfo.InvariantCulture) == value)
@@ -1544,7 +1543,7 @@ namespace BRARITIA.Utils
             {
                 object retVal = default(object);
                 RegistryMgr.ReadRegistry(Registry.LocalMachine, "Software\\Fenvilia\\" + ApplicationName,
-                                            "DateTimeAtOldFix", ref retVal);
+                                            "DateTimeAtOldFix", out retVal);
                 if (retVal != null)
                 {
                     return ReadDTFromString(retVal.ToString());

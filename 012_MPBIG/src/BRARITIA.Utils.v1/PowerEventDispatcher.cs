@@ -202,7 +202,7 @@ namespace BRARITIA.Utils
                 {
                     // Ready to suspend
                     case PowerStates.ReadyToSuspend:
-                        if (SuspendEvent != null) SuspendEvent();
+                        if (ReadyToSuspendEvent != null) ReadyToSuspendEvent(new EventArgs());
                         break;
 
                     // Full_On
@@ -232,7 +232,11 @@ namespace BRARITIA.Utils
 
                     // PowerStABridge_ReadyToExit_eAll
                     case ExtendedAutomotivePowerState.ReadyToExit:
-                        if (ReadyToSuspendEvent != null) ReadyToSuspendEvent(new EventArgs());
+                        if (SuspendEvent != null) SuspendEvent();
+                        break;
+
+                    case ExtendedAutomotivePowerState.ShutDown:
+                        if (ShutdownEvent != null) ShutdownEvent();
                         break;
 
                     // PowerStABridge_KeyOn_eAll                 

@@ -59,7 +59,7 @@ namespace BRARITIA.Diagnostic
 				ret.OccurrenceCounter = ushort.Parse(subString[6]);
 				ret.OCatLastoccurrence = byte.Parse(subString[7]);
                 ret.DateTimeAtLastOccurence = DM1CollectionAndInfo.ReadDTFromXML(subString[8]);
-				ret.ODometerAtLastOccurence = float.Parse(subString[9], CultureInfo.InvariantCulture);
+				ret.ODometerAtLastOccurence = double.Parse(subString[9], CultureInfo.InvariantCulture);
 				ret.Elapsed = uint.Parse(subString[10]);
 				ret.EngineSpeed = int.Parse(subString[11]);
 				ret.EngineTorque = int.Parse(subString[12]);

@@ -6,6 +6,7 @@ using System.Text;
 using System.Globalization;
 using System.IO;
 using BRARITIA.Utils;
+using POTRApp;
 
 namespace BRARITIA.Diagnostic
 {

@@ -6,6 +6,7 @@ using System.IO;
 using System.Globalization;
 using Fenvilia.Convergence.Logging;
 using BRARITIA.Utils;
+using POTRApp;
 
 
 namespace BRARITIA.Diagnostic

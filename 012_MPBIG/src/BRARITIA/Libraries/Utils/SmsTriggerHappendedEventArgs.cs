@@ -1,4 +1,5 @@
 using System;
+using POTRApp;
 
 namespace BRARITIA.Utils
 {

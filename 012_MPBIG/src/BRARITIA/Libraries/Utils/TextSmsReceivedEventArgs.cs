@@ -3,6 +3,7 @@ using System.Globalization;
 
 using Fenvilia.Convergence;
 using Fenvilia.Convergence.Logging;
+using POTRApp;
 
 namespace BRARITIA.Utils
 {

@@ -4,10 +4,12 @@ using System.Threading;
 using BRARITIA.Utils;
 
 using Fenvilia.Convergence;
+using RegistryManager = Fenvilia.Convergence.RegistryManager;
 using Fenvilia.Convergence.VehiclePerformanceRecord;
 using Fenvilia.Convergence.Logging;
 
 using Microsoft.Win32;
+using POTRApp;
 namespace BRARITIA.Diagnostic
 {
     public class DM1Collector

@@ -15,6 +15,7 @@ using Microsoft.Automotive.Telephony;
 using Fenvilia.Convergence.Logging;
 using Microsoft.Automotive;
 using System.Xml.XPath;
+using POTRApp;
 
 #endregion
 
@@ -1473,7 +1474,7 @@ namespace BRARITIA.Utils
             if (bErrorCertificate == true)
             {
                 LogManager.WriteLine("[ModemManager::SendFirstElementInQueue] Si è verificato un errore con il certificato. Uso MyPolicy");
-                System.Net.ServicePointManager.CertificatePolicy = new MyPolicy();
+                System.Net.ServicePointManager.CertificatePolicy = new downloadManager.MyPolicy();
                 bErrorCertificate = false;
             }
 
@@ -1546,7 +1547,7 @@ namespace BRARITIA.Utils
 
                 }
 
-                StatusCode = httpResponse.StatusCode;
+                if (httpResponse != null) StatusCode = httpResponse.StatusCode;
 
                 if (StatusCode == HttpStatusCode.OK)
                 {
@@ -1560,11 +1561,11 @@ namespace BRARITIA.Utils
                     LogManager.WriteLine("[ModemManager::SendFirstElementInQueue] Too many Tx attempt allowed");
                 }
 
-	            if (UtilsParameters.URICC == UtilsParameters.CONVERGENCE_CENTER)
+	            if (UtilsParameters.URICC == UtilsParameters.CONVERGENCE_CENTER && httpResponse != null)
 		            success = CheckHeadersValidity(httpRequest.Headers, httpResponse.Headers);
 
 
-                reqHeaders = httpResponse.Headers;
+                if (httpResponse != null) reqHeaders = httpResponse.Headers;
                 FireWebErrorNotPresent();
              }
             catch (WebException WebExc)

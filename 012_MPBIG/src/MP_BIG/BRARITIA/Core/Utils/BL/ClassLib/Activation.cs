@@ -146,6 +146,7 @@ namespace BRARITIA.Utils
             {
                 LogManager.WriteLine("[Activation::StartThreadUsbKey] Waiting for activation");
                 Thread.CurrentThread.Join(5000);
+                _bIsActivated = Fenvilia.Convergence.ActivationManager.ActivationManager.IsActive(_AppName);
             }
             if (!_bTerminateCheckUsbThread)
                 LogManager.WriteLine("[Activation::StartThreadUsbKey] Activated !!!");

@@ -5,7 +5,6 @@ using Microsoft.Win32;
 using Fenvilia.Convergence;
 
 using Fenvilia.Convergence.VehiclePerformanceRecord;
-using Fenvilia.Convergence.VehiclePerformanceRecord.DriverData;
 using Fenvilia.Convergence.RegistryManager;
 namespace BRARITIA.Utils
 {
