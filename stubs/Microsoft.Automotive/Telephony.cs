@@ -1,4 +1,5 @@
-// Stand-in for Microsoft.Automotive.Telephony: the embedded phone's SIM, network status and IMSI (console "gsm <SimState> <carrier> <SignalStrength>"; IMSI from DEVICE_IMSI).
+// Stand-in for Microsoft.Automotive.Telephony: the embedded phone's SIM and network status (console "gsm <SimState> <carrier> <SignalStrength>")
+// and the SIM's IMSI from the device setting DEVICE_IMSI (default 222010000000001).
 using System;
 
 namespace Microsoft.Automotive.Telephony
@@ -27,7 +28,7 @@ namespace Microsoft.Automotive.Telephony
         internal static string Carrier = "";
         internal static SignalStrength Signal = SignalStrength.Unknown;
 
-        static SimStatus()
+        internal static void RegisterCommands()
         {
             Host.Register("gsm", delegate(string[] a)
             {
@@ -63,6 +64,6 @@ namespace Microsoft.Automotive.Telephony
 
     public static class ImsiNumber
     {
-        public static string Value { get { return Environment.GetEnvironmentVariable("DEVICE_IMSI") ?? "222010000000001"; } }
+        public static string Value { get { return DeviceSettings.Setting("DEVICE_IMSI", "222010000000001"); } }
     }
 }
