@@ -10,7 +10,7 @@ namespace Microsoft.Automotive
         [DllImport("cangrabber.dll")]
         static extern bool cangrabber_push(uint id, byte[] data, int len);
 
-        internal static void Register()
+        internal static void RegisterCommands()
         {
             // dm1 <ecu> [<spn> <fmi> <oc> <cm>]... : the DM1 (PGN 0xFECA) that ECU broadcasts; no DTC = no active fault.
             Host.Register("dm1", delegate (string[] a)

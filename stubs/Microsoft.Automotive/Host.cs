@@ -25,8 +25,6 @@ namespace Microsoft.Automotive
         }
         static bool _quit;
 
-        static Host() { CanGrabberConsole.Register(); }
-
         /// <summary>Every line the unit printed (display:, speech:, sms-out ...), for tests.</summary>
         public static event Action<string> Output;
 
