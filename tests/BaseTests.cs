@@ -532,4 +532,31 @@ namespace BaseTests
             finally { File.Delete(file); }
         }
     }
+
+    public class NativeTests
+    {
+        [Fact]
+        public void BuildInfoComesFromTheImage()
+        {
+            Environment.SetEnvironmentVariable("IMAGE_VERSION", "8203");
+            Environment.SetEnvironmentVariable("IMAGE_TYPE", "DEBUG");
+            try
+            {
+                Assert.Equal(8203, ELLEDEX.Automotive.ManageBuildInfo.ManageBuildInfoService.GetImageVersion());
+                Assert.Equal("DEBUG", ELLEDEX.Automotive.ManageBuildInfo.ManageBuildInfoService.GetImageType());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("IMAGE_VERSION", null);
+                Environment.SetEnvironmentVariable("IMAGE_TYPE", null);
+            }
+        }
+
+        [Fact]
+        public void StatusLineEnvelopeReachesTheDevice()
+        {
+            ELLEDEX.Automotive.StatusLine.StatusLineService.RequestEnvelope();
+            ELLEDEX.Automotive.StatusLine.StatusLineService.ClearEnvelope();
+        }
+    }
 }
