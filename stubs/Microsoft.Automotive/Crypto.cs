@@ -1,5 +1,5 @@
 // Stand-in for Microsoft.Automotive.Crypto: the unit's service credentials from the device settings
-// (DEVICE_ID, default 000000000000001; DEVICE_PASSWORD, default "password").
+// (DEVICE_ID, default 0000000001; DEVICE_PASSWORD, default 000102030405060708090A0B0C0D0E0F, as dps.dll).
 using System;
 using System.Net;
 
@@ -9,7 +9,7 @@ namespace Microsoft.Automotive.Crypto
     {
         public static NetworkCredential UserNamePassword(string service)
         {
-            return new NetworkCredential(DeviceSettings.Setting("DEVICE_ID", "000000000000001"), DeviceSettings.Setting("DEVICE_PASSWORD", "password"));
+            return new NetworkCredential(DeviceSettings.Setting("DEVICE_ID", "0000000001"), DeviceSettings.Setting("DEVICE_PASSWORD", "000102030405060708090A0B0C0D0E0F"));
         }
     }
 }
