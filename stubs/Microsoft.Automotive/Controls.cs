@@ -26,23 +26,19 @@ namespace Microsoft.Automotive.Windows.Controls
             get { object v; return TryGetValue(key, out v) ? v : null; }
             set { base[key] = value; }
         }
+
+        /// <summary>Keys come back as objects from Keys; the platform's dictionary takes them as they are.</summary>
+        public object this[object key] { get { return this[(string)key]; } set { this[(string)key] = value; } }
+
+        public void Add(object key, object value) { Add((string)key, value); }
     }
 
-    public class NonVisualPanel
+    public class NonVisualPanel : FrameworkElement
     {
         public NonVisualPanel() { Resources = new ResourceDictionary(); }
         public ResourceDictionary Resources { get; private set; }
-        public event KeyEventHandler KeyDown;
-        public event KeyEventHandler KeyUp;
 
         public object FindResource(string key) { return Resources[key]; }
-
-        internal void RaiseKey(Key key)
-        {
-            KeyEventHandler down = KeyDown, up = KeyUp;
-            if (down != null) down(this, new KeyEventArgs(key));
-            if (up != null) up(this, new KeyEventArgs(key));
-        }
 
         internal static void RegisterCommands()
         {
@@ -51,8 +47,7 @@ namespace Microsoft.Automotive.Windows.Controls
                 Key key = (Key)Enum.Parse(typeof(Key), args[0], true);
                 if (Application.Current != null && Application.Current.RaiseHotkey(key)) return;
                 Window w = Window.Active;
-                NonVisualPanel p = w != null ? w.Content as NonVisualPanel : null;
-                if (p != null) p.RaiseKey(key);
+                if (w != null && w.Content != null) w.Content.RaiseKey(key);
             });
         }
     }

@@ -18,7 +18,9 @@ namespace Microsoft.Automotive.Power
     {
         Unknown = 0, None, Invalid, Off, KeyOff, KeyAcc, KeyOn, AccOff, KeyOff_AccOn, KeyOn_EngineCranking, KeyOn_EngineNotRunning,
         EngineOff_WrongKeyStatus, EfficientIdle, WaitSuspend, WaitOn, SuspendingConvenience, SuspendingNow, KeepAlive,
-        StandByHeart, ShutDown, S, ReadyToExit, LogisticsMode, BlindBoot, IpodPlaybackReady
+        StandByHeart, ShutDown, S, ReadyToExit, LogisticsMode, BlindBoot,
+        /// <summary>017's platform version names the key-on state so (PowerButton.IsKeyOn).</summary>
+        IpodPlaybackReady = KeyOn
     }
 
     public enum PowerStateOption { None = 0, Force, Reset, SkipMessages, PowerOption, PowerOption0, LastFullReactivationReasonChargerActive }
@@ -77,7 +79,7 @@ namespace Microsoft.Automotive.Power
 
         public static PowerStates GetSystemPowerState(out string name, out ExtendedAutomotivePowerState extended)
         {
-            name = _extended.ToString().ToLowerInvariant();
+            name = _extended == ExtendedAutomotivePowerState.KeyOn ? "keyon" : _extended.ToString().ToLowerInvariant();
             extended = _extended;
             return _state;
         }

@@ -129,11 +129,25 @@ namespace Microsoft.Automotive.Windows
         }
     }
 
+    /// <summary>What a window shows; it gets the keys while its window is active.</summary>
+    public class FrameworkElement
+    {
+        public event KeyEventHandler KeyDown;
+        public event KeyEventHandler KeyUp;
+
+        internal void RaiseKey(Key key)
+        {
+            KeyEventHandler down = KeyDown, up = KeyUp;
+            if (down != null) down(this, new KeyEventArgs(key));
+            if (up != null) up(this, new KeyEventArgs(key));
+        }
+    }
+
     public class Window
     {
         static Window _active;
 
-        public object Content { get; set; }
+        public FrameworkElement Content { get; set; }
 
         public static Window Active { get { return _active; } }
 
