@@ -30,7 +30,7 @@ namespace Microsoft.Automotive.Windows.Controls
         /// <summary>Keys come back as objects from Keys; the platform's dictionary takes them as they are.</summary>
         public object this[object key] { get { return this[(string)key]; } set { this[(string)key] = value; } }
 
-        public void Add(object key, object value) { Add((string)key, value); }
+        public void Add(object key, object value) { base.Add((string)key, value); }
     }
 
     public class NonVisualPanel : FrameworkElement

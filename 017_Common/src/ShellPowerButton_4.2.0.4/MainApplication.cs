@@ -1,6 +1,5 @@
 using System;
 using Microsoft.Automotive;
-using Microsoft.Automotive.Bluetooth.HandsFree;
 using Microsoft.Automotive.Reliability;
 using Microsoft.Automotive.Power;
 using Microsoft.Automotive.Shell;
