@@ -1,6 +1,7 @@
 // Stand-in for Microsoft.Automotive.LocationServices (the GPS receiver, console "gps <lat> <lon> [sats]" / "gps none")
 // and Microsoft.Automotive.AutoDateTimeSignal (the network's date and time: the host clock, in UTC).
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 
 namespace Microsoft.Automotive.LocationServices
@@ -14,9 +15,14 @@ namespace Microsoft.Automotive.LocationServices
         public DateTime DateTimeOfFix { get; set; }
         public double Latitude { get; set; }
         public double Longitude { get; set; }
-        public double Heading { get; set; }
-        public double GeoidalHeight { get; set; }
+        public float Heading { get; set; }
+        public float GeoidalHeight { get; set; }
         public override string ToString() { return Latitude.ToString(CultureInfo.InvariantCulture) + "," + Longitude.ToString(CultureInfo.InvariantCulture) + " " + Quality + " " + SatelliteCount; }
+    }
+
+    public class GpsSatellite
+    {
+        public int ID { get; set; }
     }
 
     public class GpsService
@@ -25,6 +31,17 @@ namespace Microsoft.Automotive.LocationServices
         GpsCoordinate _fix = new GpsCoordinate();
 
         public static GpsService Value { get { return _value; } }
+
+        /// <summary>The satellites in view: as many as the fix counts.</summary>
+        public List<GpsSatellite> Satellites
+        {
+            get
+            {
+                List<GpsSatellite> list = new List<GpsSatellite>();
+                for (int i = 1; i <= _fix.SatelliteCount; i++) list.Add(new GpsSatellite { ID = i });
+                return list;
+            }
+        }
 
         /// <summary>The last fix; its time is the host clock's (UTC) while there is a fix.</summary>
         public GpsCoordinate CurrentFix
