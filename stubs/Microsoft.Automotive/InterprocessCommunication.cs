@@ -1,5 +1,6 @@
 // Stand-in for Microsoft.Automotive.InterprocessCommunication: named message queues shared by all processes of the
 // machine (one folder a queue under $MSGQ_DIR, default /tmp/msgq; one file a message); prints "msgq: <queue> <message>" for each write.
+// Queue names match whatever their case, as on the platform ("SPB" and "spb" are one queue).
 using System;
 using System.IO;
 using System.Text;
@@ -26,7 +27,7 @@ namespace Microsoft.Automotive.InterprocessCommunication
             _name = name;
             _maxMessages = maxMessages;
             _maxLength = maxMessageLength;
-            _dir = Path.Combine(Environment.GetEnvironmentVariable("MSGQ_DIR") ?? "/tmp/msgq", name);
+            _dir = Path.Combine(Environment.GetEnvironmentVariable("MSGQ_DIR") ?? "/tmp/msgq", name.ToUpperInvariant());
             Directory.CreateDirectory(_dir);
             if (readAccess)
                 foreach (string f in Directory.GetFiles(_dir)) File.Delete(f);

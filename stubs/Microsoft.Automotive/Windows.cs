@@ -50,7 +50,7 @@ namespace Microsoft.Automotive.Windows
         public Window MainWindow { get; set; }
 
         /// <summary>The folder of the program, with the trailing separator the callers append file names to.</summary>
-        public string StartingDirectory { get { return AppDomain.CurrentDomain.BaseDirectory; } }
+        public string StartingDirectory { get { return AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar; } }
 
         public bool IsDisplayIdle { get { return true; } }
 
