@@ -54,7 +54,9 @@ namespace BaseTests
                     c.Start();
                     d.Start();
                 }
-                // Other tests may clear the coordinator's list: put this file's VPRs back (duplicates are refused).
+                // Other tests may clear the coordinator's list or start the CAN first: put this file's VPRs back
+                // (duplicates are refused) and wire the signals again.
+                TestCan.Rewire();
                 c.AddVPRs(_vprs);
                 c.PutVPRIntoVPRSet(Set, new List<string>(_vprs.Keys));
                 c.ResetVPRValues(new List<string>(_vprs.Keys));
