@@ -8,7 +8,7 @@ using System.Threading;
 using Microsoft.Automotive.Threading;
 using Microsoft.Automotive.Windows.Input;
 
-namespace Microsoft.Automotive
+namespace Microsoft.Automotive.Windows
 {
     public class CultureChangedEventArgs : EventArgs
     {
@@ -50,7 +50,7 @@ namespace Microsoft.Automotive.Windows
         public Window MainWindow { get; set; }
 
         /// <summary>The folder of the program, with the trailing separator the callers append file names to.</summary>
-        public string StartingDirectory { get { return AppDomain.CurrentDomain.BaseDirectory; } }
+        public string StartingDirectory { get { return AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar; } }
 
         public bool IsDisplayIdle { get { return true; } }
 
@@ -129,11 +129,25 @@ namespace Microsoft.Automotive.Windows
         }
     }
 
+    /// <summary>What a window shows; it gets the keys while its window is active.</summary>
+    public class FrameworkElement
+    {
+        public event KeyEventHandler KeyDown;
+        public event KeyEventHandler KeyUp;
+
+        internal void RaiseKey(Key key)
+        {
+            KeyEventHandler down = KeyDown, up = KeyUp;
+            if (down != null) down(this, new KeyEventArgs(key));
+            if (up != null) up(this, new KeyEventArgs(key));
+        }
+    }
+
     public class Window
     {
         static Window _active;
 
-        public object Content { get; set; }
+        public FrameworkElement Content { get; set; }
 
         public static Window Active { get { return _active; } }
 

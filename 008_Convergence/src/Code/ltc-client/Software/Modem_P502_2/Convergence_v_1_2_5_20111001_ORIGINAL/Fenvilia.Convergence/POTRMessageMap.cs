@@ -3,9 +3,9 @@ using System.Collections;
 using System.Collections.ObjectModel;
 using Microsoft.Automotive.Proxi;
 using Microsoft.Automotive.VehicleNetworking.SignalService;
-using Microsoft.Automotive.VehicleNetworking.SignalService.ConvergenceMaps.Map11BIT.CCAN;
-using Microsoft.Automotive.VehicleNetworking.SignalService.ConvergenceMaps.Map29BIT.CCAN;
-using Microsoft.Automotive.VehicleNetworking.SignalService.ConvergenceMaps.Map29BIT.FMS;
+using static Microsoft.Automotive.VehicleNetworking.SignalService.ConvergenceMaps.Map11BIT.CCAN;
+using static Microsoft.Automotive.VehicleNetworking.SignalService.ConvergenceMaps.Map29BIT.CCAN;
+using static Microsoft.Automotive.VehicleNetworking.SignalService.ConvergenceMaps.Map29BIT.FMS;
 using Microsoft.Win32;
 using log = Fenvilia.Convergence.Logging.LogManager;
 using Fenvilia.Convergence.RegistryManager;
@@ -246,7 +246,6 @@ namespace Fenvilia.Convergence.CanReflection
             string lSignalName = null;
             foreach (MySignal S in AvailableSignals_H)
             {
-                Device = "HEAVY";
                 for (int I = 0; I < RequestedSignals.Count; I++)
                 {
                     if (S.nomeSegnale == (string)RequestedSignals[I])
@@ -273,7 +272,6 @@ namespace Fenvilia.Convergence.CanReflection
             string lSignalName = null;
             foreach (MySignal S in AvailableSignals_L)
             {
-                Device = "LIGHT";
                 for (int I = 0; I < RequestedSignals.Count; I++)
                 {
                     if (S.nomeSegnale == (string)RequestedSignals[I])
