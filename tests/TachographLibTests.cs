@@ -16,6 +16,8 @@ using Microsoft.Automotive;
 using Microsoft.Win32;
 using Xunit;
 
+namespace TachographLibTests
+{
 public class TachographLibTests : IDisposable
 {
     static readonly byte[] Atr = { 0x3B, 0xFF, 0x94, 0x00 };
@@ -24,6 +26,8 @@ public class TachographLibTests : IDisposable
 
     public TachographLibTests()
     {
+        // The library's settings next to the program, as the unit installs them
+        File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Tachograph", "Tachograph.config"), Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App.config"), true);
         // The VU's sections: Overview 2 full blocks + 98 bytes, TechnicalData exactly 2 blocks, one day of activities
         GC.KeepAlive(VehicleUnit.Instance); // the VU is on the bus before the first diagnostic client
         Directory.CreateDirectory(_vu);
@@ -36,6 +40,7 @@ public class TachographLibTests : IDisposable
 
     public void Dispose()
     {
+        File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App.config"));
         Directory.Delete(_vu, true);
         Registry.LocalMachine.DeleteSubKeyTree(@"Software\Fenvilia\TachoApplication", false);
     }
@@ -138,7 +143,7 @@ public class TachographLibTests : IDisposable
     public void RemoteAuthenticationRunsToAccessGranted()
     {
         Tachograph t = new Tachograph();
-        Assert.Equal(new[] { AuthenticationStepResult.Y1, AuthenticationStepResult.Y1, AuthenticationStepResult.Y1, AuthenticationStepResult.Y2, AuthenticationStepResult.Y0 },
+        Assert.Equal(new List<AuthenticationStatus> { AuthenticationStepResult.Y1, AuthenticationStepResult.Y1, AuthenticationStepResult.Y1, AuthenticationStepResult.Y2, AuthenticationStepResult.Y0 },
                      Authenticate(t, Drl()));
         Assert.False(t.AuthenticationInProgress);
     }
@@ -165,7 +170,7 @@ public class TachographLibTests : IDisposable
             Assert.True(t.RequestUpload(o => { }));
             DownloadInfo info = Download(t);
             Assert.Equal(DownloadResponse.Ok, info.status);
-            Assert.Equal(new[] { TransferDataType.Overview, TransferDataType.TechnicalData, TransferDataType.Activities }, info.data.Select(d => d.type));
+            Assert.Equal(new List<TransferDataType> { TransferDataType.Overview, TransferDataType.TechnicalData, TransferDataType.Activities }, info.data.Select(d => d.type).ToList());
             Assert.Equal(File.ReadAllBytes(Path.Combine(_vu, "Overview.dat")), info.data[0].rawData);
             Assert.Equal(File.ReadAllBytes(Path.Combine(_vu, "TechnicalData.dat")), info.data[1].rawData);
             Assert.Equal(File.ReadAllBytes(Path.Combine(_vu, "Activities_2024-03-01.dat")), info.data[2].rawData);
@@ -322,7 +327,8 @@ public class TachographLibTests : IDisposable
         bool sent = false;
         Thread dataCenter = new Thread(() =>
         {
-            HttpListenerContext c = listener.GetContext();
+            HttpListenerContext c;
+            try { c = listener.GetContext(); } catch (HttpListenerException) { return; }
             headers = c.Request.Headers;
             using (MemoryStream ms = new MemoryStream()) { c.Request.InputStream.CopyTo(ms); body = ms.ToArray(); }
             c.Response.AddHeader("X-Status", "200 OK");
@@ -339,7 +345,7 @@ public class TachographLibTests : IDisposable
                 new DownloadData { type = TransferDataType.Overview, rawData = new byte[] { 1, 2, 3 } },
                 new DownloadData { type = TransferDataType.Activities, rawData = new byte[] { 4 } } } });
         }
-        finally { Volatile.Write(ref sent, true); dataCenter.Join(); listener.Stop(); }
+        finally { Volatile.Write(ref sent, true); listener.Stop(); dataCenter.Join(); }
 
         byte[] expected = new byte[] { 0x00 }.Concat(Sid).Concat(new byte[] { 0x05, 0xFE, 2, 1, 3, 0, 0, 0, 1, 2, 3, 2, 1, 0, 0, 0, 4 }).ToArray();
         Assert.Equal(expected.Concat(new[] { Utils.calculateChecksum(expected) }), body);
@@ -351,4 +357,5 @@ public class TachographLibTests : IDisposable
         string auth = Encoding.ASCII.GetString(Convert.FromBase64String(headers["Authorization"].Substring("Basic ".Length)));
         Assert.Matches("^[^:]*:[0-9A-F]{32}$", auth);
     }
+}
 }

@@ -29,7 +29,7 @@ namespace Fenvilia.Configuration
             {
                 if (configObject == null || (configObject.GetType() == typeof(string) && (string)configObject == ""))
                 {
-                    string dir = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase);
+                    string dir = AppDomain.CurrentDomain.BaseDirectory;
                     filename = dir + "\\App.config";
                 }
                 else

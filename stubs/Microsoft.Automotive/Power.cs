@@ -16,11 +16,13 @@ namespace Microsoft.Automotive.Power
 
     public enum ExtendedAutomotivePowerState
     {
-        Unknown = 0, None, Invalid, Off, KeyOff, KeyAcc, KeyOn, AccOff, KeyOff_AccOn, KeyOn_EngineCranking, KeyOn_EngineNotRunning,
+        Unknown = 0, None, Invalid, Off, KeyOff, KeyAcc, KeyOn, AccOff, KeyOff_AccOn, KeyOn_EngineCranking,
         EngineOff_WrongKeyStatus, EfficientIdle, WaitSuspend, WaitOn, SuspendingConvenience, SuspendingNow, KeepAlive,
         StandByHeart, ShutDown, S, ReadyToExit, LogisticsMode, BlindBoot,
         /// <summary>017's platform version names the key-on state so (PowerButton.IsKeyOn).</summary>
-        IpodPlaybackReady = KeyOn
+        IpodPlaybackReady = KeyOn,
+        /// <summary>007's platform version names the key-on state so (Tachograph.IsKeyOn).</summary>
+        KeyOn_EngineNotRunning = KeyOn
     }
 
     public enum PowerStateOption { None = 0, Force, Reset, SkipMessages, PowerOption, PowerOption0, LastFullReactivationReasonChargerActive }
