@@ -215,7 +215,7 @@ namespace POTRApp
         {
             // PopupOnCANError Key management
             object valuePopupOnCANError = new object();
-            RegistryMgr.ReadRegistry(Microsoft.Win32.Registry.LocalMachine, "Software\\Fenvilia\\POTR", "PopupOnCANError", ref valuePopupOnCANError);			
+            RegistryMgr.ReadRegistry(Microsoft.Win32.Registry.LocalMachine, "Software\\Fenvilia\\POTR", "PopupOnCANError", out valuePopupOnCANError);			
             if (valuePopupOnCANError != null)
             { 
                 if (!string.IsNullOrEmpty((string)valuePopupOnCANError))

@@ -414,7 +414,7 @@ namespace POTRApp
           {
             object o = new Object();
 
-            RegistryMgr.ReadRegistry(Microsoft.Win32.Registry.LocalMachine, @"Software\Fenvilia\POTR", "PreviousDiff", ref o);
+            RegistryMgr.ReadRegistry(Microsoft.Win32.Registry.LocalMachine, @"Software\Fenvilia\POTR", "PreviousDiff", out o);
 
             if ((o != null) && (!string.IsNullOrEmpty((string)o)))
             {

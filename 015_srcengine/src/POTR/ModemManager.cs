@@ -1492,7 +1492,7 @@ namespace POTRApp
 				+ strTimestamp.Substring(10, 2) + "." + strTimestamp.Substring(12, 2);
 			IFormatProvider formatProvider = new CultureInfo("it-IT", true);
 
-			mySMS.TimeStamp = DateTime.Parse(strTimeFormat, formatProvider, DateTimeStyles.NoCurrentDateDefault);
+			mySMS.TimeStamp = DateTime.ParseExact(strTimestamp, "yyyyMMddHHmmss", CultureInfo.InvariantCulture);
 			mySMS.Version = TextMessage.Substring(19, 3);
 			mySMS.Check = TextMessage.Substring(22, 22);
 			mySMS.ReqId = string.Empty;
@@ -1515,7 +1515,7 @@ namespace POTRApp
                 + strTimestamp.Substring(10, 2) + "." + strTimestamp.Substring(12, 2);
             IFormatProvider formatProvider = new CultureInfo("it-IT", true);
 
-            mySMS.TimeStamp = DateTime.Parse(strTimeFormat, formatProvider, DateTimeStyles.NoCurrentDateDefault);
+            mySMS.TimeStamp = DateTime.ParseExact(strTimestamp, "yyyyMMddHHmmss", CultureInfo.InvariantCulture);
             mySMS.ReqId = TextMessage.Substring(19, 6);
             mySMS.Version = TextMessage.Substring(25, 3);
             mySMS.Check = TextMessage.Substring(28, 22);

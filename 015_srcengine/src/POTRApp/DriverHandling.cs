@@ -317,7 +317,7 @@ namespace POTRApp
                         RegistryMgr.ReadRegistry(Microsoft.Win32.Registry.LocalMachine,
                                                  @"Software\Fenvilia\Fenvilia_Convergence",
                                                  "PreviousDriverID",
-                                                 ref obj);
+                                                 out obj);
                         if ((obj != null) && (!string.IsNullOrEmpty((string)obj)))
                             this._previousDriver1ID = (string)obj;
                         else
@@ -358,7 +358,7 @@ namespace POTRApp
                         RegistryMgr.ReadRegistry(Microsoft.Win32.Registry.LocalMachine,
                                                  @"Software\Fenvilia\POTR",
                                                  "CurrentDriverStatus",
-                                                 ref obj);
+                                                 out obj);
                         if (obj != null)
                         {
                             string s = (string)obj;

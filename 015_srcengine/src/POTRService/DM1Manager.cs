@@ -35,7 +35,7 @@ namespace POTRApp
                     case -1:
                         object value = null; // Needed for call to ReadRegistry.
                         // Try reading registry setting, default is OFF when nothing is stored
-                        RegistryMgr.ReadRegistry(Registry.LocalMachine, @"Software\Fenvilia\TELEDIAG", "Enabled", ref value);
+                        RegistryMgr.ReadRegistry(Registry.LocalMachine, @"Software\Fenvilia\TELEDIAG", "Enabled", out value);
                         if (value != null && (string)value == "ON")
                         {
                             bIsEnabled = true;
@@ -87,7 +87,7 @@ namespace POTRApp
                     case -1:
                         object value = null; // Needed for call to ReadRegistry.
                         // Try reading registry setting, default is OFF when nothing is stored
-                        RegistryMgr.ReadRegistry(Registry.LocalMachine, @"Software\Fenvilia\TELEDIAG", "LogOnUSB", ref value);
+                        RegistryMgr.ReadRegistry(Registry.LocalMachine, @"Software\Fenvilia\TELEDIAG", "LogOnUSB", out value);
                         if (value != null && (string)value == "ON")
                         {
                             retVal = true;

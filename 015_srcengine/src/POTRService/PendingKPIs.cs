@@ -3,7 +3,7 @@ using System.IO;
 using System.Collections.Generic;
 using System.Text;
 using Fenvilia.Convergence.Logging;
-using KPIManager;
+using static POTRApp.KPIManager;
 
 namespace POTRApp
 {

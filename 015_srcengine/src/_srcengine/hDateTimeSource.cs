@@ -5,6 +5,9 @@ namespace POTRApp
 		NOT_VALID = 0,
 		NETWORK = 1,
 		CONV_CENTER = 2,
-        GPS = 3
+        GPS = 3,
+        FROM_CC = CONV_CENTER,
+        C3_COUNTER = NETWORK,
+        UP_SECONDS = NETWORK
 	}
 }

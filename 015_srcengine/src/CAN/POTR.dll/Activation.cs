@@ -31,6 +31,8 @@ namespace POTRApp
     public sealed class Activation
     {
        #region Members
+        public const string APP_SETTINGS_KEY = @"Software\Fenvilia\POTR";
+
         /// <summary>
         /// Defines ApplicationActivatedEventHandler as a delegate.
         /// </summary>
@@ -1438,7 +1440,7 @@ namespace POTRApp
                     try
                     {
                         object regBuildType = new object();
-                        RegistryMgr.ReadRegistry(Registry.LocalMachine, @"Software\Microsoft\Automotive\CurrentVersion", "ImageType", ref regBuildType);
+                        RegistryMgr.ReadRegistry(Registry.LocalMachine, @"Software\Microsoft\Automotive\CurrentVersion", "ImageType", out regBuildType);
                         if ((regBuildType != null) && (!string.IsNullOrEmpty((string)regBuildType)))
                             str = (string)regBuildType;
                     }
@@ -1574,7 +1576,7 @@ namespace POTRApp
                 // Retrieve current list of services
                 string strServicesActive;
                 object regMask = new object();
-                RegistryMgr.ReadRegistry(Registry.LocalMachine, @"Software\Fenvilia\POTR", "ServicesMenuPBActive", ref regMask);
+                RegistryMgr.ReadRegistry(Registry.LocalMachine, @"Software\Fenvilia\POTR", "ServicesMenuPBActive", out regMask);
                 if ((regMask != null) && (!string.IsNullOrEmpty((string)regMask)))
                 {
                     try

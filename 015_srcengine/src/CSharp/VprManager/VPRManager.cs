@@ -101,7 +101,7 @@ namespace POTRApp
                         RegistryMgr.ReadRegistry(Registry.LocalMachine,
                                                     "Software\\Fenvilia\\POTR",
                                                     "OdometerAtSegmentStart",
-                                                    ref Value);
+                                                    out Value);
                         if ((Value != null) && (!string.IsNullOrEmpty((String)Value)))
                             _odometerAtSegmentStart = Int32.Parse((String)Value);
                         else
@@ -139,7 +139,7 @@ namespace POTRApp
                             RegistryMgr.ReadRegistry(Registry.LocalMachine,
                                                         "Software\\Fenvilia\\POTR",
                                                         "LogOnUSB",
-                                                        ref Value);
+                                                        out Value);
                             if ((Value != null) && ((String)Value == "ON"))
                             {
                                 bValue = true;
@@ -1238,7 +1238,7 @@ namespace POTRApp
                     if (_lUTCTimeOfLastVPR == 0)  // Memory is empty. Get it from persistent memory
                     {
                         object result = new object();
-                        RegistryMgr.ReadRegistry(Registry.LocalMachine, "Software\\Fenvilia\\POTR", "UTCTimeOfLastVPR", ref result);
+                        RegistryMgr.ReadRegistry(Registry.LocalMachine, "Software\\Fenvilia\\POTR", "UTCTimeOfLastVPR", out result);
                         if ((result != null) && (string.IsNullOrEmpty((String)result) == false))
                         {
                             try
@@ -1967,7 +1967,7 @@ namespace POTRApp
             try
             {
                 object Value = new object();
-                RegistryMgr.ReadRegistry(Registry.LocalMachine, "Software\\Fenvilia\\POTR", "LastPosProgId", ref Value);
+                RegistryMgr.ReadRegistry(Registry.LocalMachine, "Software\\Fenvilia\\POTR", "LastPosProgId", out Value);
                 _PositionCounter = long.Parse((String)Value);
                 _PositionCounter++;
             }

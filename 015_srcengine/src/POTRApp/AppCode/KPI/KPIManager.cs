@@ -19,7 +19,7 @@ using Microsoft.Win32;
 
 namespace POTRApp
 {
-    class KPIManager
+    public class KPIManager
     {
         public enum StateSet
         {
@@ -843,7 +843,7 @@ namespace POTRApp
                 if (_timeEngineOnPatched < 0)
                 {
                     object value = new object();
-                    RegistryMgr.ReadRegistry(Registry.LocalMachine, @"Software\Fenvilia\POTR", "TimeEngineOnPatched", ref value);
+                    RegistryMgr.ReadRegistry(Registry.LocalMachine, @"Software\Fenvilia\POTR", "TimeEngineOnPatched", out value);
 
                     if (value != null && !string.IsNullOrEmpty((string)value) && (string)value == "1")
                         _timeEngineOnPatched = 1;
@@ -1233,7 +1233,7 @@ namespace POTRApp
                     if (_currentState == StateSet.UNKNOWN)
                     {
                         object o = null;
-                        RegistryMgr.ReadRegistry(Registry.LocalMachine, @"Software\Fenvilia\POTR", "KPIState", ref o);
+                        RegistryMgr.ReadRegistry(Registry.LocalMachine, @"Software\Fenvilia\POTR", "KPIState", out o);
 
                         if (o == null)
                         {
@@ -1355,7 +1355,7 @@ namespace POTRApp
                     if (_lastSTDriverCode == null)
                     {
                         object o = null;
-                        RegistryMgr.ReadRegistry(Registry.LocalMachine, @"Software\Fenvilia\POTR", "LastSTDriverCode", ref o);
+                        RegistryMgr.ReadRegistry(Registry.LocalMachine, @"Software\Fenvilia\POTR", "LastSTDriverCode", out o);
 
                         if (o == null)
                         {
@@ -1401,7 +1401,7 @@ namespace POTRApp
                     if (_lastSTOdometer == null)
                     {
                         object o = null;
-                        RegistryMgr.ReadRegistry(Registry.LocalMachine, @"Software\Fenvilia\POTR", "LastSTOdometer", ref o);
+                        RegistryMgr.ReadRegistry(Registry.LocalMachine, @"Software\Fenvilia\POTR", "LastSTOdometer", out o);
 
                         if (o == null)
                         {
@@ -2037,7 +2037,7 @@ namespace POTRApp
                     if (_startRestingTime == null)
                     {
                         object objStartRestingTime = new object();
-                        RegistryMgr.ReadRegistry(Registry.LocalMachine, @"Software\Fenvilia\POTR", "StartRestingTime", ref objStartRestingTime);
+                        RegistryMgr.ReadRegistry(Registry.LocalMachine, @"Software\Fenvilia\POTR", "StartRestingTime", out objStartRestingTime);
                         if (objStartRestingTime != null && !string.IsNullOrEmpty((string)objStartRestingTime))
                             _startRestingTime = (string)objStartRestingTime;
                         else
@@ -2069,7 +2069,7 @@ namespace POTRApp
                     if (_startStopTime == null)
                     {
                         object objStartStopTime = new object();
-                        RegistryMgr.ReadRegistry(Registry.LocalMachine, @"Software\Fenvilia\POTR", "StartStopTime", ref objStartStopTime);
+                        RegistryMgr.ReadRegistry(Registry.LocalMachine, @"Software\Fenvilia\POTR", "StartStopTime", out objStartStopTime);
                         if (objStartStopTime != null && !string.IsNullOrEmpty((string)objStartStopTime))
                             _startStopTime = (string)objStartStopTime;
                         else
@@ -2223,22 +2223,22 @@ namespace POTRApp
                 C3DateTime.Instance.LoadPreviousGPSCoordinates();
                 LogManager.WriteLine("[KPIManager::TryToResendOverSpeedKPIAfterReboot] Read values from registry and decide to send");
                 objOverSpeedSavedTime = new object();
-                RegistryMgr.ReadRegistry(Registry.LocalMachine, @"Software\Fenvilia\POTR", "LastSavedOverSpeedDuration", ref objOverSpeedSavedTime);
+                RegistryMgr.ReadRegistry(Registry.LocalMachine, @"Software\Fenvilia\POTR", "LastSavedOverSpeedDuration", out objOverSpeedSavedTime);
                 if (objOverSpeedSavedTime == null || (string)objOverSpeedSavedTime == "0")
                 { LogManager.WriteLine("[KPIManager::TryToResendOverSpeedKPIAfterReboot]No send OVerSPeed KPI!"); return; }
                 ((VprEngine)VPRCoordinator.Instance.GetVPR("DurationOfOverSpeeding")).Value=(string)objOverSpeedSavedTime ;
                 objStr = new object();
-                RegistryMgr.ReadRegistry(Registry.LocalMachine, @"Software\Fenvilia\POTR", "LastSavedOverSpeedAverage", ref objStr);
+                RegistryMgr.ReadRegistry(Registry.LocalMachine, @"Software\Fenvilia\POTR", "LastSavedOverSpeedAverage", out objStr);
                 if (objStr == null )
                 { LogManager.WriteLine("[KPIManager::TryToResendOverSpeedKPIAfterReboot]No send OVerSPeed KPI!"); return; }
                 ((VprEngine)VPRCoordinator.Instance.GetVPR("AverageSpeed")).Value = (string)objStr;
                 objStr = new object();
-                RegistryMgr.ReadRegistry(Registry.LocalMachine, @"Software\Fenvilia\POTR", "LastSavedOverSpeedMaxSpeed", ref objStr);
+                RegistryMgr.ReadRegistry(Registry.LocalMachine, @"Software\Fenvilia\POTR", "LastSavedOverSpeedMaxSpeed", out objStr);
                 if (objStr == null)
                 { LogManager.WriteLine("[KPIManager::TryToResendOverSpeedKPIAfterReboot]No send OVerSPeed KPI!"); return; }
                 ((VprEngine)VPRCoordinator.Instance.GetVPR("MaxSpeedInOverspeed")).Value = (string)objStr;
                 objStr = new object();
-                RegistryMgr.ReadRegistry(Registry.LocalMachine, @"Software\Fenvilia\POTR", "LastSavedOverSpeedTime", ref objStr);
+                RegistryMgr.ReadRegistry(Registry.LocalMachine, @"Software\Fenvilia\POTR", "LastSavedOverSpeedTime", out objStr);
                 if (objStr == null)
                 { LogManager.WriteLine("[KPIManager::TryToResendOverSpeedKPIAfterReboot]No send OVerSPeed KPI!"); return; }
                 lngUtcTimeOfKPI = long.Parse((string)objStr);
