@@ -1,8 +1,5 @@
 using System;
 using Fenvilia.Convergence.Logging;
-using Fenvilia.Convergence.Logging.DefaultLogger;
-using Fenvilia.Convergence.WorkPackage;
-using Fenvilia.Convergence.Arguments;
 using ELLEDEX.Automotive.StatusLine;
 
 namespace POTRApp {

@@ -10,7 +10,6 @@ using System.Collections.Generic;
 
 using Microsoft.Automotive.Windows.Input;
 
-using POTRApp.microsoft.automotive.telematics.connectionmgr;
 
 namespace POTRApp
 {

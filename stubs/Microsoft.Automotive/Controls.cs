@@ -4,8 +4,9 @@
 //   <NonVisualPanel>
 //     <DisplayMessage Key="HMI_001"><DisplayConfig Layout="SingleCentered"><DisplayLine>text</DisplayLine></DisplayConfig></DisplayMessage>
 //     <String Key="TTS_001">text</String>
+//     <Announcer Key="QST_001">question text</Announcer>
 //     <Grammar Key="GRM_001"><Rule Id="1">phrase</Rule></Grammar>
-//     <MenuItem Key="MNU_SERVICES" Id="89">Services</MenuItem>
+//     <MenuItem Key="MNU_SERVICES" Id="89">Services</MenuItem>   (sub-items: nested <MenuItem Id="..">text</MenuItem>)
 //   </NonVisualPanel>
 using System;
 using System.Collections.Generic;
@@ -17,25 +18,14 @@ using Microsoft.Automotive.Speech;
 using Microsoft.Automotive.Windows.Controls;
 using Microsoft.Automotive.Windows.Input;
 
-namespace Microsoft.Automotive.Windows.Controls
+namespace Microsoft.Automotive.Windows
 {
-    public class ResourceDictionary : Dictionary<string, object>
+    public class UIElement
     {
-        public new object this[string key]
-        {
-            get { object v; return TryGetValue(key, out v) ? v : null; }
-            set { base[key] = value; }
-        }
-    }
-
-    public class NonVisualPanel
-    {
-        public NonVisualPanel() { Resources = new ResourceDictionary(); }
-        public ResourceDictionary Resources { get; private set; }
+        public event EventHandler GotFocus;
+        public event EventHandler LostFocus;
         public event KeyEventHandler KeyDown;
         public event KeyEventHandler KeyUp;
-
-        public object FindResource(string key) { return Resources[key]; }
 
         internal void RaiseKey(Key key)
         {
@@ -43,6 +33,24 @@ namespace Microsoft.Automotive.Windows.Controls
             if (down != null) down(this, new KeyEventArgs(key));
             if (up != null) up(this, new KeyEventArgs(key));
         }
+    }
+
+    public class FrameworkElement : UIElement
+    {
+        public FrameworkElement() { Resources = new ResourceDictionary(); }
+        public ResourceDictionary Resources { get; private set; }
+
+        public object FindResource(string key) { return Resources[key]; }
+    }
+}
+
+namespace Microsoft.Automotive.Windows.Controls
+{
+    /// <summary>Panel resources by key (a missing key reads as null).</summary>
+    public class ResourceDictionary : System.Collections.Hashtable { }
+
+    public class NonVisualPanel : FrameworkElement
+    {
 
         internal static void RegisterCommands()
         {
@@ -51,7 +59,7 @@ namespace Microsoft.Automotive.Windows.Controls
                 Key key = (Key)Enum.Parse(typeof(Key), args[0], true);
                 if (Application.Current != null && Application.Current.RaiseHotkey(key)) return;
                 Window w = Window.Active;
-                NonVisualPanel p = w != null ? w.Content as NonVisualPanel : null;
+                UIElement p = w != null ? w.Content as UIElement : null;
                 if (p != null) p.RaiseKey(key);
             });
         }
@@ -74,6 +82,7 @@ namespace Microsoft.Automotive.Shell
         public MenuItem(int id, string text) { Id = id; Text = text; }
         public int Id { get; set; }
         public string Text { get; set; }
+        public List<MenuItem> MenuItems { get; private set; } = new List<MenuItem>();
         public event MenuItemEventHandler Click;
 
         internal void RaiseClick(bool voice)
@@ -83,18 +92,32 @@ namespace Microsoft.Automotive.Shell
         }
     }
 
-    public class MainMenu
+    public class Menu
     {
-        static readonly MainMenu _current = new MainMenu();
-        public static MainMenu Current { get { return _current; } }
         public List<MenuItem> MenuItems { get; private set; } = new List<MenuItem>();
 
-        public MenuItem FindItem(int id) { return MenuItems.Find(i => i.Id == id); }
+        public MenuItem FindItem(int id) { return Find(MenuItems, id); }
+
+        static MenuItem Find(List<MenuItem> items, int id)
+        {
+            foreach (MenuItem i in items)
+            {
+                MenuItem found = i.Id == id ? i : Find(i.MenuItems, id);
+                if (found != null) return found;
+            }
+            return null;
+        }
 
         public void Show(bool a, bool b)
         {
             Host.Print("menu:", string.Join(" | ", MenuItems.ConvertAll(i => i.Id + " " + i.Text).ToArray()));
         }
+    }
+
+    public class MainMenu : Menu
+    {
+        static readonly MainMenu _current = new MainMenu();
+        public static MainMenu Current { get { return _current; } }
 
         internal static void RegisterCommands()
         {
@@ -140,17 +163,30 @@ namespace Microsoft.Automotive.Windows.Serialization
                         }
                         panel.Resources[key] = m;
                         break;
+                    case "Announcer":
+                        panel.Resources[key] = new Announcer(e.InnerText);
+                        break;
                     case "Grammar":
                         Grammar g = new Grammar();
                         foreach (XmlElement r in e.SelectNodes("Rule")) g.Rules[int.Parse(r.GetAttribute("Id"))] = r.InnerText;
                         panel.Resources[key] = g;
                         break;
                     case "MenuItem":
-                        panel.Resources[key] = new MenuItem(int.Parse(e.GetAttribute("Id")), e.InnerText);
+                        panel.Resources[key] = ReadMenuItem(e);
                         break;
                 }
             }
             return panel;
+        }
+
+        /// <summary>A menu item: its own text, and its sub-items as nested MenuItem elements.</summary>
+        static MenuItem ReadMenuItem(XmlElement e)
+        {
+            string text = "";
+            foreach (XmlNode t in e.ChildNodes) if (t is XmlText) text += t.Value;
+            MenuItem item = new MenuItem(int.Parse(e.GetAttribute("Id")), text.Trim());
+            foreach (XmlElement c in e.SelectNodes("MenuItem")) item.MenuItems.Add(ReadMenuItem(c));
+            return item;
         }
     }
 }

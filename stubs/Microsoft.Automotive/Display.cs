@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace Microsoft.Automotive.Display
 {
-    public enum InformationLayoutType { SingleCentered, InformationMessage, Information, Detail, MultiLine, Map, IBOX }
+    public enum InformationLayoutType { SingleCentered, InformationMessage, Information, Detail, MultiLine, Map, IBOX, MultiLine1, IBOX1 }
 
     public class DisplayLine
     {
@@ -24,11 +24,25 @@ namespace Microsoft.Automotive.Display
         public DisplayMessage() { Configs = new List<DisplayConfig>(); }
         public List<DisplayConfig> Configs { get; private set; }
 
-        public bool TryWrite()
+        /// <summary>Shows the lines; a line's {0}, {1}... take the arguments.</summary>
+        public bool TryWrite(params object[] args)
         {
             foreach (DisplayConfig c in Configs)
-                foreach (DisplayLine l in c.Lines) Host.Print("display:", l.Text);
+                foreach (DisplayLine l in c.Lines) Host.Print("display:", args.Length > 0 ? string.Format(l.Text, args) : l.Text);
             return true;
         }
+
+        public void Write(params object[] args) { TryWrite(args); }
+
+        /// <summary>The text of the message, its lines joined by a space.</summary>
+        public string GetText()
+        {
+            List<string> lines = new List<string>();
+            foreach (DisplayConfig c in Configs)
+                foreach (DisplayLine l in c.Lines) lines.Add(l.Text);
+            return string.Join(" ", lines.ToArray());
+        }
+
+        public void Update() { }
     }
 }

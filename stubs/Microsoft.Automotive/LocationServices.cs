@@ -14,9 +14,15 @@ namespace Microsoft.Automotive.LocationServices
         public DateTime DateTimeOfFix { get; set; }
         public double Latitude { get; set; }
         public double Longitude { get; set; }
-        public double Heading { get; set; }
-        public double GeoidalHeight { get; set; }
+        public float Heading { get; set; }
+        public float GeoidalHeight { get; set; }
         public override string ToString() { return Latitude.ToString(CultureInfo.InvariantCulture) + "," + Longitude.ToString(CultureInfo.InvariantCulture) + " " + Quality + " " + SatelliteCount; }
+    }
+
+    public class GpsSatellite
+    {
+        public GpsSatellite(int id) { ID = id; }
+        public int ID { get; private set; }
     }
 
     public class GpsService
@@ -34,6 +40,17 @@ namespace Microsoft.Automotive.LocationServices
                 GpsCoordinate f = _fix;
                 if (f.Quality != GpsQuality.Unknown) f.DateTimeOfFix = DateTime.UtcNow;
                 return f;
+            }
+        }
+
+        /// <summary>The satellites in view: as many as the fix counts.</summary>
+        public System.Collections.Generic.List<GpsSatellite> Satellites
+        {
+            get
+            {
+                System.Collections.Generic.List<GpsSatellite> list = new System.Collections.Generic.List<GpsSatellite>();
+                for (int i = 1; i <= _fix.SatelliteCount; i++) list.Add(new GpsSatellite(i));
+                return list;
             }
         }
 

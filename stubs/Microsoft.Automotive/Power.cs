@@ -18,7 +18,7 @@ namespace Microsoft.Automotive.Power
     {
         Unknown = 0, None, Invalid, Off, KeyOff, KeyAcc, KeyOn, AccOff, KeyOff_AccOn, KeyOn_EngineCranking, KeyOn_EngineNotRunning,
         EngineOff_WrongKeyStatus, EfficientIdle, WaitSuspend, WaitOn, SuspendingConvenience, SuspendingNow, KeepAlive,
-        StandByHeart, ShutDown, S, ReadyToExit, LogisticsMode, BlindBoot, IpodPlaybackReady
+        StandByHeart, ShutDown, S, S4, ReadyToExit, LogisticsMode, BlindBoot, IpodPlaybackReady
     }
 
     public enum PowerStateOption { None = 0, Force, Reset, SkipMessages, PowerOption, PowerOption0, LastFullReactivationReasonChargerActive }
@@ -28,7 +28,7 @@ namespace Microsoft.Automotive.Power
 
     public enum AutomotiveWakeSource : uint
     {
-        Unknown = 0, CustomInput = 0x800, Ring = 0x820, GsmVoice = 0x821, GsmPower = 0x822, RecycleTimerWakeUp = 0x830, Watchdog = 0x840
+        Unknown = 0, CustomInput = 0x800, CustomInput1 = CustomInput, Ring = 0x820, GsmVoice = 0x821, GsmPower = 0x822, RecycleTimerWakeUp = 0x830, Watchdog = 0x840
     }
 
     [Flags]
@@ -63,6 +63,9 @@ namespace Microsoft.Automotive.Power
         public static int ActivityTimeout { get { return 60000; } }
 
         public static AutomotiveWakeSource WakeSource { get; private set; }
+
+        /// <summary>True while the unit is about to reboot on its own; an idle unit never is.</summary>
+        public static bool DelayedReboot { get { return false; } }
 
         public AutomotivePowerNotifications() { }
         public AutomotivePowerNotifications(int queueLength) { }

@@ -5,13 +5,11 @@ using System.ComponentModel;
 using System.Globalization;
 using System.Threading;
 
-using BRARITIA.POTR;
 
 using Fenvilia.Convergence.Logging;
 using Microsoft.Automotive;
 using Microsoft.Automotive.Display;
 using Microsoft.Automotive.Shell;
-using Microsoft.Automotive.Utilities;
 using Microsoft.Automotive.Speech;
 using Microsoft.Automotive.Windows;
 using Microsoft.Automotive.Windows.Input;

@@ -11,7 +11,6 @@ using Microsoft.Automotive;
 using Microsoft.Automotive.CommunicationServices;
 using Microsoft.Automotive.Crypto;
 using Microsoft.Automotive.Telephony;
-using Microsoft.Automotive.Location.Gps;
 using Microsoft.Win32;
 
 using System.Runtime.InteropServices;

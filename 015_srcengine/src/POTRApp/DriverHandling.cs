@@ -7,24 +7,14 @@ using System.Runtime;
 using System.Threading;
 using System.Security.Cryptography;
 using System.IO;
-using Microsoft.Automotive.AppStateManagement;
 using Microsoft.Automotive.Display;
-using Microsoft.Automotive.Authorization;
-using Microsoft.Automotive.Data;
-using Microsoft.Automotive.Device;
-using Microsoft.Automotive.Gps;
-using Microsoft.Automotive.Messaging;
-using Microsoft.Automotive.Messaging.Sms;
 using Microsoft.Automotive.Safety;
 using Microsoft.Automotive.Shell;
 using Microsoft.Automotive.Speech;
 using Microsoft.Automotive.Telephony;
-using Microsoft.Automotive.Telephony.Phonebook;
 using Microsoft.Automotive.Threading;
-using Microsoft.Automotive.Web;
 using Microsoft.Automotive.Windows;
 using Microsoft.Automotive.Windows.Controls;
-using Microsoft.Automotive.Windows.Data;
 using Microsoft.Automotive.Windows.Input;
 using Microsoft.Win32;
 using System.Runtime.CompilerServices;
@@ -38,7 +28,6 @@ using Fenvilia.Convergence.RegistryManager;
 using Fenvilia.Convergence.Dtco;
 
 //Telephony continuation method
-using Microsoft.Automotive.Telephony.Continuation;
 namespace POTRApp
 {
   public sealed partial class DriverHandling

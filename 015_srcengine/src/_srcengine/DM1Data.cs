@@ -7,7 +7,6 @@ using System.Globalization;
 using System.Xml;
 using System.IO;
 
-using Microsoft.AutoDateTimeSignal;
 
 using Fenvilia.Convergence.Logging;
 

@@ -21,7 +21,7 @@ namespace Fenvilia.Convergence.VehiclePerformanceRecord
         // System for Login Counter SynchroTime.
         protected int _lastTickCount;
 
-        public enum IdPrintType { NONE = 0, NAME_ONLY = 0x01, ID_ONLY = 0x02, BOTH = 0x04 }
+        public enum IdPrintType { NONE = 0, NAME_ONLY = 0x01, ID_ONLY = 0x02, BOTH = 0x04, PRINT_ALWAYS = BOTH, PRINT_IF_NOT_EMPTY = ID_ONLY, usingIdToPrint = ID_ONLY }
 
         protected Dictionary<string, string> _attributes;
         protected string _vprName;

@@ -5,16 +5,8 @@ using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Xml.Serialization;
-using ConvZipLib;
 using Fenvilia.Convergence;
 using Fenvilia.Convergence.Logging;
-using Microsoft.AutoDateTimeSignal;
-using Microsoft.AutoFXConnectionManager;
-using Microsoft.AutoFXDisplay;
-using Microsoft.AutoFXGPS;
-using Microsoft.AutoFXSMS;
-using Microsoft.AutoFXSpeech;
-using Microsoft.AutoFXUtils;
 
 namespace POTRApp
 {

@@ -9,7 +9,6 @@ using System.Xml;
 using System.Threading;
 using System.Xml.Serialization;
 using System.Globalization;
-using Microsoft.WindowsCE.StatusLine;
 using Microsoft.Automotive;
 using Microsoft.Automotive.Threading;
 using Microsoft.Automotive.Windows;
@@ -18,11 +17,9 @@ using Microsoft.Automotive.Speech;
 
 using Fenvilia.Convergence;
 using Fenvilia.Convergence.Logging;
-using Fenvilia.Convergence.ErrorManager;
 using Fenvilia.Convergence.RegistryManager;
 using Fenvilia.Convergence.VehiclePerformanceRecord;
 using Microsoft.Win32;
-using Microsoft.Automotive.Messaging;
 
 namespace POTRApp
 {

@@ -2,7 +2,6 @@ using System;
 
 using ELLEDEX.Automotive.StatusLine;
 using Microsoft.Automotive;
-using Microsoft.Automotive.Audio;
 using Microsoft.Automotive.Display;
 using Microsoft.Automotive.Threading;
 using Microsoft.Automotive.Speech;

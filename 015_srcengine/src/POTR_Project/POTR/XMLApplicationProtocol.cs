@@ -3,8 +3,6 @@ using System.Text;
 using System.Xml;
 using System.Xml.Schema;
 using System.Globalization;
-using Microsoft.AutoFX;
-using Microsoft.AutoFX.GPS;
 using Fenvilia.Convergence.Logging;
 using System.Threading;
 using POTRApp;

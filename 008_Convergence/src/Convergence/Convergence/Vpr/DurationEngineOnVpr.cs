@@ -96,7 +96,8 @@ namespace Fenvilia.Convergence.VehiclePerformanceRecord
         public enum hUnitOfMeasurement
         {
             SEC,
-            MIN
+            MIN,
+            SECONDS = SEC
         }
 
         public override void OnSignalReceived(SignalVal obj)

@@ -22,7 +22,7 @@ namespace Fenvilia.Convergence.VehiclePerformanceRecord
         //***** ENUMS
         public enum hEngineStatus
         {
-            ENGINE_OFF, ENGINE_ON, UNKNOWN
+            ENGINE_OFF, ENGINE_ON, UNKNOWN, NOT_VALID = UNKNOWN, ENGOFF = ENGINE_OFF
         }
         //***** END ENUMS
 

@@ -107,6 +107,6 @@ namespace Fenvilia.Convergence.VehiclePerformanceRecord
             CheckForOverflow();
       }
 
-        public enum hUnitOfMeasurement {L=0, DL=1};
+        public enum hUnitOfMeasurement {L=0, DL=1, UM_INTERNAL=L};
     }
 }

@@ -3,8 +3,6 @@ using System.Globalization;
 
 using BRARITIA.Utils;
 
-using Microsoft.AutoFX.Speech;
-using Microsoft.AutoFX;
 
 namespace POTRApp
 {

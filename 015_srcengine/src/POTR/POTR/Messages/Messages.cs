@@ -11,11 +11,7 @@ using Microsoft.Automotive.Windows.Input;
 using Microsoft.Automotive.Speech;
 using Microsoft.Automotive.Display;
 using Microsoft.Automotive.Safety;
-using Microsoft.Automotive.Graphics;
 
-using Microsoft.Automotive.IpcDataObjects;
-using Microsoft.Automotive.IpcDataObjects.PhoneBook;
-using Microsoft.Automotive.IpcDataObjects.Radio;
 using System.Globalization;
 using System.Xml.Serialization;
 using System.IO;

@@ -7,12 +7,9 @@ using System.IO;
 using System.Text;
 using System.Threading;
 using System.Xml;
-using Fenvilia.Convergence.Feature;
 using Fenvilia.Convergence.Logging;
 using Fenvilia.Convergence.RegistryManager;
 using Fenvilia.Convergence.VehiclePerformanceRecord;
-using Microsoft.AutoDateTimeSignal;
-using Microsoft.AutoFXConnectionManager;
 using Microsoft.Win32;
 
 #endregion

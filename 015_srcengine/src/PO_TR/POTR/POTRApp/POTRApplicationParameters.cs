@@ -1,18 +1,8 @@
 using System;
 
-using Microsoft.AutoFX;
 using Fenvilia.Convergence;
 using Fenvilia.Convergence.Logging;
-using Microsoft.AutoFXUtils;
-using Microsoft.AutoFXGPS;
 using BRARITIA.Utils;
-using Microsoft.AutoDateTimeSignal;
-using Microsoft.AutoFXSpeech;
-using Microsoft.AutoDateTimeSignal.Plugins;
-using ConvZipLib;
-using Microsoft.AutoFXDisplay;
-using Microsoft.AutoFXConnectionManager;
-using Microsoft.AutoFXSMS;
 
 namespace POTRApp
 {
