@@ -50,7 +50,14 @@ namespace Microsoft.Automotive.Windows
         public Window MainWindow { get; set; }
 
         /// <summary>The folder of the program, with the trailing separator the callers append file names to.</summary>
-        public string StartingDirectory { get { return AppDomain.CurrentDomain.BaseDirectory; } }
+        public string StartingDirectory
+        {
+            get
+            {
+                string dir = AppDomain.CurrentDomain.BaseDirectory;
+                return dir.EndsWith(Path.DirectorySeparatorChar.ToString()) ? dir : dir + Path.DirectorySeparatorChar;
+            }
+        }
 
         public bool IsDisplayIdle { get { return true; } }
 
