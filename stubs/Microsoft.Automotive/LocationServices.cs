@@ -1,6 +1,7 @@
 // Stand-in for Microsoft.Automotive.LocationServices (the GPS receiver, console "gps <lat> <lon> [sats]" / "gps none")
 // and Microsoft.Automotive.AutoDateTimeSignal (the network's date and time: the host clock, in UTC).
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 
 namespace Microsoft.Automotive.LocationServices
@@ -21,8 +22,7 @@ namespace Microsoft.Automotive.LocationServices
 
     public class GpsSatellite
     {
-        public GpsSatellite(int id) { ID = id; }
-        public int ID { get; private set; }
+        public int ID { get; set; }
     }
 
     public class GpsService
@@ -32,6 +32,17 @@ namespace Microsoft.Automotive.LocationServices
 
         public static GpsService Value { get { return _value; } }
 
+        /// <summary>The satellites in view: as many as the fix counts.</summary>
+        public List<GpsSatellite> Satellites
+        {
+            get
+            {
+                List<GpsSatellite> list = new List<GpsSatellite>();
+                for (int i = 1; i <= _fix.SatelliteCount; i++) list.Add(new GpsSatellite { ID = i });
+                return list;
+            }
+        }
+
         /// <summary>The last fix; its time is the host clock's (UTC) while there is a fix.</summary>
         public GpsCoordinate CurrentFix
         {
@@ -40,17 +51,6 @@ namespace Microsoft.Automotive.LocationServices
                 GpsCoordinate f = _fix;
                 if (f.Quality != GpsQuality.Unknown) f.DateTimeOfFix = DateTime.UtcNow;
                 return f;
-            }
-        }
-
-        /// <summary>The satellites in view: as many as the fix counts.</summary>
-        public System.Collections.Generic.List<GpsSatellite> Satellites
-        {
-            get
-            {
-                System.Collections.Generic.List<GpsSatellite> list = new System.Collections.Generic.List<GpsSatellite>();
-                for (int i = 1; i <= _fix.SatelliteCount; i++) list.Add(new GpsSatellite(i));
-                return list;
             }
         }
 

@@ -8,6 +8,7 @@ namespace POTRApp
         GPS = 3,
         FROM_CC = CONV_CENTER,
         C3_COUNTER = NETWORK,
-        UP_SECONDS = NETWORK
+        UP_SECONDS = NETWORK,
+		UNKNOWN = 0
 	}
 }
