@@ -9,7 +9,7 @@ namespace Microsoft.Automotive.CommunicationServices
 {
     public enum ConnectionStatus
     {
-        Unknown = 0, Connected, Connecting, Disconnected, Offline, Active, Compatible, AccessDeniedByPolicy, AgreementAlteredByUser,
+        Unknown = 0, Connected, Connecting, Disconnected, Offline, Compatible, AccessDeniedByPolicy, AgreementAlteredByUser,
         AuthenticationCancelled, AuthenticationFailed, Connection, ConnectionCanceled, ConnectionDisabled, ConnectionFailed,
         ConnectionLinkFailed, CouldNotSelectCoverage, DestinationAddressUnavailable, DialUpFailed, Disabled, Established,
         Establishing, EvdoCallFailed, ExclusiveConflict, GprsCallFailed, HighPriorityBlocksSent, HighSpeedCallFailed,
@@ -17,7 +17,8 @@ namespace Microsoft.Automotive.CommunicationServices
         NotConfigured, PendingAvailability, PendingConnection, PendingConnectionAttempt, PendingDisconnection,
         PendingEstablishment, PendingRelease, PhoneOff, Released, Releasing, RoamingRestricted, SatelliteCallFailed,
         SmsCallFailed, Suspended, UnableToConnect, Unconfigured, UserAborted, WaitingConnection, WaitingForConnection,
-        WaitingForNetwork, WaitingForPath, WaitingForPhone, WimaxCallFailed
+        WaitingForNetwork, WaitingForPath, WaitingForPhone, WimaxCallFailed,
+        Active = Connected
     }
 
     public enum ConnectionPriority { BestEffort, Normal, High, UpgradeAlways }

@@ -1,6 +1,7 @@
-// Stand-in for the Convergence Center (CC): receives the units' FCCP HTTP POSTs on 127.0.0.1 (default port 8089,
-// "cc=<port>"), prints each request's headers and body, answers "X-Status: 200 OK"; a request for X-DstApp "get_time"
-// is answered with the current UTC time (dd/MM/yyyy HH:mm:ss) in the body.
+// Stand-in for the Convergence Center (CC): receives the units' FCCP HTTP POSTs on 127.0.0.1 (default port 80, where
+// controlcenter.example points; "cc=<port>[,<folder>]"), prints each request's headers and body, answers "X-Status: 200 OK";
+// a request for X-DstApp "get_time" is answered with the current UTC time (dd/MM/yyyy HH:mm:ss) in the body, a configuration
+// request (<CONFIG cmd="GET") with the file config.xml of the folder (default: the current directory) when it is there.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -13,7 +14,9 @@ namespace Servers
 {
     public class ConvergenceCenter : IServer
     {
-        public const int DefaultPort = 8089;
+        public const int DefaultPort = 80;
+        static ConvergenceCenter _running;
+        static string _folder = ".";
         static readonly List<string> _requests = new List<string>();
         HttpListener _listener;
 
@@ -24,9 +27,12 @@ namespace Servers
 
         public void Start(string options)
         {
-            int port = string.IsNullOrEmpty(options) ? DefaultPort : int.Parse(options);
+            string[] parts = (options ?? "").Split(new[] { ',' }, 2);
+            int port = parts[0].Length == 0 ? DefaultPort : int.Parse(parts[0]);
+            if (parts.Length > 1) _folder = parts[1];
             _listener = new HttpListener();
             _listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            _listener.Prefixes.Add("http://controlcenter.example:" + port + "/"); // the request's Host when called by that name
             _listener.Start();
             Console.WriteLine("cc: listening on http://127.0.0.1:" + port + "/");
             Thread t = new Thread(Serve);
@@ -34,7 +40,17 @@ namespace Servers
             t.Start();
         }
 
-        public void Stop() { _listener.Stop(); }
+        /// <summary>Starts the CC on its default port once per process (for in-process use, e.g. tests).</summary>
+        public static void EnsureRunning()
+        {
+            lock (_requests)
+            {
+                if (_running != null) return;
+                ConvergenceCenter cc = new ConvergenceCenter();
+                cc.Start(null);
+                _running = cc;
+            }
+        }
 
         void Serve()
         {
@@ -60,8 +76,10 @@ namespace Servers
             lock (_requests) _requests.Add(text.ToString());
             Console.WriteLine("cc: " + text.ToString().Replace("\n", "\ncc: "));
 
+            string config = Path.Combine(_folder, "config.xml");
             string answer = request.Headers["X-DstApp"] == "get_time"
-                ? DateTime.UtcNow.ToString("dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture) : "";
+                ? DateTime.UtcNow.ToString("dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture)
+                : body.Contains("<CONFIG cmd=\"GET\"") && File.Exists(config) ? File.ReadAllText(config) : "";
             byte[] bytes = Encoding.ASCII.GetBytes(answer);
             HttpListenerResponse response = context.Response;
             response.StatusCode = 200;
