@@ -47,6 +47,9 @@ namespace Microsoft.Automotive.Windows
 
         public UIContext Context { get { return _context; } }
 
+        internal readonly Microsoft.Automotive.Shell.MainMenu Menu = new Microsoft.Automotive.Shell.MainMenu();
+        internal Window ActiveWindow;
+
         public Window MainWindow { get; set; }
 
         /// <summary>The folder of the program, with the trailing separator the callers append file names to.</summary>
@@ -90,6 +93,7 @@ namespace Microsoft.Automotive.Windows
         /// <summary>In-process API: OnStartingUp on the UI loop; false when it was cancelled.</summary>
         public bool Start()
         {
+            _current = this;
             _loop = new Thread(Host.Loop);
             _loop.IsBackground = true;
             _loop.Start();
@@ -129,31 +133,23 @@ namespace Microsoft.Automotive.Windows
         }
     }
 
-    /// <summary>What a window shows; it gets the keys while its window is active.</summary>
-    public class FrameworkElement
-    {
-        public event KeyEventHandler KeyDown;
-        public event KeyEventHandler KeyUp;
-
-        internal void RaiseKey(Key key)
-        {
-            KeyEventHandler down = KeyDown, up = KeyUp;
-            if (down != null) down(this, new KeyEventArgs(key));
-            if (up != null) up(this, new KeyEventArgs(key));
-        }
-    }
-
     public class Window
     {
         static Window _active;
+        readonly Application _owner = Application.Current;
 
         public FrameworkElement Content { get; set; }
 
-        public static Window Active { get { return _active; } }
+        /// <summary>The active window of the running program (each program is a process of its own on the unit).</summary>
+        public static Window Active { get { Application app = Application.Current; return app != null ? app.ActiveWindow : _active; } }
 
-        public void RequestActivation() { _active = this; }
+        public void RequestActivation() { if (_owner != null) _owner.ActiveWindow = this; else _active = this; }
 
-        public void Hide() { if (_active == this) _active = null; }
+        public void Hide()
+        {
+            if (_owner != null) { if (_owner.ActiveWindow == this) _owner.ActiveWindow = null; }
+            else if (_active == this) _active = null;
+        }
     }
 }
 

@@ -9,7 +9,6 @@ using System.Xml;
 using System.Threading;
 using System.Xml.Serialization;
 using System.Globalization;
-using Microsoft.WindowsCE.StatusLine;
 using Microsoft.Automotive;
 using Microsoft.Automotive.Threading;
 using Microsoft.Automotive.Windows;
@@ -18,11 +17,9 @@ using Microsoft.Automotive.Speech;
 
 using Fenvilia.Convergence;
 using Fenvilia.Convergence.Logging;
-using Fenvilia.Convergence.ErrorManager;
 using Fenvilia.Convergence.RegistryManager;
 using Fenvilia.Convergence.VehiclePerformanceRecord;
 using Microsoft.Win32;
-using Microsoft.Automotive.Messaging;
 
 namespace POTRApp
 {
@@ -101,7 +98,7 @@ namespace POTRApp
                         RegistryMgr.ReadRegistry(Registry.LocalMachine,
                                                     "Software\\Fenvilia\\POTR",
                                                     "OdometerAtSegmentStart",
-                                                    ref Value);
+                                                    out Value);
                         if ((Value != null) && (!string.IsNullOrEmpty((String)Value)))
                             _odometerAtSegmentStart = Int32.Parse((String)Value);
                         else
@@ -139,7 +136,7 @@ namespace POTRApp
                             RegistryMgr.ReadRegistry(Registry.LocalMachine,
                                                         "Software\\Fenvilia\\POTR",
                                                         "LogOnUSB",
-                                                        ref Value);
+                                                        out Value);
                             if ((Value != null) && ((String)Value == "ON"))
                             {
                                 bValue = true;
@@ -1238,7 +1235,7 @@ namespace POTRApp
                     if (_lUTCTimeOfLastVPR == 0)  // Memory is empty. Get it from persistent memory
                     {
                         object result = new object();
-                        RegistryMgr.ReadRegistry(Registry.LocalMachine, "Software\\Fenvilia\\POTR", "UTCTimeOfLastVPR", ref result);
+                        RegistryMgr.ReadRegistry(Registry.LocalMachine, "Software\\Fenvilia\\POTR", "UTCTimeOfLastVPR", out result);
                         if ((result != null) && (string.IsNullOrEmpty((String)result) == false))
                         {
                             try
@@ -1967,7 +1964,7 @@ namespace POTRApp
             try
             {
                 object Value = new object();
-                RegistryMgr.ReadRegistry(Registry.LocalMachine, "Software\\Fenvilia\\POTR", "LastPosProgId", ref Value);
+                RegistryMgr.ReadRegistry(Registry.LocalMachine, "Software\\Fenvilia\\POTR", "LastPosProgId", out Value);
                 _PositionCounter = long.Parse((String)Value);
                 _PositionCounter++;
             }
