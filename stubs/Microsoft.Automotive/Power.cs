@@ -18,7 +18,7 @@ namespace Microsoft.Automotive.Power
     {
         Unknown = 0, None, Invalid, Off, KeyOff, KeyAcc, KeyOn, AccOff, KeyOff_AccOn, KeyOn_EngineCranking,
         EngineOff_WrongKeyStatus, EfficientIdle, WaitSuspend, WaitOn, SuspendingConvenience, SuspendingNow, KeepAlive,
-        StandByHeart, ShutDown, S, ReadyToExit, LogisticsMode, BlindBoot,
+        StandByHeart, ShutDown, S, S4, ReadyToExit, LogisticsMode, BlindBoot,
         /// <summary>017's platform version names the key-on state so (PowerButton.IsKeyOn).</summary>
         IpodPlaybackReady = KeyOn,
         /// <summary>007's platform version names the key-on state so (Tachograph.IsKeyOn).</summary>
@@ -32,7 +32,7 @@ namespace Microsoft.Automotive.Power
 
     public enum AutomotiveWakeSource : uint
     {
-        Unknown = 0, CustomInput = 0x800, Ring = 0x820, GsmVoice = 0x821, GsmPower = 0x822, RecycleTimerWakeUp = 0x830, Watchdog = 0x840
+        Unknown = 0, CustomInput = 0x800, CustomInput1 = CustomInput, Ring = 0x820, GsmVoice = 0x821, GsmPower = 0x822, RecycleTimerWakeUp = 0x830, Watchdog = 0x840
     }
 
     [Flags]
@@ -67,6 +67,9 @@ namespace Microsoft.Automotive.Power
         public static int ActivityTimeout { get { return 60000; } }
 
         public static AutomotiveWakeSource WakeSource { get; private set; }
+
+        /// <summary>True while the unit is about to reboot on its own; an idle unit never is.</summary>
+        public static bool DelayedReboot { get { return false; } }
 
         public AutomotivePowerNotifications() { }
         public AutomotivePowerNotifications(int queueLength) { }

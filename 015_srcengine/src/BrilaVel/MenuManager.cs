@@ -6,12 +6,10 @@ using System.Media;
 using System.Threading;
 using Microsoft.Automotive;
 using Microsoft.Automotive.Windows;
+using Microsoft.Automotive.Threading;
 using Microsoft.Automotive.Speech;
-using Microsoft.Automotive.Speech.Controls;
 using Microsoft.Automotive.Windows.Controls;
 using Microsoft.Automotive.Windows.Serialization;
-using Microsoft.Automotive.Windows.UI.Controls;
-using Microsoft.Automotive.HMI.SDK;
 using Microsoft.Automotive.Shell;
 using Microsoft.Win32;
 using Fenvilia.Convergence;
@@ -215,7 +213,7 @@ namespace POTRApp
         {
             // PopupOnCANError Key management
             object valuePopupOnCANError = new object();
-            RegistryMgr.ReadRegistry(Microsoft.Win32.Registry.LocalMachine, "Software\\Fenvilia\\POTR", "PopupOnCANError", ref valuePopupOnCANError);			
+            RegistryMgr.ReadRegistry(Microsoft.Win32.Registry.LocalMachine, "Software\\Fenvilia\\POTR", "PopupOnCANError", out valuePopupOnCANError);			
             if (valuePopupOnCANError != null)
             { 
                 if (!string.IsNullOrEmpty((string)valuePopupOnCANError))
