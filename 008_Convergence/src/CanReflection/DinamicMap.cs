@@ -32,7 +32,7 @@ namespace Fenvilia.Convergence.CanReflection
 
             foreach (Module module in modules)
             {
-                if (module.Name.CompareTo(nameModule) == 0)
+                if (module.Name.Contains(nameModule))
                 {
                     topModule = module;
                 }

@@ -1,4 +1,3 @@
-using Microsoft.AutoFX.Display;
 
 using Fenvilia.Convergence.Logging;
 using Fenvilia.Convergence.VehiclePerformanceRecord;

@@ -1,0 +1,133 @@
+// Assistance (002): jobs A1-A5 through Assistance.MainApplication, driven by the host's in-process API.
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Assistance;
+using Microsoft.Automotive;
+using Microsoft.Win32;
+using Xunit;
+
+namespace Tests
+{
+    public sealed class AssistanceFixture : IDisposable
+    {
+        public readonly MainApplication App = new MainApplication();
+
+        public AssistanceFixture()
+        {
+            // the unit is provisioned with the application active (registry flag read by Activation)
+            Fenvilia.Convergence.ActivationManager.ActivationManager.SetActiveState(MainApplication.APPLICATION_NAME);
+            App.Start();
+            ANSParameters.CC_NUMBER = "+390000000000";
+            // one GPRS try (the modem's Connect takes about 4 s), then the SMS with time left to wait
+            ANSParameters.CONNECTION_TIMEOUT = 300;
+            ANSParameters.TIMEOUT_T1 = 300;
+            ANSParameters.TIMEOUT_T2 = 9000;
+            ANSParameters.TIME_BEFORE_DOSSIER_REQUEST = 2000;
+            App.Command("gps 45.46 9.19 6");
+            App.Command("signal VDHR.TotalDistance 123456");
+        }
+
+        public void Dispose()
+        {
+            App.Stop();
+            Registry.LocalMachine.DeleteSubKeyTree(@"Software\Fenvilia\Assistance", false);
+            try { Directory.Delete("/Assistance", true); } catch (IOException) { }
+        }
+    }
+
+    [CollectionDefinition("Assistance")]
+    public class AssistanceCollection : ICollectionFixture<AssistanceFixture> { }
+
+    [Collection("Assistance")]
+    public class AssistanceTests
+    {
+        readonly MainApplication app;
+
+        public AssistanceTests(AssistanceFixture f) { app = f.App; }
+
+        static string WaitFor(Func<string, bool> match, int ms = 8000)
+        {
+            DateTime end = DateTime.UtcNow.AddMilliseconds(ms);
+            while (DateTime.UtcNow < end)
+            {
+                string line = Host.Lines.LastOrDefault(match);
+                if (line != null) return line;
+                Thread.Sleep(50);
+            }
+            return null;
+        }
+
+        static void Sms(MainApplication app, string payload) { app.Command("sms +390000000000 acas01" + payload); }
+
+        void Stopped()
+        {
+            app.Command("signal CCVS.wheel_vehicle_speed 0");
+            app.Command("power KeyOn");
+        }
+
+        // A1: GPRS fails, the request goes by SMS to the CC; the CC's DOSSIER SMS ends it
+        [Fact]
+        public void RequestBySmsWhenGprsFails()
+        {
+            Stopped();
+            Host.ClearLines();
+            app.Command("gprs ConnectionFailed");
+            try
+            {
+                WaitFor(l => false, 4000); // the GPS fix is polled every 3.5 s
+                app.Command("menu " + MainApplication.MENU_ASSISTANCE);
+                Assert.NotNull(WaitFor(l => l.StartsWith("sms-out +390000000000: acas0"), 10000));
+                Sms(app, "DOSSIER!A1!OK");
+                Assert.NotNull(WaitFor(l => l == "display: Assistance OK SUCCESS_NEW dossier A1"));
+            }
+            finally { app.Command("gprs Connected"); }
+        }
+
+        // A2: ETA, CLOSED and NONUM from the CC
+        [Fact]
+        public void CcSmsCommands()
+        {
+            Host.ClearLines();
+            Sms(app, "ETA!E7!20240105103000");
+            Assert.NotNull(WaitFor(l => l == "display: ETA 2024-01-05 10:30 dossier E7"));
+            Sms(app, "CLOSED!E7!20240105120000");
+            Assert.NotNull(WaitFor(l => l == "display: Dossier E7 closed"));
+            Sms(app, "NONUM!E7");
+            Assert.NotNull(WaitFor(l => l == "display: Recall dossier E7"));
+        }
+
+        // A3: the last three dossiers, newest first, browsed with Up/Down
+        [Fact]
+        public void DossierList()
+        {
+            Stopped();
+            foreach (string d in new[] { "L1", "L2", "L3", "L4" }) Sms(app, "ETA!" + d + "!20240105103000");
+            Host.ClearLines();
+            app.Command("menu " + MainApplication.MENU_DOSSIERS);
+            app.Command("key Down");
+            app.Command("key Down");
+            app.Command("key Down");
+            app.Command("key Up");
+            Assert.Equal(new[] { "display: Dossier L4", "display: Dossier L3", "display: Dossier L2", "display: Dossier L4", "display: Dossier L2" },
+                Host.Lines.Where(l => l.StartsWith("display: Dossier")).ToArray());
+        }
+
+        // A5: no user action while the vehicle moves with the key on
+        [Fact]
+        public void DistractionGate()
+        {
+            Host.ClearLines();
+            app.Command("power KeyOn");
+            app.Command("signal CCVS.wheel_vehicle_speed 50");
+            app.Command("menu " + MainApplication.MENU_DOSSIERS);
+            Assert.Contains("display: Not available while driving", Host.Lines);
+            app.Command("power KeyOff");
+            Host.ClearLines();
+            app.Command("menu " + MainApplication.MENU_DOSSIERS);
+            Assert.DoesNotContain("display: Not available while driving", Host.Lines);
+            Stopped();
+        }
+    }
+}
