@@ -25,14 +25,19 @@ namespace Tests
             ANSParameters.TIMEOUT_T1 = 300;
             ANSParameters.TIMEOUT_T2 = 9000;
             ANSParameters.TIME_BEFORE_DOSSIER_REQUEST = 2000;
-            App.Command("gps 45.46 9.19 6");
             App.Command("signal VDHR.TotalDistance 123456");
+            App.Command("gps 45.46 9.19 6");
+            // the GPS fix is polled every 3.5 s; the request needs a fix taken at the current odometer
+            SpinWait.SpinUntil(() => BRARITIA.Diagnostic.DM1Collector.IsGPSPresent && BRARITIA.Diagnostic.DM1Collector.OdometerAtLastGPSFix > 0, 8000);
         }
 
         public void Dispose()
         {
             App.Stop();
             Registry.LocalMachine.DeleteSubKeyTree(@"Software\Fenvilia\Assistance", false);
+            using (RegistryKey dtco = Registry.LocalMachine.OpenSubKey(@"Software\Fenvilia\Fenvilia_Convergence", true))
+                if (dtco != null)
+                    foreach (string name in new[] { "CurrentDriver1ID", "Card1Inserted", "CurrentDriver1Status" }) dtco.DeleteValue(name, false);
             try { Directory.Delete("/Assistance", true); } catch (IOException) { }
         }
     }
@@ -76,13 +81,40 @@ namespace Tests
             app.Command("gprs ConnectionFailed");
             try
             {
-                WaitFor(l => false, 4000); // the GPS fix is polled every 3.5 s
                 app.Command("menu " + MainApplication.MENU_ASSISTANCE);
                 Assert.NotNull(WaitFor(l => l.StartsWith("sms-out +390000000000: acas0"), 10000));
                 Sms(app, "DOSSIER!A1!OK");
                 Assert.NotNull(WaitFor(l => l == "display: Assistance OK SUCCESS_NEW dossier A1"));
             }
             finally { app.Command("gprs Connected"); }
+        }
+
+        // A1: the request goes by GPRS to the CC stand-in, which answers with a session; the CC's DOSSIER SMS ends it
+        [Fact]
+        public void RequestByGprs()
+        {
+            Stopped();
+            string folder = Path.Combine(Path.GetTempPath(), "cc-assistance");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "ans.xml"), "<ANSResponse><AppCode/><SessionId>S1</SessionId></ANSResponse>");
+            Servers.ConvergenceCenter cc = new Servers.ConvergenceCenter();
+            cc.Start("8089," + folder);
+            ANSParameters.TIMEOUT_T1 = 12000; // the modem connects in 4 s and sends after 4 s more
+            Host.ClearLines();
+            try
+            {
+                app.Command("menu " + MainApplication.MENU_ASSISTANCE);
+                Assert.NotNull(WaitFor(l => l == "display: Assistance SendRequestGPRS", 15000));
+                Assert.Contains(Servers.ConvergenceCenter.Requests, r => r.Contains("X-DstApp: ans\n") && r.Contains("<diag-set"));
+                Sms(app, "DOSSIER!G1!OK");
+                Assert.NotNull(WaitFor(l => l == "display: Assistance OK SUCCESS_NEW dossier G1"));
+            }
+            finally
+            {
+                ANSParameters.TIMEOUT_T1 = 300;
+                cc.Stop();
+                Directory.Delete(folder, true);
+            }
         }
 
         // A2: ETA, CLOSED and NONUM from the CC
@@ -112,6 +144,40 @@ namespace Tests
             app.Command("key Up");
             Assert.Equal(new[] { "display: Dossier L4", "display: Dossier L3", "display: Dossier L2", "display: Dossier L4", "display: Dossier L2" },
                 Host.Lines.Where(l => l.StartsWith("display: Dossier")).ToArray());
+        }
+
+        // A4: the tachograph reads the driver's card (it answers each PGN request with a BAM and two MPM packets);
+        // the driver's phone comes from the phone book
+        [Fact]
+        public void DriverPhoneFromCard()
+        {
+            const string expected = "display: Driver I100000 phone +393330000001", card = "I100000*000000";
+            Directory.CreateDirectory("/Assistance");
+            File.WriteAllText("/Assistance/drivers.dpn", "I100000|+393330000001\n");
+            Stopped();
+            Host.ClearLines();
+            app.Command("signal TCO1.driver1_ws 0");
+            try
+            {
+                for (int i = 0; i < 50; i++) app.Command("signal TCO1.driver_card_1 1"); // one status frame in 50 is read
+                for (DateTime end = DateTime.UtcNow.AddSeconds(8); !Host.Lines.Contains(expected) && DateTime.UtcNow < end; Thread.Sleep(50))
+                {
+                    app.Command("signal DTCO_BAM.DTCO_total_mess_pack 2");
+                    for (int n = 0; n < card.Length; n++)
+                    {
+                        if (n % 7 == 0) app.Command("signal DTCO_MPM.DTCO_conf_seq_num " + (n / 7 + 1));
+                        app.Command("signal DTCO_MPM.DTCO_byte" + (n % 7 + 2) + " " + (int)card[n]);
+                    }
+                }
+                Assert.Contains(expected, Host.Lines);
+                Assert.True(DriverInfo.IsDriverIDValid);
+            }
+            finally
+            {
+                for (int i = 0; i < 50; i++) app.Command("signal TCO1.driver_card_1 0");
+                SpinWait.SpinUntil(() => !DriverInfo.IsDriverIDValid, 2000);
+                File.Delete("/Assistance/drivers.dpn");
+            }
         }
 
         // A5: no user action while the vehicle moves with the key on

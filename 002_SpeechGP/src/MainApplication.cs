@@ -64,11 +64,16 @@ namespace Assistance
             AddMenuItem(MENU_DOSSIERS, "Dossiers", new MenuItemEventHandler(dossiers_Click));
         }
 
+        protected override void OnShuttingDown(ShuttingDownEventArgs e)
+        {
+            CANGrabber.Instance.Dispose(); // ends the CAN acquisition thread
+        }
+
         private void LoadApplicationParameters()
         {
             try
             {
-                ParameterManager.LoadParameters(StartingDirectory + "Assistance.config");
+                ParameterManager.LoadParameters(System.IO.Path.Combine(StartingDirectory, "Assistance.config"));
                 ParameterManager.FillParameters(typeof(UtilsParameters));
                 ParameterManager.FillParameters(typeof(ANSParameters));
                 _OwnerPhoneNumber = ParameterManager.GetValue("OwnerPhoneNumber");

@@ -1,6 +1,7 @@
 // Stand-in for the Convergence Center (CC): receives the units' FCCP HTTP POSTs on 127.0.0.1 (default port 8089,
-// "cc=<port>"), prints each request's headers and body, answers "X-Status: 200 OK"; a request for X-DstApp "get_time"
-// is answered with the current UTC time (dd/MM/yyyy HH:mm:ss) in the body.
+// "cc=<port>[,<folder>]"), prints each request's headers and body, answers "X-Status: 200 OK"; a request for X-DstApp
+// "get_time" is answered with the current UTC time (dd/MM/yyyy HH:mm:ss) in the body, a request for any other X-DstApp
+// <dst> with the text of the file <folder>/<dst>.xml when there is one (written by the user or a test), else empty.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -16,6 +17,7 @@ namespace Servers
         public const int DefaultPort = 8089;
         static readonly List<string> _requests = new List<string>();
         HttpListener _listener;
+        string _folder;
 
         public string Word { get { return "cc"; } }
 
@@ -24,7 +26,9 @@ namespace Servers
 
         public void Start(string options)
         {
-            int port = string.IsNullOrEmpty(options) ? DefaultPort : int.Parse(options);
+            string[] parts = (options ?? "").Split(new[] { ',' }, 2);
+            int port = parts[0] == "" ? DefaultPort : int.Parse(parts[0]);
+            _folder = parts.Length > 1 ? parts[1] : null;
             _listener = new HttpListener();
             _listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
             _listener.Start();
@@ -49,7 +53,7 @@ namespace Servers
             }
         }
 
-        static void Answer(HttpListenerContext context)
+        void Answer(HttpListenerContext context)
         {
             HttpListenerRequest request = context.Request;
             string body;
@@ -60,8 +64,9 @@ namespace Servers
             lock (_requests) _requests.Add(text.ToString());
             Console.WriteLine("cc: " + text.ToString().Replace("\n", "\ncc: "));
 
-            string answer = request.Headers["X-DstApp"] == "get_time"
-                ? DateTime.UtcNow.ToString("dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture) : "";
+            string dst = request.Headers["X-DstApp"], file = _folder == null ? null : Path.Combine(_folder, dst + ".xml");
+            string answer = dst == "get_time" ? DateTime.UtcNow.ToString("dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture)
+                : file != null && File.Exists(file) ? File.ReadAllText(file) : "";
             byte[] bytes = Encoding.ASCII.GetBytes(answer);
             HttpListenerResponse response = context.Response;
             response.StatusCode = 200;
