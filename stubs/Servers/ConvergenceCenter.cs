@@ -1,7 +1,8 @@
 // Stand-in for the Convergence Center (CC): receives the units' FCCP HTTP POSTs on 127.0.0.1 (default port 80, where
 // controlcenter.example points; "cc=<port>[,<folder>]"), prints each request's headers and body, answers "X-Status: 200 OK";
 // a request for X-DstApp "get_time" is answered with the current UTC time (dd/MM/yyyy HH:mm:ss) in the body, a configuration
-// request (<CONFIG cmd="GET") with the file config.xml of the folder (default: the current directory) when it is there.
+// request (<CONFIG cmd="GET") with the file config.xml of the folder (default: the current directory), a request for any
+// other X-DstApp <dst> with the text of the file <folder>/<dst>.xml; each when the file is there (written by the user or a test).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -16,7 +17,7 @@ namespace Servers
     {
         public const int DefaultPort = 80;
         static ConvergenceCenter _running;
-        static string _folder = ".";
+        string _folder = ".";
         static readonly List<string> _requests = new List<string>();
         HttpListener _listener;
 
@@ -41,6 +42,8 @@ namespace Servers
         }
 
         /// <summary>Starts the CC on its default port once per process (for in-process use, e.g. tests).</summary>
+        public void Stop() { _listener.Stop(); }
+
         public static void EnsureRunning()
         {
             lock (_requests)
@@ -65,7 +68,7 @@ namespace Servers
             }
         }
 
-        static void Answer(HttpListenerContext context)
+        void Answer(HttpListenerContext context)
         {
             HttpListenerRequest request = context.Request;
             string body;
@@ -76,10 +79,10 @@ namespace Servers
             lock (_requests) _requests.Add(text.ToString());
             Console.WriteLine("cc: " + text.ToString().Replace("\n", "\ncc: "));
 
-            string config = Path.Combine(_folder, "config.xml");
-            string answer = request.Headers["X-DstApp"] == "get_time"
-                ? DateTime.UtcNow.ToString("dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture)
-                : body.Contains("<CONFIG cmd=\"GET\"") && File.Exists(config) ? File.ReadAllText(config) : "";
+            string dst = request.Headers["X-DstApp"], config = Path.Combine(_folder, "config.xml"), file = Path.Combine(_folder, dst + ".xml");
+            string answer = dst == "get_time" ? DateTime.UtcNow.ToString("dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture)
+                : body.Contains("<CONFIG cmd=\"GET\"") && File.Exists(config) ? File.ReadAllText(config)
+                : File.Exists(file) ? File.ReadAllText(file) : "";
             byte[] bytes = Encoding.ASCII.GetBytes(answer);
             HttpListenerResponse response = context.Response;
             response.StatusCode = 200;
