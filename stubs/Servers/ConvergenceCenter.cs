@@ -1,5 +1,5 @@
-// Stand-in for the Convergence Center (CC): receives the units' FCCP HTTP POSTs on 127.0.0.1 (default port 8089,
-// "cc=<port>"), prints each request's headers and body, answers "X-Status: 200 OK"; a request for X-DstApp "get_time"
+// Stand-in for the Convergence Center (CC): receives the units' FCCP HTTP POSTs on 127.0.0.1 (default port 80, where
+// controlcenter.example points; "cc=<port>" for another), prints each request's headers and body, answers "X-Status: 200 OK"; a request for X-DstApp "get_time"
 // is answered with the current UTC time (dd/MM/yyyy HH:mm:ss) in the body.
 using System;
 using System.Collections.Generic;
@@ -13,7 +13,8 @@ namespace Servers
 {
     public class ConvergenceCenter : IServer
     {
-        public const int DefaultPort = 8089;
+        public const int DefaultPort = 80;
+        static ConvergenceCenter _running;
         static readonly List<string> _requests = new List<string>();
         HttpListener _listener;
 
@@ -34,7 +35,17 @@ namespace Servers
             t.Start();
         }
 
-        public void Stop() { _listener.Stop(); }
+        /// <summary>Starts the CC on its default port once per process (for in-process use, e.g. tests).</summary>
+        public static void EnsureRunning()
+        {
+            lock (_requests)
+            {
+                if (_running != null) return;
+                ConvergenceCenter cc = new ConvergenceCenter();
+                cc.Start(null);
+                _running = cc;
+            }
+        }
 
         void Serve()
         {
