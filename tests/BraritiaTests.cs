@@ -14,7 +14,11 @@ using Fenvilia.Convergence.CanReflection;
 using Microsoft.Automotive;
 using Microsoft.Automotive.InterprocessCommunication;
 using Microsoft.Win32;
-using POTRApp;
+using DataToSendStruct = POTRApp.DataToSendStruct;
+using DateTimeRecoveryStruct = POTRApp.DateTimeRecoveryStruct;
+using GpsDataStruct = POTRApp.GpsDataStruct;
+using hDateTimeSource = POTRApp.hDateTimeSource;
+using SendQueueStructToSave = POTRApp.SendQueueStructToSave;
 using Servers;
 using Xunit;
 
@@ -26,7 +30,7 @@ public class BraritiaTests : IDisposable
     static BraritiaTests()
     {
         ConvergenceCenter.EnsureRunning();
-        ParameterManager.LoadParameters(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Braritia.config"));
+        ParameterManager.LoadParameters(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ShellPowerButton.config"));
         ParameterManager.FillParameters(typeof(UtilsParameters));
         Host.Execute("power KeyOn");
         Host.Execute("gsm Ready TestNet Good");
@@ -167,7 +171,7 @@ public class BraritiaTests : IDisposable
     [Fact]
     public void ParameterManager_FillsUtilsParametersFromTheParametersFile()
     {
-        ParameterManager.LoadParameters(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Braritia.config"));
+        ParameterManager.LoadParameters(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ShellPowerButton.config"));
         ParameterManager.FillParameters(typeof(UtilsParameters));
         Assert.Equal(ParameterManager.GetValue("URICC"), UtilsParameters.URICC);
         Assert.StartsWith("http://127.0.0.1", UtilsParameters.URICC);

@@ -10,7 +10,7 @@ namespace Microsoft.Automotive.Telephony
 
     public enum Device { Embedded, EmbeddedPhone, PairedPhone, Phone, Cellphone, RadioSupport }
 
-    public enum Status { Idle, InCall }
+    public enum Status { Idle, InCall, Dialing }
 
     public enum RoamingStatus { Home, Roaming }
 
@@ -41,11 +41,18 @@ namespace Microsoft.Automotive.Telephony
         public static SimState Value { get { return State; } }
     }
 
+    public class PhoneAppNotificationEventArgs : EventArgs { }
+
+    public delegate void PhoneAppNotificationEventHandler(object sender, PhoneAppNotificationEventArgs e);
+
     public class PhoneAppDialer
     {
         static readonly PhoneAppDialer _value = new PhoneAppDialer();
 
         public static PhoneAppDialer Value { get { return _value; } }
+
+        /// <summary>An incoming call; the idle phone never rings.</summary>
+        public event PhoneAppNotificationEventHandler Ring { add { } remove { } }
 
         /// <summary>The phone is idle (no call); carrier and signal as the last "gsm" command set them.</summary>
         public NetworkStatus GetPhoneNetworkStatus(Device device)
