@@ -266,7 +266,7 @@ public class BraritiaTests : IDisposable
         }
     }
 
-    [Fact(Skip = "SignalAbstraction.Init: the message-map stand-ins' module names (29BIT_CAN/11BIT_CAN) are not found")]
+    [Fact]
     public void CANInfo_OdometerFromTheBusAtKeyOn_FromTheRegistryAtKeyOff()
     {
         CANInfo.Init();
@@ -338,11 +338,10 @@ public class BraritiaTests : IDisposable
         Assert.Equal(4, old.Quality);
     }
 
-    [Fact(Skip = "SignalAbstraction.Init: the message-map stand-ins' module names (29BIT_CAN/11BIT_CAN) are not found")]
+    [Fact]
     public void C3DateTime_GpsErrorAfterKilometresWithoutFix()
     {
         string device = POTRMessageMap.Device;
-        POTRMessageMap.Device = "LIGHT";
         int errors = 0;
         C3DateTime time = Time();
         C3DateTime.GPSErrorPresentEventHandler onError = e => Interlocked.Increment(ref errors);
@@ -352,6 +351,7 @@ public class BraritiaTests : IDisposable
         {
             CANInfo.Init();
             Fenvilia.Convergence.VehiclePerformanceRecord.SignalAbstraction.Instance.Init();
+            POTRMessageMap.Device = "LIGHT";
             Host.Execute("gps none");
             Host.Execute("signal VDHR.TotalDistance 5000");
             time.ResetKmForGPSErrorChecking();
