@@ -110,7 +110,7 @@ namespace Tests
         [Fact]
         public void S1_StartUp()
         {
-            Assert.Equal("http://127.0.0.1:8089/frontend/conv.ccp", UtilsParameters.URICC);
+            Assert.Equal("http://127.0.0.1/frontend/conv.ccp", UtilsParameters.URICC);
             Assert.Contains("watchdog: SPBWatchDog started", Host.Lines);
             Assert.Equal("Active services", MainMenu.Current.FindItem(89).Text);
             Assert.Equal("SPB", MsgQAbstraction.AppId.Trim());
