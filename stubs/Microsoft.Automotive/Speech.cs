@@ -1,4 +1,4 @@
-// Stand-in for Microsoft.Automotive.Speech: text-to-speech prints "speech: <text>" and then raises Ended;
+// Stand-in for Microsoft.Automotive.Speech: text-to-speech prints "speech: <text>" (an earcon "earcon:<name>" prints "beep: <name>") and then raises Ended;
 // recognition comes from the console's "say <ruleId> [value...]" on the active grammars.
 using System;
 using System.Collections.Generic;
@@ -28,7 +28,7 @@ namespace Microsoft.Automotive.Speech
 
         internal void Speak()
         {
-            Host.Print("speech:", Text);
+            if (Text != null && Text.StartsWith("earcon:")) Host.Print("beep:", Text.Substring(7)); else Host.Print("speech:", Text);
             SpeechInteractionEndedEventHandler h = Ended;
             if (h != null) h(this, new SpeechInteractionEndedEventArgs());
         }

@@ -720,7 +720,7 @@ namespace POTRApp
                 _MissionsStateDescriptions[2] = ((DisplayMessage)MenuManager.Instance.HMIPanel.Resources["HMI_026_MissionPostponed_1LineOnly"]).GetText();
                 ((DisplayMessage)MenuManager.Instance.HMIPanel.Resources["HMI_026_MissionPostponed_1LineOnly"]).Update();
                 _MissionsStateDescriptions[3] = ((DisplayMessage)MenuManager.Instance.HMIPanel.Resources["HMI_024_MissionCompleted_1LineOnly"]).GetText();
-                ((DisplayMessage)MenuManager.Instance.HMIPanel.Resources["HMI_026_MissionPostponed_1LineOnly"]).Update();
+                ((DisplayMessage)MenuManager.Instance.HMIPanel.Resources["HMI_024_MissionCompleted_1LineOnly"]).Update();
 
                 _MissionsStateArrayList = new ArrayList();
                 _MissionsStateArrayList.Add(_MissionsStateDescriptions[0]);

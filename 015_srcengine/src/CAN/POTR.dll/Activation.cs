@@ -493,6 +493,7 @@ namespace POTRApp
             {
                 LogManager.WriteLine("[Activation::StartThreadUsbKey] Waiting for activation");
                 Thread.CurrentThread.Join(5000);
+                if (ActivationManager.IsActive("POTR")) ActivateApplication();
             }
             if (_bTerminateCheckUsbThread == false)
                 LogManager.WriteLine("[Activation::StartThreadUsbKey] Activated !!!");

@@ -563,11 +563,11 @@ namespace POTRApp
             MenuItem item = null;
             item = MainMenu.Current.FindItem(80);
             if (item != null)
-                item.Click -= this.ReceivedMessagesMenuClick;
+                item.Click -= this.ReceivedMessagesItem;
 
             item = MainMenu.Current.FindItem(81);
             if (item != null)
-                item.Click -= this.NotifyOptionsMenuClick;
+                item.Click -= this.NotifyOptionsItem;
 
             MainMenu.Current.MenuItems.Remove((MenuItem)((FrameworkElement)MenuManager.Instance.HMIPanel).FindResource("Messages"));
             LogManager.WriteLine("[Messages::UnLoadMessagesMenu] Messages menu removed");
@@ -1617,7 +1617,7 @@ namespace POTRApp
         // Speech Dialog under control for potential conflict against Main Menu's unique instance...
         private void myMsgAnnouncDontGoBack_Ended(object sender, SpeechInteractionEndedEventArgs e)
         {
-            ((Announcer)sender).Ended -= this.myMsgAnnouncGoBack_Ended;
+            ((Announcer)sender).Ended -= this.myMsgAnnouncDontGoBack_Ended;
         }
 
         private void myMsgAnnouncGoBack_Ended(object sender, SpeechInteractionEndedEventArgs e)
@@ -1881,7 +1881,7 @@ namespace POTRApp
             else
             {
                 char c = '#';
-                if (_iSMSIndex > _SMSList.Count)
+                if (_iSMSIndex >= _SMSList.Count)
                     _iSMSIndex = 0;
                 if (_SMSList[_iSMSIndex].IsNotified)
                     c = ' ';
