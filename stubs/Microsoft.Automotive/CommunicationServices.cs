@@ -1,6 +1,7 @@
 // Stand-in for Microsoft.Automotive.CommunicationServices (GPRS): Establish ends in the status the console's
 // "gprs <ConnectionStatus>" chose (default Connected); traffic then goes through the host's own network.
 using System;
+using System.Collections.Generic;
 
 namespace Microsoft.Automotive.CommunicationServices
 {
@@ -63,6 +64,85 @@ namespace Microsoft.Automotive.CommunicationServices
         internal static void RegisterCommands()
         {
             Host.Register("gprs", args => _outcome = (ConnectionStatus)Enum.Parse(typeof(ConnectionStatus), args[0], true));
+        }
+    }
+}
+
+namespace Microsoft.Automotive.CommunicationServices
+{
+    // SMS: console "sms <from> <text...>" delivers to the started accounts whose rules match; Send prints "sms-out <to>:".
+    public enum SmsProviderType { Embedded, InProcess }
+    public enum SmsRuleCondition { StartsWith, EndsWith, SubjectHeader }
+    public enum SmsRulePriority { Highest, SMSMAXINTERCEPTIONPRIORITY = Highest }
+    public enum InterceptionAction { Yes, Intercept = Yes }
+
+    public class SmsMessage
+    {
+        public string Message { get; set; }
+        public DateTime ReceiveTime { get; set; }
+        public string SourceAddress { get; set; }
+        public string SourceAddressType { get; set; }
+    }
+
+    public class MessageReceivedEventArgs : EventArgs
+    {
+        public MessageReceivedEventArgs(SmsMessage message) { Message = message; }
+        public SmsMessage Message { get; private set; }
+    }
+
+    public delegate void MessageReceivedEventHandler(object sender, MessageReceivedEventArgs e);
+
+    public class SmsRule
+    {
+        public SmsRule(string text, SmsRuleCondition condition) { Text = text; Condition = condition; }
+        public string Text { get; private set; }
+        public SmsRuleCondition Condition { get; private set; }
+        public bool CaseSensitive { get; set; }
+        public SmsRulePriority Priority { get; set; }
+        public InterceptionAction Intercept { get; set; }
+        public event MessageReceivedEventHandler Notify;
+
+        internal bool Matches(string text)
+        {
+            StringComparison c = CaseSensitive ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
+            if (Condition == SmsRuleCondition.EndsWith) return text.EndsWith(Text, c);
+            if (Condition == SmsRuleCondition.SubjectHeader) return text.Split(' ')[0].Equals(Text, c);
+            return text.StartsWith(Text, c);
+        }
+
+        internal void Raise(SmsMessage m)
+        {
+            MessageReceivedEventHandler h = Notify;
+            if (h != null) h(this, new MessageReceivedEventArgs(m));
+        }
+    }
+
+    public class SmsAccount
+    {
+        static readonly List<SmsAccount> _started = new List<SmsAccount>();
+        readonly List<SmsRule> _rules = new List<SmsRule>();
+
+        public SmsAccount(SmsProviderType provider) { }
+
+        public void AddRule(SmsRule rule) { _rules.Add(rule); }
+
+        public void Start() { lock (_started) _started.Add(this); }
+
+        public void Send(string number, string text) { Host.Print("sms-out " + number + ":", text); }
+
+        internal static void RegisterCommands()
+        {
+            Host.Register("sms", args => Deliver(args[0], string.Join(" ", args, 1, args.Length - 1)));
+        }
+
+        static void Deliver(string from, string text)
+        {
+            SmsMessage m = new SmsMessage { Message = text, ReceiveTime = DateTime.UtcNow, SourceAddress = from, SourceAddressType = "International" };
+            SmsAccount[] accounts;
+            lock (_started) accounts = _started.ToArray();
+            foreach (SmsAccount a in accounts)
+                foreach (SmsRule r in a._rules.ToArray())
+                    if (r.Matches(text)) { r.Raise(m); break; }
         }
     }
 }

@@ -62,6 +62,10 @@ namespace Microsoft.Automotive.Windows
         protected virtual void OnShuttingDown(ShuttingDownEventArgs e) { }
         protected virtual void OnActivate(EventArgs e) { }
         protected virtual void OnDeactivate(EventArgs e) { }
+        protected virtual void OnUninstall() { }
+
+        /// <summary>Ends the UI loop, as "quit" does.</summary>
+        public void Shutdown() { Host.Quit(); }
 
         public void RegisterHotkey(Key key, HotkeyModifiers modifiers)
         {

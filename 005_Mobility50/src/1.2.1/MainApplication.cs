@@ -18,7 +18,7 @@ using Microsoft.Automotive.Reliability;
 namespace OTA
 {
 
-    class MainApplication : Microsoft.Automotive.Windows.Application
+    public class MainApplication : Microsoft.Automotive.Windows.Application
     {
         // Inner clas that wraps commands to be executed by DM application
         public class Action
@@ -695,7 +695,7 @@ namespace OTA
                 string powerState = default(string);
                 ExtendedAutomotivePowerState extPowerState = ExtendedAutomotivePowerState.KeyOff;
                 //
-                AutomotivePowerNotifications.GetSystemPowerState(ref powerState, ref extPowerState);
+                AutomotivePowerNotifications.GetSystemPowerState(out powerState, out extPowerState);
                 //
                 if (powerState == "keyon" && extPowerState == ExtendedAutomotivePowerState.KeyOn)
                     return true;
@@ -1160,7 +1160,7 @@ namespace OTA
             bool procedureComplete = true;
             Process proc = new Process();
             proc.StartInfo.UseShellExecute = false;
-            proc.StartInfo.FileName = @"\windows\wceload.exe";
+            proc.StartInfo.FileName = Path.GetFullPath(@"\windows\wceload.exe");
             proc.StartInfo.Arguments = "/u " +  appName + ".ARM920.CAB";
             Instance.PrintLog("[DM][MainApplication.UninstallApplicationProcedure] File path: " + appName);
             try
@@ -1191,7 +1191,7 @@ namespace OTA
             bool procedureComplete = true;
             Process proc = new Process();
             proc.StartInfo.UseShellExecute = false;
-            proc.StartInfo.FileName = @"\windows\wceload.exe";
+            proc.StartInfo.FileName = Path.GetFullPath(@"\windows\wceload.exe");
             proc.StartInfo.Arguments = "/i " + fullFilePath;
             Instance.PrintLog("[DM][MainApplication.InstallApplication] File path: " + fullFilePath);
             try

@@ -188,7 +188,7 @@ namespace downloadManager
 				req.Timeout = 300000;
 					
 				WebProxy myProxy = new WebProxy(proxy, false);
-				Debug.WriteLine("[DM][DownloadManager.GetFile] Proxy address: " +myProxy.Address.AbsoluteUri);
+				Debug.WriteLine("[DM][DownloadManager.GetFile] Proxy address: " +myProxy.Address);
 				_isDownloading = false;
 				req.Proxy = myProxy;
 				

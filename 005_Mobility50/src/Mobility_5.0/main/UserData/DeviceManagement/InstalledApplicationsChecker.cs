@@ -12,7 +12,6 @@ using Microsoft.Automotive.Power;
 using Microsoft.Automotive.CommunicationServices;
 
 
-using w08.queue.DeviceManagement;
 
 
 namespace OTA
@@ -83,7 +82,7 @@ namespace OTA
 					_applicationsList.Clear();
 
 					RegistryKey rk = Registry.LocalMachine;
-					rk = rk.OpenSubKey("\\Software\\Fenvilia\\");
+					rk = rk.OpenSubKey("Software\\Fenvilia");
 					string[] sKey = rk.GetSubKeyNames();
 
 					string installedStatus = string.Empty;
@@ -93,7 +92,8 @@ namespace OTA
 					for(int i = 0; i < sKey.Length; i++)
 					{
 						rk = Registry.LocalMachine;
-						rk = rk.OpenSubKey("\\Software\\Fenvilia\\" + sKey[i] +"\0");
+						rk = rk.OpenSubKey("Software\\Fenvilia\\" + sKey[i]);
+						foreach (string n in rk.GetValueNames()) if (string.Compare(n, sKey[i], true) == 0) sKey[i] = n;
 						try
 						{
 							installedStatus = (String)rk.GetValue(sKey[i]);
@@ -133,6 +133,7 @@ namespace OTA
 			}
 			catch (Exception ex)
 			{
+				_applicationsListLastRefresh = Environment.TickCount;
 				MainApplication.Instance.PrintLog("[DM][InstalledApplicationsChecker.GetInstalledApplicationsListFromRegistry] Exception: " + ex.Message);
 			}
 			
@@ -161,7 +162,7 @@ namespace OTA
 				Process proc = new Process();
 
 				proc.StartInfo.UseShellExecute = false; 
-				proc.StartInfo.FileName = @"\UserData\getver.exe";
+				proc.StartInfo.FileName = Path.GetFullPath(@"\UserData\getver.exe");
 				proc.StartInfo.Arguments = fileName; 
 				proc.Start();
 				while (!proc.HasExited)
@@ -380,7 +381,7 @@ namespace OTA
         	public static void SetVersionReg(string fileName, string ver)
 		{
 			//nella forma Fenvilia/nome_programma      Ver = "ver_...."
-			SMSManager.WriteRegistry(Registry.LocalMachine, @"Software\Fenvilia\" + fileName, "Ver", ""); 
+			SMSManager.WriteRegistry(Registry.LocalMachine, @"Software\Fenvilia\" + fileName, "Ver", ver); 
 
 		}
 	}

@@ -8,7 +8,7 @@ namespace DeviceManagement.it.fenvilia.conv_rp1 {
     using System.Xml.Serialization;
     
     /// <remarks/>
-    [System.Xml.Serialization.XmlTypeAttribute(Namespace="https://conv-rp.fenvilia.example/")]
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="https://conv-rp.fenvilia.it/")]
     [System.Diagnostics.DebuggerStepThroughAttribute()]
     [System.ComponentModel.DesignerCategoryAttribute("code")]
     public class Release {
