@@ -1192,7 +1192,7 @@ namespace OTA
             Process proc = new Process();
             proc.StartInfo.UseShellExecute = false;
             proc.StartInfo.FileName = Path.GetFullPath(@"\windows\wceload.exe");
-            proc.StartInfo.Arguments = "/i " + fullFilePath;
+            proc.StartInfo.Arguments = "/i " + Path.GetFullPath(fullFilePath);
             Instance.PrintLog("[DM][MainApplication.InstallApplication] File path: " + fullFilePath);
             try
             {
