@@ -1,7 +1,9 @@
-// Stand-in for Microsoft.Automotive.CommunicationServices (GPRS): Establish ends in the status the console's
-// "gprs <ConnectionStatus>" chose (default Connected); traffic then goes through the host's own network.
+// Stand-in for Microsoft.Automotive.CommunicationServices: GPRS (Establish ends in the status the console's
+// "gprs <ConnectionStatus>" chose, default Connected; traffic then goes through the host's own network) and SMS accounts
+// with interception rules ("sms <from> <text...>" goes to every started account whose rule matches; Send prints "sms-out <to>: <text>").
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Microsoft.Automotive.CommunicationServices
 {
@@ -52,6 +54,8 @@ namespace Microsoft.Automotive.CommunicationServices
 
         public void Release() { Change(ConnectionStatus.Released); }
 
+        public void Release(bool force) { Release(); }
+
         public void Dispose() { if (Status == ConnectionStatus.Connected) Release(); }
 
         void Change(ConnectionStatus status)
@@ -66,22 +70,24 @@ namespace Microsoft.Automotive.CommunicationServices
             Host.Register("gprs", args => _outcome = (ConnectionStatus)Enum.Parse(typeof(ConnectionStatus), args[0], true));
         }
     }
-}
 
-namespace Microsoft.Automotive.CommunicationServices
-{
-    // SMS: console "sms <from> <text...>" delivers to the started accounts whose rules match; Send prints "sms-out <to>:".
-    public enum SmsProviderType { Embedded, InProcess }
-    public enum SmsRuleCondition { StartsWith, EndsWith, SubjectHeader }
-    public enum SmsRulePriority { Highest, SMSMAXINTERCEPTIONPRIORITY = Highest }
-    public enum InterceptionAction { Yes, Intercept = Yes }
+    public enum SmsProviderType { EmbeddedPhone, Embedded, InProcess, SignalSimulator }
+
+    [Flags]
+    public enum SmsRuleCondition { StandardCondition = 1, CompletePartCondition = 2, StartsWith = 4, EndsWith = 8, Anywhere = 16, SubjectHeader = 32 }
+
+    public enum SmsRulePriority { Normal, High, Highest, EventTrigger, SMSMAXINTERCEPTIONPRIORITY }
+
+    public enum InterceptionAction { Yes, Consume, Intercept, Hide, Result }
+
+    public enum SmsAddressType { Unknown, International, National }
 
     public class SmsMessage
     {
-        public string Message { get; set; }
-        public DateTime ReceiveTime { get; set; }
-        public string SourceAddress { get; set; }
-        public string SourceAddressType { get; set; }
+        public string Message { get; internal set; }
+        public string SourceAddress { get; internal set; }
+        public SmsAddressType SourceAddressType { get; internal set; }
+        public DateTime ReceiveTime { get; internal set; }
     }
 
     public class MessageReceivedEventArgs : EventArgs
@@ -94,26 +100,34 @@ namespace Microsoft.Automotive.CommunicationServices
 
     public class SmsRule
     {
-        public SmsRule(string text, SmsRuleCondition condition) { Text = text; Condition = condition; }
-        public string Text { get; private set; }
-        public SmsRuleCondition Condition { get; private set; }
-        public bool CaseSensitive { get; set; }
-        public SmsRulePriority Priority { get; set; }
-        public InterceptionAction Intercept { get; set; }
-        public event MessageReceivedEventHandler Notify;
+        readonly string _text;
+        readonly SmsRuleCondition _condition;
 
-        internal bool Matches(string text)
+        public SmsRule(string text, SmsRuleCondition condition)
         {
-            StringComparison c = CaseSensitive ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
-            if (Condition == SmsRuleCondition.EndsWith) return text.EndsWith(Text, c);
-            if (Condition == SmsRuleCondition.SubjectHeader) return text.Split(' ')[0].Equals(Text, c);
-            return text.StartsWith(Text, c);
+            _text = text;
+            _condition = condition;
+            CaseSensitive = true;
         }
 
-        internal void Raise(SmsMessage m)
+        public SmsRulePriority Priority { get; set; }
+        public InterceptionAction Intercept { get; set; }
+        public bool CaseSensitive { get; set; }
+        public event MessageReceivedEventHandler Notify;
+
+        /// <summary>Anywhere: contained; EndsWith: at the end; any other condition: at the start of the text.</summary>
+        internal bool Matches(string text)
+        {
+            StringComparison cmp = CaseSensitive ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
+            if ((_condition & SmsRuleCondition.Anywhere) != 0) return text.IndexOf(_text, cmp) >= 0;
+            if ((_condition & SmsRuleCondition.EndsWith) != 0) return text.EndsWith(_text, cmp);
+            return text.StartsWith(_text, cmp);
+        }
+
+        internal void Raise(SmsMessage message)
         {
             MessageReceivedEventHandler h = Notify;
-            if (h != null) h(this, new MessageReceivedEventArgs(m));
+            if (h != null) h(this, new MessageReceivedEventArgs(message));
         }
     }
 
@@ -122,27 +136,39 @@ namespace Microsoft.Automotive.CommunicationServices
         static readonly List<SmsAccount> _started = new List<SmsAccount>();
         readonly List<SmsRule> _rules = new List<SmsRule>();
 
-        public SmsAccount(SmsProviderType provider) { }
-
-        public void AddRule(SmsRule rule) { _rules.Add(rule); }
-
-        public void Start() { lock (_started) _started.Add(this); }
-
-        public void Send(string number, string text) { Host.Print("sms-out " + number + ":", text); }
-
         internal static void RegisterCommands()
         {
-            Host.Register("sms", args => Deliver(args[0], string.Join(" ", args, 1, args.Length - 1)));
+            Host.Register("sms", delegate(string[] a) { Deliver(a[0], string.Join(" ", a, 1, a.Length - 1)); });
         }
 
+        public SmsAccount(SmsProviderType provider) { }
+
+        public static SmsProviderType DefaultProvider { get { return SmsProviderType.EmbeddedPhone; } }
+
+        public void AddRule(SmsRule rule) { lock (_rules) _rules.Add(rule); }
+
+        public void Start() { lock (_started) if (!_started.Contains(this)) _started.Add(this); }
+
+        public void Send(string destination, string text) { Host.Print("sms-out " + destination + ":", text); }
+
+        /// <summary>An incoming SMS: each started account gives it to its first matching rule, highest priority first.</summary>
         static void Deliver(string from, string text)
         {
-            SmsMessage m = new SmsMessage { Message = text, ReceiveTime = DateTime.UtcNow, SourceAddress = from, SourceAddressType = "International" };
+            SmsMessage message = new SmsMessage
+            {
+                Message = text,
+                SourceAddress = from,
+                SourceAddressType = from.StartsWith("+") ? SmsAddressType.International : SmsAddressType.National,
+                ReceiveTime = DateTime.UtcNow
+            };
             SmsAccount[] accounts;
             lock (_started) accounts = _started.ToArray();
-            foreach (SmsAccount a in accounts)
-                foreach (SmsRule r in a._rules.ToArray())
-                    if (r.Matches(text)) { r.Raise(m); break; }
+            foreach (SmsAccount account in accounts)
+            {
+                SmsRule rule;
+                lock (account._rules) rule = account._rules.OrderByDescending(r => r.Priority).FirstOrDefault(r => r.Matches(text));
+                if (rule != null) rule.Raise(message);
+            }
         }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the OTA service (OTAService.asmx): the SOAP methods DeviceManagement calls, over HTTP on 127.0.0.1:<port>, backed
+// Stand-in for the OTA service (OTAService.asmx), "Servers.exe ota=<folder>[,<port>]": the SOAP methods DeviceManagement calls, over HTTP on 127.0.0.1:<port>, backed
 // by a folder of CAB files (<App>.ARM920.CAB, a zip of the files wceload puts under \UserData\<App>\; the version offered is the
 // assembly version of its <App>.exe). Every GET serves the folder's file of the same name (the CABs, whatever folder the URL
 // names, and DeviceManagementWSLocation.txt, the server list GET_SRV fetches over HTTPS on 443). Prints "ota: ..." per request.
@@ -15,10 +15,10 @@ using OTA;
 
 namespace Servers
 {
-    public class OtaService
+    public class OtaService : IServer
     {
         const string Ns = "https://conv-rp.fenvilia.it/";
-        readonly string _folder;
+        string _folder;
         readonly HttpListener _listener = new HttpListener();
         // Per device: the applications it reported (name -> version)
         readonly Dictionary<string, Dictionary<string, string>> _devices = new Dictionary<string, Dictionary<string, string>>();
@@ -26,7 +26,21 @@ namespace Servers
         /// <summary>Each request, one line ("GetLatestVersion Sample Service_Convergence", "GET Sample.ARM920.CAB", ...).</summary>
         public event Action<string> Request;
 
-        public OtaService(string folder, int port)
+        public OtaService() { }
+
+        public OtaService(string folder, int port) { Listen(folder, port); }
+
+        public string Word { get { return "ota"; } }
+
+        /// <summary>Options: the CAB folder, then ",port" (default 8090).</summary>
+        public void Start(string options)
+        {
+            string[] o = options.Split(',');
+            Listen(o[0], o.Length > 1 ? int.Parse(o[1]) : 8090);
+            Start();
+        }
+
+        void Listen(string folder, int port)
         {
             _folder = folder;
             _listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
