@@ -52,6 +52,8 @@ public class DeviceManagementFixture : IDisposable
         Ota.Request += r => { lock (_requests) _requests.Add(r); };
         Ota.Start();
 
+        // Key on (another part's tests may have left the unit off), else the start waits 30 s
+        Microsoft.Automotive.Power.AutomotivePowerNotifications.Set(Microsoft.Automotive.Power.ExtendedAutomotivePowerState.KeyOn, Microsoft.Automotive.Power.PowerStates.On);
         App = new MainApplication();
         App.Start();
     }
@@ -103,6 +105,8 @@ public class DeviceManagementTests : IClassFixture<DeviceManagementFixture>
     readonly DeviceManagementFixture _f;
 
     public DeviceManagementTests(DeviceManagementFixture f) { _f = f; }
+
+    static readonly string Device = Microsoft.Automotive.Crypto.ServiceCredentials.UserNamePassword(null).UserName;
 
     void Sms(string text) { _f.App.Command("sms " + DeviceManagementFixture.From + " " + text); }
 
@@ -175,7 +179,7 @@ public class DeviceManagementTests : IClassFixture<DeviceManagementFixture>
     [Fact]
     public void Watcher_ReportsAVersionChange()
     {
-        Assert.True(_f.WaitForRequest("ValidateApplication 000000000000001 Watched", 90));
+        Assert.True(_f.WaitForRequest("ValidateApplication " + Device + " Watched", 90));
         Assert.Contains("Watched||1", File.ReadAllText("/DM/ListApplication.dat"));
     }
 
@@ -183,7 +187,7 @@ public class DeviceManagementTests : IClassFixture<DeviceManagementFixture>
     public void Logs_AreUploadedToTheService()
     {
         Sms("OTA GET");
-        Assert.True(_f.WaitForRequest("SetStatusNocredential 000000000000001", 60));
+        Assert.True(_f.WaitForRequest("SetStatusNocredential " + Device, 60));
     }
 
     [Fact]
@@ -192,7 +196,7 @@ public class DeviceManagementTests : IClassFixture<DeviceManagementFixture>
         Host.ClearLines();
         _f.App.Command("power KeyOff");
         Sms("OTA PAI");
-        Assert.True(DeviceManagementFixture.WaitFor(() => Host.Lines.Contains("power-set: PowerStateCoreBit KeyOn SkipMessages"), 20));
+        Assert.True(DeviceManagementFixture.WaitFor(() => Host.Lines.Contains("power-set: PowerStateCoreBit " + Microsoft.Automotive.Power.ExtendedAutomotivePowerState.KeyOn + " SkipMessages"), 20));
         _f.App.Command("power KeyOn");
     }
 
