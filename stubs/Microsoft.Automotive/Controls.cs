@@ -22,7 +22,6 @@ namespace Microsoft.Automotive.Windows
 {
     public class UIElement
     {
-<<<<<<< HEAD
         public event EventHandler GotFocus;
         public event EventHandler LostFocus;
         public event KeyEventHandler KeyDown;
@@ -52,26 +51,6 @@ namespace Microsoft.Automotive.Windows.Controls
 
     public class NonVisualPanel : FrameworkElement
     {
-=======
-        public new object this[string key]
-        {
-            get { object v; return TryGetValue(key, out v) ? v : null; }
-            set { base[key] = value; }
-        }
-
-        /// <summary>Keys come back as objects from Keys; the platform's dictionary takes them as they are.</summary>
-        public object this[object key] { get { return this[(string)key]; } set { this[(string)key] = value; } }
-
-        public void Add(object key, object value) { base.Add((string)key, value); }
-    }
-
-    public class NonVisualPanel : FrameworkElement
-    {
-        public NonVisualPanel() { Resources = new ResourceDictionary(); }
-        public ResourceDictionary Resources { get; private set; }
-
-        public object FindResource(string key) { return Resources[key]; }
->>>>>>> main
 
         internal static void RegisterCommands()
         {
@@ -80,12 +59,8 @@ namespace Microsoft.Automotive.Windows.Controls
                 Key key = (Key)Enum.Parse(typeof(Key), args[0], true);
                 if (Application.Current != null && Application.Current.RaiseHotkey(key)) return;
                 Window w = Window.Active;
-<<<<<<< HEAD
                 UIElement p = w != null ? w.Content as UIElement : null;
                 if (p != null) p.RaiseKey(key);
-=======
-                if (w != null && w.Content != null) w.Content.RaiseKey(key);
->>>>>>> main
             });
         }
     }

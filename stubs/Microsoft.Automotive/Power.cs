@@ -18,13 +18,9 @@ namespace Microsoft.Automotive.Power
     {
         Unknown = 0, None, Invalid, Off, KeyOff, KeyAcc, KeyOn, AccOff, KeyOff_AccOn, KeyOn_EngineCranking, KeyOn_EngineNotRunning,
         EngineOff_WrongKeyStatus, EfficientIdle, WaitSuspend, WaitOn, SuspendingConvenience, SuspendingNow, KeepAlive,
-<<<<<<< HEAD
-        StandByHeart, ShutDown, S, S4, ReadyToExit, LogisticsMode, BlindBoot, IpodPlaybackReady
-=======
-        StandByHeart, ShutDown, S, ReadyToExit, LogisticsMode, BlindBoot,
+        StandByHeart, ShutDown, S, S4, ReadyToExit, LogisticsMode, BlindBoot,
         /// <summary>017's platform version names the key-on state so (PowerButton.IsKeyOn).</summary>
         IpodPlaybackReady = KeyOn
->>>>>>> main
     }
 
     public enum PowerStateOption { None = 0, Force, Reset, SkipMessages, PowerOption, PowerOption0, LastFullReactivationReasonChargerActive }

@@ -50,18 +50,7 @@ namespace Microsoft.Automotive.Windows
         public Window MainWindow { get; set; }
 
         /// <summary>The folder of the program, with the trailing separator the callers append file names to.</summary>
-<<<<<<< HEAD
-        public string StartingDirectory
-        {
-            get
-            {
-                string dir = AppDomain.CurrentDomain.BaseDirectory;
-                return dir.EndsWith(Path.DirectorySeparatorChar.ToString()) ? dir : dir + Path.DirectorySeparatorChar;
-            }
-        }
-=======
         public string StartingDirectory { get { return AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar; } }
->>>>>>> main
 
         public bool IsDisplayIdle { get { return true; } }
 
@@ -137,20 +126,6 @@ namespace Microsoft.Automotive.Windows
         {
             CultureChangedEventHandler h = UICultureChanged;
             if (h != null) h(this, new CultureChangedEventArgs(culture));
-        }
-    }
-
-    /// <summary>What a window shows; it gets the keys while its window is active.</summary>
-    public class FrameworkElement
-    {
-        public event KeyEventHandler KeyDown;
-        public event KeyEventHandler KeyUp;
-
-        internal void RaiseKey(Key key)
-        {
-            KeyEventHandler down = KeyDown, up = KeyUp;
-            if (down != null) down(this, new KeyEventArgs(key));
-            if (up != null) up(this, new KeyEventArgs(key));
         }
     }
 
