@@ -143,6 +143,8 @@ namespace POTRApp
                 a = Activation.Instance;
                 a.ApplicationDeactivated -= OnApplicationDeactivated;    // Unregister in the case we're already registered
                 a.ApplicationDeactivated += OnApplicationDeactivated;
+                a.ApplicationActivated -= OnApplicationActivated;
+                a.ApplicationActivated += OnApplicationActivated;
 
                 udt = C3DateTime.Instance;
                 udt.ValidUTCTimeAvailable -= OnValidUTCTimeReceived;    // Unregister in the case we're already registered

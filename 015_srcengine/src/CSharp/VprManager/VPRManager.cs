@@ -1468,7 +1468,7 @@ namespace POTRApp
                 // No other way to provide an engine off (with time) CAN was not resupplied
 
                 LogManager.WriteLine("[VprManager::GenericVPRTriggerHandler] Engine Off Trigger. Forcing Engine Off");
-                _vprCoord.SetVPR("EngineStatusVpr", EngineStatusVpr.hEngineStatus.ENGOFF.ToString());
+                _vprCoord.SetVPR("EngineStatus", ((int)EngineStatusVpr.hEngineStatus.ENGOFF).ToString());
             }
 
             string VPR = GetVPRData(TID);
@@ -1931,7 +1931,7 @@ namespace POTRApp
                     fs.Close();
                 }
                 _LastEngineOnOffTrigger = engStatus.EngOnOffTriggerId;
-                _vprCoord.GetVPR("MaxSpeed").Value = engStatus.BestOdometer.ToString();
+                _vprCoord.GetVPR("TotalVehicleDistance").Value = engStatus.BestOdometer.ToString();
             }
             catch
             {

@@ -160,6 +160,10 @@ namespace Fenvilia.Convergence.VehiclePerformanceRecord
                         VprEngine vpr = GetVPR(s);
                         if (vpr != null)
                             vpr.Reset();
+                        List<VprEngine> set;
+                        if (_vprSets.TryGetValue(s, out set))
+                            foreach (VprEngine v in set)
+                                v.Reset();
                     }
                 }
             }

@@ -101,25 +101,25 @@ namespace POTRApp
                             {
                                 // SPN
                                 case 0:
-                                    this.DTC = UInt32.Parse(reader.Value, NumberStyles.AllowHexSpecifier);
+                                    this.DTC = UInt32.Parse(reader.Value.Replace("0x", ""), NumberStyles.AllowHexSpecifier);
                                     foundElement = true;
                                     break;
 
                                 // FMI
                                 case 1:
-                                    this.FMI = Byte.Parse(reader.Value, NumberStyles.AllowHexSpecifier);
+                                    this.FMI = Byte.Parse(reader.Value.Replace("0x", ""), NumberStyles.AllowHexSpecifier);
                                     foundElement = true;
                                     break;
 
                                 // OC
                                 case 2:
-                                    this.OC = Byte.Parse(reader.Value, NumberStyles.AllowHexSpecifier);
+                                    this.OC = Byte.Parse(reader.Value.Replace("0x", ""), NumberStyles.AllowHexSpecifier);
                                     foundElement = true;
                                     break;
 
                                 // CM  
                                 case 3:
-                                    this.CM = Byte.Parse(reader.Value, NumberStyles.AllowHexSpecifier);
+                                    this.CM = Byte.Parse(reader.Value.Replace("0x", ""), NumberStyles.AllowHexSpecifier);
                                     foundElement = true;
                                     break;
 

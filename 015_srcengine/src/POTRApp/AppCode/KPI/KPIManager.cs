@@ -1285,14 +1285,14 @@ namespace POTRApp
                         switch (value)
                         {
                             case StateSet.STARTDAY:
-                                TriggerStartDay(_currentState, prevState);
+                                TriggerStartDay(prevState, _currentState);
                                 TriggerTotal();
                                 TriggerLevel();
                                 _preemptivelyBufferedKPIData.Clear();
                                 break;
 
                             case StateSet.STARTTRIP:
-                                TriggerStartTrip(_currentState, prevState);
+                                TriggerStartTrip(prevState, _currentState);
                                 _mustResetLevel = false;
                                 TriggerFill();
                                 TriggerDrain();
@@ -1308,7 +1308,7 @@ namespace POTRApp
                                 break;
 
                             case StateSet.SWITCH:
-                                TriggerSwitch(_currentState, prevState);
+                                TriggerSwitch(prevState, _currentState);
                                 break;
 
                             case StateSet.ENDTRIP:
@@ -1327,7 +1327,7 @@ namespace POTRApp
                                 {
                                     LogManager.WriteLine("[KPIManager::CurrentState] Exception on FuelLevelAtEndTrip calculation");
                                 }
-                                TriggerEndTrip(_currentState, prevState);
+                                TriggerEndTrip(prevState, _currentState);
                                 TriggerTotal();
                                 TriggerLevel();
                                 _preemptivelyBufferedKPIData.Clear();
@@ -1619,7 +1619,6 @@ namespace POTRApp
                         if (ArePendingKPIPresent() && C3DateTime.Instance.DateTimeSource < hDateTimeSource.UP_SECONDS)
                         {
                             LogManager.WriteLine("[KPIManager::ProcessQueueThread] Move to next state delayed due to time unavailability!");
-                            return;
                         }
                         if (!ArePendingKPIPresent() && CurrentState == StateSet.SWITCH)
                         {
@@ -1630,7 +1629,7 @@ namespace POTRApp
                     }
 
                     StateSet nextState = StateSet.UNKNOWN;
-                    while ((nextState = GetNextState()) != StateSet.UNKNOWN)
+                    while (C3DateTime.Instance.DateTimeSource >= hDateTimeSource.UP_SECONDS && (nextState = GetNextState()) != StateSet.UNKNOWN)
                     {
                         PendingKPIs.Instance.PrintPendingKPIs();
                         bool bMustRemoveState = false;
