@@ -9,7 +9,7 @@ namespace Microsoft.Automotive.CommunicationServices
 {
     public enum ConnectionStatus
     {
-        Unknown = 0, Connected, Connecting, Disconnected, Offline, Active, Compatible, AccessDeniedByPolicy, AgreementAlteredByUser,
+        Unknown = 0, Connected, Active = Connected, Connecting, Disconnected, Offline, Compatible, AccessDeniedByPolicy, AgreementAlteredByUser,
         AuthenticationCancelled, AuthenticationFailed, Connection, ConnectionCanceled, ConnectionDisabled, ConnectionFailed,
         ConnectionLinkFailed, CouldNotSelectCoverage, DestinationAddressUnavailable, DialUpFailed, Disabled, Established,
         Establishing, EvdoCallFailed, ExclusiveConflict, GprsCallFailed, HighPriorityBlocksSent, HighSpeedCallFailed,

@@ -1,6 +1,7 @@
-// Stand-in for the Convergence Center (CC): receives the units' FCCP HTTP POSTs on 127.0.0.1 (default port 8089,
-// "cc=<port>"), prints each request's headers and body, answers "X-Status: 200 OK"; a request for X-DstApp "get_time"
-// is answered with the current UTC time (dd/MM/yyyy HH:mm:ss) in the body.
+// Stand-in for the Convergence Center (CC): receives the units' FCCP HTTP POSTs on 127.0.0.1 (default port 80, where
+// controlcenter.example points; "cc=<port>" for another), prints each request's headers and body, answers "X-Status: 200 OK"; a request for X-DstApp "get_time"
+// is answered with the current UTC time (dd/MM/yyyy HH:mm:ss) in the body; a CONFIG GET request with the file
+// CONFIG.xml of the CC's folder ("cc=<port>,<folder>", or ConvergenceCenter.Folder in-process), if there is one.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -13,7 +14,11 @@ namespace Servers
 {
     public class ConvergenceCenter : IServer
     {
-        public const int DefaultPort = 8089;
+        public const int DefaultPort = 80;
+        static ConvergenceCenter _running;
+
+        /// <summary>The folder of the files the CC answers with (CONFIG.xml).</summary>
+        public static string Folder;
         static readonly List<string> _requests = new List<string>();
         HttpListener _listener;
 
@@ -24,9 +29,12 @@ namespace Servers
 
         public void Start(string options)
         {
-            int port = string.IsNullOrEmpty(options) ? DefaultPort : int.Parse(options);
+            string[] o = (options ?? "").Split(',');
+            int port = o[0].Length == 0 ? DefaultPort : int.Parse(o[0]);
+            if (o.Length > 1) Folder = o[1];
             _listener = new HttpListener();
             _listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            _listener.Prefixes.Add("http://controlcenter.example:" + port + "/");
             _listener.Start();
             Console.WriteLine("cc: listening on http://127.0.0.1:" + port + "/");
             Thread t = new Thread(Serve);
@@ -34,7 +42,17 @@ namespace Servers
             t.Start();
         }
 
-        public void Stop() { _listener.Stop(); }
+        /// <summary>Starts the CC on its default port once per process (for in-process use, e.g. tests).</summary>
+        public static void EnsureRunning()
+        {
+            lock (_requests)
+            {
+                if (_running != null) return;
+                ConvergenceCenter cc = new ConvergenceCenter();
+                cc.Start(null);
+                _running = cc;
+            }
+        }
 
         void Serve()
         {
@@ -62,6 +80,8 @@ namespace Servers
 
             string answer = request.Headers["X-DstApp"] == "get_time"
                 ? DateTime.UtcNow.ToString("dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture) : "";
+            string config = Folder == null ? null : Path.Combine(Folder, "CONFIG.xml");
+            if (body.Contains("<CONFIG cmd=\"GET\"") && File.Exists(config)) answer = File.ReadAllText(config);
             byte[] bytes = Encoding.ASCII.GetBytes(answer);
             HttpListenerResponse response = context.Response;
             response.StatusCode = 200;
