@@ -14,18 +14,15 @@ namespace Tests
     [Collection("POTR")]
     public class PotrDataTests
     {
-        const string Config = "<FCCP ver=\"2.0\"><CONFIG cmd=\"PUT\"><Param name=\"WebRequestEvent\">1</Param>"
+        // The fixture's configuration (config.xml, answered by the CC) and the thresholds and triggers these jobs use.
+        const string Config = "<FCCP ver=\"2.0\"><CONFIG><Param name=\"WebRequestEvent\">1</Param><Param name=\"StartTripSpeed\">10</Param>"
             + "<Param name=\"VPRTriggerEngineOn\">1</Param><Param name=\"OverSpeedingThreshold\">85</Param></CONFIG></FCCP>";
         readonly PotrFixture _potr;
-        static readonly string CcFolder = Path.Combine(Path.GetTempPath(), "PotrDataTests_cc");
 
         public PotrDataTests(PotrFixture potr)
         {
             _potr = potr;
-            Directory.CreateDirectory(CcFolder);
-            File.WriteAllText(Path.Combine(CcFolder, "CONFIG.xml"), Config);
-            ConvergenceCenter.Folder = CcFolder;
-            ConvergenceCenter.EnsureRunning();
+            File.WriteAllText("config.xml", Config);
         }
 
         /// <summary>A CC SMS: ONEWAY mode, time stamp, version, check, body.</summary>

@@ -117,13 +117,15 @@ namespace Microsoft.Automotive.Shell
     public class MainMenu : Menu
     {
         static readonly MainMenu _current = new MainMenu();
-        public static MainMenu Current { get { return _current; } }
+
+        /// <summary>The shell's menu of the running program (each program is a process of its own on the unit).</summary>
+        public static MainMenu Current { get { Microsoft.Automotive.Windows.Application app = Microsoft.Automotive.Windows.Application.Current; return app != null ? app.Menu : _current; } }
 
         internal static void RegisterCommands()
         {
             Action<string[], bool> click = (args, voice) =>
             {
-                MenuItem item = _current.FindItem(int.Parse(args[0]));
+                MenuItem item = Current.FindItem(int.Parse(args[0]));
                 if (item != null) item.RaiseClick(voice);
             };
             Host.Register("menu", args => click(args, false));
@@ -164,7 +166,7 @@ namespace Microsoft.Automotive.Windows.Serialization
                         panel.Resources[key] = m;
                         break;
                     case "Announcer":
-                        panel.Resources[key] = new Announcer(e.InnerText);
+                        panel.Resources[key] = new Announcer(e.InnerText) { Question = true };
                         break;
                     case "Grammar":
                         Grammar g = new Grammar();

@@ -22,6 +22,8 @@ namespace Microsoft.Automotive.Speech
         public Announcer() { }
         public Announcer(string text) { Text = text; }
         public string Text { get; set; }
+        /// <summary>A question of a speech panel: a dialog enqueuing it to wait holds until the answer is recognised.</summary>
+        internal bool Question { get; set; }
         public event SpeechInteractionEndedEventHandler Ended;
 
         internal void Speak()
@@ -89,7 +91,7 @@ namespace Microsoft.Automotive.Speech
             {
                 if (_ended) return;
                 items[i].Key.Speak();
-                if (items[i].Value)
+                if (items[i].Value && items[i].Key.Question)
                 {
                     int next = i + 1;
                     _resume = delegate { Run(items, next); };

@@ -1,7 +1,7 @@
 // Stand-in for the Convergence Center (CC): receives the units' FCCP HTTP POSTs on 127.0.0.1 (default port 80, where
-// controlcenter.example points; "cc=<port>" for another), prints each request's headers and body, answers "X-Status: 200 OK"; a request for X-DstApp "get_time"
-// is answered with the current UTC time (dd/MM/yyyy HH:mm:ss) in the body; a CONFIG GET request with the file
-// CONFIG.xml of the CC's folder ("cc=<port>,<folder>", or ConvergenceCenter.Folder in-process), if there is one.
+// controlcenter.example points; "cc=<port>[,<folder>]"), prints each request's headers and body, answers "X-Status: 200 OK";
+// a request for X-DstApp "get_time" is answered with the current UTC time (dd/MM/yyyy HH:mm:ss) in the body, a configuration
+// request (<CONFIG cmd="GET") with the file config.xml of the folder (default: the current directory) when it is there.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -16,9 +16,7 @@ namespace Servers
     {
         public const int DefaultPort = 80;
         static ConvergenceCenter _running;
-
-        /// <summary>The folder of the files the CC answers with (CONFIG.xml).</summary>
-        public static string Folder;
+        static string _folder = ".";
         static readonly List<string> _requests = new List<string>();
         HttpListener _listener;
 
@@ -29,12 +27,12 @@ namespace Servers
 
         public void Start(string options)
         {
-            string[] o = (options ?? "").Split(',');
-            int port = o[0].Length == 0 ? DefaultPort : int.Parse(o[0]);
-            if (o.Length > 1) Folder = o[1];
+            string[] parts = (options ?? "").Split(new[] { ',' }, 2);
+            int port = parts[0].Length == 0 ? DefaultPort : int.Parse(parts[0]);
+            if (parts.Length > 1) _folder = parts[1];
             _listener = new HttpListener();
             _listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
-            _listener.Prefixes.Add("http://controlcenter.example:" + port + "/");
+            _listener.Prefixes.Add("http://controlcenter.example:" + port + "/"); // the request's Host when called by that name
             _listener.Start();
             Console.WriteLine("cc: listening on http://127.0.0.1:" + port + "/");
             Thread t = new Thread(Serve);
@@ -78,10 +76,10 @@ namespace Servers
             lock (_requests) _requests.Add(text.ToString());
             Console.WriteLine("cc: " + text.ToString().Replace("\n", "\ncc: "));
 
+            string config = Path.Combine(_folder, "config.xml");
             string answer = request.Headers["X-DstApp"] == "get_time"
-                ? DateTime.UtcNow.ToString("dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture) : "";
-            string config = Folder == null ? null : Path.Combine(Folder, "CONFIG.xml");
-            if (body.Contains("<CONFIG cmd=\"GET\"") && File.Exists(config)) answer = File.ReadAllText(config);
+                ? DateTime.UtcNow.ToString("dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture)
+                : body.Contains("<CONFIG cmd=\"GET\"") && File.Exists(config) ? File.ReadAllText(config) : "";
             byte[] bytes = Encoding.ASCII.GetBytes(answer);
             HttpListenerResponse response = context.Response;
             response.StatusCode = 200;
