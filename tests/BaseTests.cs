@@ -497,8 +497,8 @@ namespace BaseTests
             try
             {
                 LogManager.Initialize("POTR", "sub", App);
-                Assert.True(LogManager.HandleDebugMessage(App + " LOG ON 127.0.0.1 user pw"));
-                Assert.Equal("1\n127.0.0.1\nuser\npw\n", File.ReadAllText("/" + App + "/LogManager.txt").Replace("\r", ""));
+                Assert.True(LogManager.HandleDebugMessage(App + " LOG ON 127.0.0.1 potrlog potrlog"));
+                Assert.Equal("1\n127.0.0.1\npotrlog\npotrlog\n", File.ReadAllText("/" + App + "/LogManager.txt").Replace("\r", ""));
                 string line = new string('x', 100);
                 for (int i = 0; i < 2600; i++) LogManager.WriteLine("line " + i + " " + line);
                 string rotated = "/" + App + "Log/" + App + "Log_000001.txt";
@@ -513,6 +513,9 @@ namespace BaseTests
             finally
             {
                 LogManager.HandleDebugMessage("LOG OFF");
+                // the rotated file goes to the FTP server (P18) on a thread of its own: let it end before cleaning up
+                for (int i = 0; i < 200 && LogManager.IsSending; i++) System.Threading.Thread.Sleep(100);
+                if (Directory.Exists("/home/potrlog/" + App + "Log")) Directory.Delete("/home/potrlog/" + App + "Log", true);
                 Directory.Delete("/" + App, true);
                 Directory.Delete("/" + App + "Log", true);
             }

@@ -35,7 +35,7 @@ namespace Fenvilia.Convergence.Logging
 		{
 			string NameFile = "";
 
-			Uri requestURI = new Uri("http:\\\\www.google.com");
+			Uri requestURI = new Uri("http://www.google.com");
 			HttpWebRequest request = null;
 
 			request = (HttpWebRequest)HttpWebRequest.Create(requestURI);
