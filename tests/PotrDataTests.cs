@@ -203,6 +203,7 @@ namespace Tests
             finally
             {
                 _potr.App.Command("sms +390001 POTR LOG OFF");
+                PotrFixture.WaitFor(() => !Fenvilia.Convergence.Logging.LogManager.IsSending, 20000);
                 File.Delete(@"\POTR\LogManager.txt");
                 foreach (string f in Directory.GetFiles("/POTRLog").Except(before)) File.Delete(f);
                 if (Directory.Exists("/home/potrlog/POTRLog")) Directory.Delete("/home/potrlog/POTRLog", true);
