@@ -4,25 +4,30 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using System.Xml;
 using BRARITIA.Utils;
 using BRARITIA.Utils.ICP;
 using Microsoft.Automotive;
 using Microsoft.Automotive.InterprocessCommunication;
 using Microsoft.Automotive.Shell;
 using Microsoft.Automotive.Windows;
+using Fenvilia.Convergence.VehiclePerformanceRecord;
 using Microsoft.Win32;
 using ShellPowerButton;
 using Xunit;
 
 namespace Tests
 {
-    /// <summary>One SPB for the class: an active application "SpbTestApp" in the registry with its panels in /UserData.</summary>
+    /// <summary>One SPB for the class: an active application "SpbTestApp" in the registry with its panels in /UserData,
+    /// its parameters file set to a 4-s keep-alive at key off (KEYOFFTIMEOUT, shipped as 60).</summary>
     public sealed class SpbFixture : IDisposable
     {
         public const string AppKey = @"Software\Fenvilia\SpbTestApp";
         static readonly string[] Panels = { "en-US.PotrMainMenuPB.xml", "en-US.PotrServicesMenuPB.xml" };
         public readonly Application App;
         public DateTime LastPress = DateTime.MinValue;
+        readonly string _config = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ShellPowerButton.config");
+        readonly string _shipped;
 
         public SpbFixture()
         {
@@ -33,6 +38,11 @@ namespace Tests
                 k.SetValue("ServicesMenuPB", "PotrServicesMenuPB.xml");
                 k.SetValue("ServicesMenuPBActive", "HMI_083_VehicleData;");
             }
+            _shipped = File.ReadAllText(_config);
+            XmlDocument parameters = new XmlDocument();
+            parameters.LoadXml(_shipped);
+            parameters.SelectSingleNode("//param[@name='KEYOFFTIMEOUT']").InnerText = "4";
+            parameters.Save(_config);
             Directory.CreateDirectory("/UserData");
             foreach (string p in Panels) File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "UserData", p), "/UserData/" + p, true);
             App = new MainApplication();
@@ -42,6 +52,7 @@ namespace Tests
         public void Dispose()
         {
             App.Stop();
+            File.WriteAllText(_config, _shipped);
             Registry.LocalMachine.DeleteSubKeyTree(AppKey);
             foreach (string p in Panels) File.Delete("/UserData/" + p);
             File.Delete("/SPB/LogManager.txt");
@@ -171,7 +182,7 @@ namespace Tests
                 Assert.True(WaitFor(() => LinesFrom(mark).Contains("speech: Speech recognition asleep")));
                 Assert.Equal(new[] { "display: No services", "display: No services", "display: No services", "display: No services",
                     "display: Vodafone", "display: SIM: OK", "display: SIG:XXXX", "display: SIG:XXXX", "speech: Speech recognition asleep" }, LinesFrom(mark));
-                Assert.Null(Window.Active);
+                Assert.True(WaitFor(() => Window.Active == null), "hidden when the announcement ends");
             }
             finally
             {
@@ -205,6 +216,26 @@ namespace Tests
                     Cmd("key TEL");
                     Assert.DoesNotContain(LinesFrom(mark), l => l.StartsWith("display:"));
                 }
+            }
+            finally { Cmd("power KeyOn"); }
+        }
+
+        /// <summary>S4: a second press while awake is ignored; the keep-alive end drops the active load and the next press wakes the unit again.</summary>
+        [Fact]
+        public void S4_KeepAliveEndPutsTheUnitBackToSleep()
+        {
+            KeyOff();
+            try
+            {
+                Assert.True(PressPowerButton());
+                Assert.True(SignalAbstraction.Instance.ActiveLoad);
+                int mark = Host.Lines.Length;
+                Cmd("gpio 0 1");
+                Thread.Sleep(600);
+                Cmd("gpio 0 0");
+                Assert.DoesNotContain(LinesFrom(mark), l => l.StartsWith("power-set:"));
+                Assert.True(WaitFor(() => !SignalAbstraction.Instance.ActiveLoad, 5000), "keep-alive end");
+                Assert.True(PressPowerButton());
             }
             finally { Cmd("power KeyOn"); }
         }
