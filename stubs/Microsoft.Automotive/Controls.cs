@@ -27,11 +27,14 @@ namespace Microsoft.Automotive.Windows
         public event KeyEventHandler KeyDown;
         public event KeyEventHandler KeyUp;
 
-        internal void RaiseKey(Key key)
+        /// <summary>KeyDown, then KeyUp at once or, for a key held down, that many ms later on the UI loop.</summary>
+        internal void RaiseKey(Key key, int heldMs)
         {
-            KeyEventHandler down = KeyDown, up = KeyUp;
+            KeyEventHandler down = KeyDown;
             if (down != null) down(this, new KeyEventArgs(key));
-            if (up != null) up(this, new KeyEventArgs(key));
+            System.Action up = delegate { KeyEventHandler h = KeyUp; if (h != null) h(this, new KeyEventArgs(key)); };
+            if (heldMs <= 0) up();
+            else new System.Threading.Thread(delegate () { System.Threading.Thread.Sleep(heldMs); Host.Post(up); }) { IsBackground = true }.Start();
         }
     }
 
@@ -60,7 +63,7 @@ namespace Microsoft.Automotive.Windows.Controls
                 if (Application.Current != null && Application.Current.RaiseHotkey(key)) return;
                 Window w = Window.Active;
                 UIElement p = w != null ? w.Content as UIElement : null;
-                if (p != null) p.RaiseKey(key);
+                if (p != null) p.RaiseKey(key, args.Length > 1 ? int.Parse(args[1]) : 0);
             });
         }
     }

@@ -172,6 +172,8 @@ namespace POTRApp
         {
             Gram.Recognition -= new EventHandler(DriverIDDigit_Recognition);
             Gram.Active = false;
+            // the digit dialog is over: its end must not ask for a digit again
+            _DriverIDdialog.Ended -= new SpeechDialogEndedEventHandler(this.DriverIDdialog_Ended);
             PronunciaIDeChiedeConferma();
         }
     }

@@ -25,6 +25,13 @@ namespace POTRApp
             if (DriverDistractionCheck())
                 return;
 
+            // Released before the long-press time: a short press
+            if (_LongPressureKeyTimer != null && _LongPressureKeyTimer.IsEnabled)
+            {
+                _LongPressureKeyTimer.Stop();
+                _LongPressureKeyTimer.Tick -= _LongPressureKeyTimer_Tick;
+            }
+
             // A key stops the voice dialog: the menu goes on by keys
             if (_bVoiceActivated && _MessagesDialog != null)
             {
