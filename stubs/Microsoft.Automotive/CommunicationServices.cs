@@ -11,14 +11,14 @@ namespace Microsoft.Automotive.CommunicationServices
     {
         Unknown = 0, Connected, Connecting, Disconnected, Offline, Compatible, AccessDeniedByPolicy, AgreementAlteredByUser,
         AuthenticationCancelled, AuthenticationFailed, Connection, ConnectionCanceled, ConnectionDisabled, ConnectionFailed,
-        ConnectionLinkFailed, CouldNotSelectCoverage, DestinationAddressUnavailable, DialUpFailed, Disabled, Established,
+        ConnectionLinkFailed, CouldNotSelectCoverage, DestinationAddressUnavailable, DialUpFailed, Disabled,
         Establishing, EvdoCallFailed, ExclusiveConflict, GprsCallFailed, HighPriorityBlocksSent, HighSpeedCallFailed,
         Link16CallFailed, LowPriorityBlocksSent, MediumPriorityBlocksSent, NetworkSearch, NoPathToDestination, NoResources,
         NotConfigured, PendingAvailability, PendingConnection, PendingConnectionAttempt, PendingDisconnection,
         PendingEstablishment, PendingRelease, PhoneOff, Released, Releasing, RoamingRestricted, SatelliteCallFailed,
         SmsCallFailed, Suspended, UnableToConnect, Unconfigured, UserAborted, WaitingConnection, WaitingForConnection,
         WaitingForNetwork, WaitingForPath, WaitingForPhone, WimaxCallFailed,
-        Active = Connected
+        Active = Connected, Established = Connected
     }
 
     public enum ConnectionPriority { BestEffort, Normal, High, UpgradeAlways }

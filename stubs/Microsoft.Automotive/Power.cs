@@ -51,6 +51,9 @@ namespace Microsoft.Automotive.Power
         public PowerNotificationTypes Message { get; private set; }
         public PowerStates PowerState { get; private set; }
         public ExtendedAutomotivePowerState ExtendedPowerState { get; private set; }
+        // Battery figures of the power-info notification (printed by 018); a unit on its supply reports none
+        public int ACLineStatus, BackupBatteryStatus, BackupBatteryFullLifetime, BackupBatteryLifePercent, BackupBatteryLifetime,
+            BatteryStatus, BatteryFullLifetime, BatteryLifePercent, BatteryLifetime;
     }
 
     public delegate void AutomotivePowerNotificationsEventHandler(object sender, AutomotivePowerNotificationEventArgs e);

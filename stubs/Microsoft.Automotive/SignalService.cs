@@ -170,6 +170,12 @@ namespace Microsoft.Automotive.VehicleNetworking.SignalService
             }
         }
 
+        public void Dispose()
+        {
+            lock (_open) _open.Remove(this);
+            EndSignalChangeProcessing();
+        }
+
         public void EndSignalChangeProcessing()
         {
             lock (_queue) { _processing = false; Monitor.PulseAll(_queue); }

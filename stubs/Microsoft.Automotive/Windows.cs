@@ -183,6 +183,8 @@ namespace Microsoft.Automotive.Threading
 
         public event EventHandler Tick;
 
+        public bool Enabled { get { return IsEnabled; } set { IsEnabled = value; } }
+
         public bool IsEnabled
         {
             get { return _enabled; }

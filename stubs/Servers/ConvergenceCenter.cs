@@ -35,9 +35,7 @@ namespace Servers
             _listener.Prefixes.Add("http://controlcenter.example:" + port + "/"); // the request's Host when called by that name
             _listener.Start();
             Console.WriteLine("cc: listening on http://127.0.0.1:" + port + "/");
-            Thread t = new Thread(Serve);
-            t.IsBackground = true;
-            t.Start();
+            Program.Serve(_listener, "cc", Answer);
         }
 
         /// <summary>Starts the CC on its default port once per process (for in-process use, e.g. tests).</summary>
@@ -49,19 +47,6 @@ namespace Servers
                 ConvergenceCenter cc = new ConvergenceCenter();
                 cc.Start(null);
                 _running = cc;
-            }
-        }
-
-        void Serve()
-        {
-            while (_listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = _listener.GetContext(); }
-                catch (HttpListenerException) { return; }
-                catch (ObjectDisposedException) { return; }
-                try { Answer(context); }
-                catch (Exception ex) { Console.WriteLine("cc: error: " + ex.Message); }
             }
         }
 

@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using System.Threading;
 
 namespace Servers
@@ -18,6 +19,25 @@ namespace Servers
 
     public static class Program
     {
+        /// <summary>Answers the listener's requests on a background thread until it stops; errors are printed under the server's word.</summary>
+        public static void Serve(HttpListener listener, string word, Action<HttpListenerContext> answer)
+        {
+            Thread t = new Thread(delegate ()
+            {
+                while (listener.IsListening)
+                {
+                    HttpListenerContext context;
+                    try { context = listener.GetContext(); }
+                    catch (HttpListenerException) { return; }
+                    catch (ObjectDisposedException) { return; }
+                    try { answer(context); }
+                    catch (Exception ex) { Console.WriteLine(word + ": error: " + ex.Message); }
+                }
+            });
+            t.IsBackground = true;
+            t.Start();
+        }
+
         public static int Main(string[] args)
         {
             Dictionary<string, IServer> servers = typeof(Program).Assembly.GetTypes()

@@ -4,9 +4,6 @@ using System.Text;
 using Microsoft.Automotive.Windows;
 using Microsoft.Automotive.VehicleNetworking.SignalService;
 using Microsoft.Automotive.Threading;
-using Microsoft.Automotive.VehicleNetworking.SignalRecords;
-using Microsoft.Automotive.VehicleNetworking.SignalRecords.Records;
-using Microsoft.Automotive.VehicleNetworking.SignalRecords.RecordKinds;
 using Fenvilia.DTCO;
 using Fenvilia.DataCenter;
 using System.Xml.Serialization;
@@ -22,6 +19,8 @@ using Microsoft.Automotive.Power;
 using Microsoft.Automotive.CommunicationServices;
 using Fenvilia.Convergence.ActivationManager;
 using Microsoft.Automotive.VehicleNetworking.SignalService.ConvergenceMaps;
+using Map11BIT = Microsoft.Automotive.VehicleNetworking.SignalService.ConvergenceMaps.Map11BIT;
+using Map29BIT = Microsoft.Automotive.VehicleNetworking.SignalService.ConvergenceMaps.Map29BIT;
 
 namespace Fenvilia.TachographApplication
 {
@@ -351,7 +350,7 @@ namespace Fenvilia.TachographApplication
 
             ExtendedAutomotivePowerState psextinfo;
             string pstr;
-            PowerStates _powerState = AutomotivePowerNotifications.GetSystemPowerState(out pstr, out psextinfo);
+            _powerState = AutomotivePowerNotifications.GetSystemPowerState(out pstr, out psextinfo);
             _powerNotifications = new AutomotivePowerNotifications(5);
             _powerNotifications.Notify += new AutomotivePowerNotificationsEventHandler(OnPowerEvent);
             _powerNotifications.Start(AutomotivePowerNotifications.AllNotifications);
@@ -361,6 +360,7 @@ namespace Fenvilia.TachographApplication
 
             // Start the FSM
             Thread fsm = new Thread(new ThreadStart(this.executeStateMachine));
+            fsm.IsBackground = true;
             fsm.Start();
         }
 
@@ -1425,15 +1425,17 @@ namespace Fenvilia.TachographApplication
                                 if (this.IsKeyOn)
                                     _theTachograph.InterruptAuthentication();
                             }
-
-                            _theDataCenterClient.Disconnect();
-
-                            if (_theProtocolSession.LastMsgReceived.Command == RDTCOCmdEnum.AuthenticatedConfirm)
-                                FsmStatus.StatusValue = Status.StatusEnum.StartDownload;
                             else
                             {
-                                _theProtocolSession.ClearReason = ClearReasonCodeEnum.MonitorCommunicationLost;
-                                FsmStatus.StatusValue = Status.StatusEnum.Clearing;
+                                _theDataCenterClient.Disconnect();
+
+                                if (_theProtocolSession.LastMsgReceived.Command == RDTCOCmdEnum.AuthenticatedConfirm)
+                                    FsmStatus.StatusValue = Status.StatusEnum.StartDownload;
+                                else
+                                {
+                                    _theProtocolSession.ClearReason = ClearReasonCodeEnum.MonitorCommunicationLost;
+                                    FsmStatus.StatusValue = Status.StatusEnum.Clearing;
+                                }
                             }
                         }
                         else
@@ -1952,7 +1954,7 @@ namespace Fenvilia.TachographApplication
                 //CardDownload
                 downloadRequestList.CardDownload = (uint)((recMsg.Data[0] & 0x30) >> 4);
                 //AdditionalData
-                downloadRequestList.AdditionalData = (uint)((recMsg.Data[0] & 0x80) >> 6);
+                downloadRequestList.AdditionalData = (uint)((recMsg.Data[0] & 0x80) >> 7);
                 
                 //read activity acquisition parameters
                 SetActivitiesDrl(recMsg, downloadRequestList);
@@ -2527,7 +2529,7 @@ namespace Fenvilia.TachographApplication
         {
             _debugSmsEmbeddedAccount = new SmsAccount(SmsProviderType.SignalSimulator);
 
-            SmsRule cmdRule = new SmsRule("DBGRDTCO", SmsRuleCondition.EndsWith);
+            SmsRule cmdRule = new SmsRule("DBGRDTCO", SmsRuleCondition.StartsWith);
             cmdRule.Notify += new MessageReceivedEventHandler(dbgCommandRule_Notify);
             cmdRule.Priority = SmsRulePriority.Normal;
             cmdRule.Intercept = InterceptionAction.Result;
