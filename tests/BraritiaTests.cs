@@ -395,4 +395,130 @@ public class BraritiaTests : IDisposable
         Assert.Equal(new byte[] { 5, 1 }, two.ErrorList.Select(f => f.OC));
         Assert.Empty(got.First(d => d.ECU_ID == 0x22).ErrorList);
     }
+
+    [Fact]
+    public void C3DateTime_TimeFromTheCC_WhenAllowed()
+    {
+        C3DateTime time = Time();
+        Host.Execute("gps none");
+        time.UnlinkTickCountToGPS();
+        DateTime got = DateTime.MinValue;
+        C3DateTime.ValidUTCTimeAvailableEventHandler onTime = (s, e) => got = e.UTCTime;
+        time.ValidUTCTimeAvailable += onTime;
+        time.AllowTimeSyncWithCC = true;
+        try
+        {
+            Assert.True(time.GetSyncTimeFromCC());
+            Assert.True(WaitFor(() => got != DateTime.MinValue, 30000));
+        }
+        finally
+        {
+            time.AllowTimeSyncWithCC = false;
+            time.ValidUTCTimeAvailable -= onTime;
+        }
+        Assert.Equal(hDateTimeSource.CONV_CENTER, time.DateTimeSource);
+        Assert.InRange((DateTime.UtcNow - got).TotalSeconds, -1, 30);
+        Assert.InRange((DateTime.UtcNow - DateTime.FromFileTimeUtc(time.CurrentUTCTime)).TotalSeconds, -1, 30);
+    }
+
+    // ---- DM1: telediag (DM1Manager, DM1Data) and the assistance history (DM1Collector, DM1CollectionAndInfo) ----
+
+    [Fact]
+    public void DM1Manager_ChangedDM1_StampedSavedCopiedToUsbSentToCC_TakenBackAfterSuspend()
+    {
+        C3DateTime time = Time();
+        Host.Execute("gps 45.0703 7.6869 6");
+        Assert.True(WaitFor(() => time.CurrentUTCTime != 0 && time.ActualGPSPosition.Latitude == 45.0703, 8000));
+        Directory.CreateDirectory("/TELEDIAG");
+        bool hardDisk = Directory.Exists("/Hard Disk");
+        Directory.CreateDirectory("/Hard Disk");
+        using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\Fenvilia\" + App)) { key.SetValue("RDMEnabled", "ON"); key.SetValue("RDMLogOnUSB", "ON"); }
+        int saving = DiagnosticParameters.SavingTimerValue;
+        DiagnosticParameters.SavingTimerValue = 100;
+        List<DM1DataStruct> changes = new List<DM1DataStruct>();
+        DM1ChangeEventHandler onChange = d => { lock (changes) changes.Add(d); };
+        DM1Manager.DM1Change += onChange;
+        try
+        {
+            DM1Manager.InitDM1Manager(App);
+            Host.Execute("dm1 0x31 0x1234 3 5 0");
+            string sent = null;
+            Assert.True(WaitFor(() => (sent = ConvergenceCenter.Requests.LastOrDefault(r => r.Contains("<dm1 address=\"49\""))) != null, 30000));
+            Assert.Contains("X-DstApp: cdr\n", sent);
+            Assert.Matches("<dm1-set><dm1 address=\"49\" gmt=\"20\\d{12}\" x=\"45.0703\" y=\"7.6869\" gps=\"\\d\"><DTC><SPN>0x1234</SPN><FMI>0x3</FMI><OC>0x5</OC><CM>0x0</CM></DTC></dm1></dm1-set>", sent);
+            Assert.True(WaitFor(() => File.Exists("/TELEDIAG/DM1Data.xml") && File.ReadAllText("/TELEDIAG/DM1Data.xml").Contains("<SPN>0x1234</SPN>"), 3000));
+            Assert.Contains(Directory.GetFiles("/Hard Disk/_DM1Files", "LogDM1Data_*.xml"), f => File.ReadAllText(f).Contains("<SPN>0x1234</SPN>"));
+
+            // Suspended and started again: the stored DM1 is taken back, so the same frame is no change; its end is.
+            Host.Execute("power None ReadyToSuspend");
+            Host.Execute("power KeyOn");
+            DM1Manager.InitDM1Manager(App);
+            Host.Execute("dm1 0x31 0x1234 3 5 0");
+            Host.Execute("dm1 0x31");
+            Assert.True(WaitFor(() => { lock (changes) return changes.Count >= 2; }, 3000));
+        }
+        finally
+        {
+            DM1Manager.DM1Change -= onChange;
+            DM1Manager.Enabled = false; // else the next valid time (another test) starts the telediag again
+            DiagnosticParameters.SavingTimerValue = saving;
+            if (Directory.Exists("/Hard Disk/_DM1Files")) Directory.Delete(hardDisk ? "/Hard Disk/_DM1Files" : "/Hard Disk", true);
+        }
+        Assert.Equal(2, changes.Count);
+        Assert.Single(changes[0].ErrorList);
+        Assert.Empty(changes[1].ErrorList);
+    }
+
+    [Fact]
+    public void DM1Collector_HistoryOfAppearingAndEndingFaults_SavedTable_XmlAndPackedSms()
+    {
+        C3DateTime time = Time();
+        Host.Execute("gps 45.0703 7.6869 6");
+        Assert.True(WaitFor(() => time.CurrentUTCTime != 0 && time.ActualGPSPosition.Latitude == 45.0703, 8000));
+        DM1Collector.Start(App);
+        TestCan.Rewire();
+        foreach (string signal in new[] { "VDHR.TotalDistance 12345.6", "EEC1.engine_speed 1500", "EEC1.percent_torque 40", "ENG_TEMP.eng_cool_temp 90", "ENG_TEMP.eng_oil_temp 100" })
+            Host.Execute("signal " + signal);
+        Assert.True(WaitFor(() => DM1Collector.IsGPSPresent && DM1Collector.OdometerAtLastGPSFix == 12345.6, 8000));
+        string table = "/" + App + "/DM1Table.dmt", xml, sms;
+        try
+        {
+            // Two faults, the second ends, then comes back as the first ends.
+            Host.Execute("dm1 0x00 0x1234 3 5 0 0x20C 7 1 0");
+            Host.Execute("dm1 0x00 0x1234 3 5 0");
+            Host.Execute("dm1 0x00 0x20C 7 2 0");
+            Assert.True(WaitFor(() => File.Exists(table) && File.ReadAllText(table).Contains("|0|4660|3|0|False|1|5|"), 3000));
+            Assert.Contains("|0|524|7|0|True|2|2|", File.ReadAllText(table));
+            Assert.Equal(2, DM1Collector.DM1Count);
+            xml = DM1Collector.Dm1XMLStream("AssistanceRequest", "393331234567", "393339876543", 12346);
+            sms = DM1Collector.Dm1SMSStream("AssistanceRequest", "393331234567", "393339876543", 12346);
+        }
+        finally
+        {
+            DM1Collector.Stop();
+            // Stop leaves the 30 s CAN check running, which would start the grabber again after the test.
+            ((Timer)typeof(DM1Collector).GetField("CANConsistencyTimer", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Dispose();
+            CANGrabber.Instance.Dispose();
+        }
+        Assert.Contains("driverPhoneNumber=\"+393331234567\" fleetPhoneNumber=\"+393339876543\"", xml);
+        Assert.Contains("<di ecuID=\"0\" stillActive=\"0\"", xml);
+        Assert.Matches("<di ecuID=\"0\" stillActive=\"1\" timeAtLastOccurrence=\"20\\d{12}\" occurrenceCount=\"2\" odometerAtLastOccurrence=\"12345.6\"><DTC><SPN>524</SPN><FMI>7</FMI><OC>2</OC><CM>0</CM></DTC><VehicleParams>"
+            + "<VehicleParam Param=\"EngineSpeed\" Unit=\"rpm\">1500</VehicleParam><VehicleParam Param=\"EngineTorque\" Unit=\"percent\">40</VehicleParam>"
+            + "<VehicleParam Param=\"EngineCoolantTemperature\" Unit=\"DegC\">90</VehicleParam><VehicleParam Param=\"EngineOilTemperature\" Unit=\"DegC\">100</VehicleParam></VehicleParams></di>", xml);
+        // acas0, 1 = assistance request, position, language and fix time, odometer at fix, two phones, odometer, then the
+        // DM1s bit-packed, the still active one first: ECU, SPN(19) FMI(5), active(1) occurrences(16) OC(7).
+        Assert.StartsWith("acas01", sms);
+        byte[] position = Convert.FromBase64String(sms.Substring(6, 11) + "=");
+        Array.Reverse(position);
+        Assert.Equal((450703L << 32) + 76869, BitConverter.ToInt64(position, 0));
+        string rest = sms.Substring(6 + 11 + 6 + 4 + 9 + 9);
+        Assert.Equal(Convert.ToBase64String(new byte[] { 0, 0x30, 0x3A }), rest.Substring(0, 4));
+        byte[] dm1 = Convert.FromBase64String(rest.Substring(4) + new string('=', (4 - rest.Length % 4) % 4));
+        Assert.Equal(0, dm1[0]);
+        Assert.Equal(524u, (uint)(dm1[1] << 11 | dm1[2] << 3 | dm1[3] >> 5));
+        Assert.Equal(7, dm1[3] & 31);
+        Assert.Equal(128, dm1[4] & 128);
+        Assert.Equal(2, (dm1[4] & 127) << 9 | dm1[5] << 1 | dm1[6] >> 7);
+        Assert.Equal(2, dm1[6] & 127);
+    }
 }
