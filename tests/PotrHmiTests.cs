@@ -3,8 +3,10 @@ using System.IO;
 using System.Linq;
 using Fenvilia.Convergence.VehiclePerformanceRecord;
 using Microsoft.Automotive;
+using Microsoft.Automotive.Shell;
 using Microsoft.Automotive.Speech;
 using POTRApp;
+using Servers;
 using Xunit;
 
 namespace Tests
@@ -30,17 +32,33 @@ namespace Tests
             Assert.True(PotrFixture.WaitFor(() => Activation.Instance.IsActivated == active, 30000));
         }
 
-        /// <summary>Activates with the CC's configuration enabling the driver, missions and messages menus.</summary>
-        void ActivateWithMenus()
+        /// <summary>Activates, or when active updates the configuration (CONFIG_UPD), as the CC does, with its configuration plus the given parameters.</summary>
+        void Activate(string parameters)
         {
             string config = File.ReadAllText("config.xml");
-            File.WriteAllText("config.xml", config.Replace("</CONFIG>", "<Param name=\"ApplicationDriverIdentity\">1</Param><Param name=\"ApplicationDriverActivity\">1</Param>"
-                + "<Param name=\"ApplicationDriverIdCode\">9999</Param><Param name=\"ApplicationMissionMenu\">1</Param><Param name=\"ApplicationMessagesMenu\">1</Param>"
-                + "<Param name=\"ApplicationTextMessaging\">OK</Param><Param name=\"ApplicationTextMessaging\">Late</Param></CONFIG>"));
-            try { SetActive(true); }
+            File.WriteAllText("config.xml", config.Replace("</CONFIG>", parameters + "</CONFIG>"));
+            try
+            {
+                if (!Activation.Instance.IsActivated) SetActive(true);
+                else
+                {
+                    int sent = ConvergenceCenter.Requests.Length;
+                    _potr.App.Command("sms +390002 " + PotrFixture.CcSms("CONFIG_UPD"));
+                    Assert.True(PotrFixture.WaitFor(() => ConvergenceCenter.Requests.Skip(sent).Any(r => r.Contains("<CONFIG cmd=\"GET\"")), 30000));
+                }
+            }
             finally { File.WriteAllText("config.xml", config); }
+        }
+
+        /// <summary>Activates with the driver, missions and messages menus; stops the periodic pop-ups (P16) that would take the display.</summary>
+        void ActivateWithMenus()
+        {
+            Activate("<Param name=\"ApplicationDriverIdentity\">1</Param><Param name=\"ApplicationDriverActivity\">1</Param>"
+                + "<Param name=\"ApplicationDriverIdCode\">9999</Param><Param name=\"ApplicationMissionMenu\">1</Param><Param name=\"ApplicationMessagesMenu\">1</Param>"
+                + "<Param name=\"ApplicationTextMessaging\">OK</Param><Param name=\"ApplicationTextMessaging\">Late</Param>");
             // the driver menu's voice command is committed last, on the UI loop
-            Assert.True(PotrFixture.WaitFor(() => ((Grammar)MenuManager.Instance.SpeechPanel.Resources["GRM_002_DriverHandlingServicesGrammar"]).Active, 10000));
+            Assert.True(PotrFixture.WaitFor(() => ((Grammar)MenuManager.Instance.SpeechPanel.Resources["GRM_002_DriverHandlingServicesGrammar"]).Active && MainMenu.Current.FindItem(80) != null, 10000));
+            MenuManager.Instance.StopDriverIdentitySecurityCheck();
         }
 
         [Fact]
@@ -80,14 +98,49 @@ namespace Tests
         }
 
         [Fact]
+        public void P14_TextSmsListedReadAnsweredDeleted_NoticeOption_ReadReceiptAndEnvelope()
+        {
+            ActivateWithMenus();
+            _potr.App.Command("gps 45.5 9.25 6"); // the answer carries the position and time
+            Assert.True(PotrFixture.WaitFor(() => C3DateTime.Instance.DateTimeSource >= hDateTimeSource.FROM_CC));
+            int sent = ConvergenceCenter.Requests.Length;
+            _potr.App.Command("sms +390003 fccr02T3R01enPlease call");
+            Assert.True(PotrFixture.WaitFor(() => Messages.Instance.IsUnreadSMS())); // the envelope icon's condition
+            // the first Menu release is the one that chose the item; the second scrolls the text
+            string[] shown = Run("menu 80", "key Menu", "key Menu", "wait 3500");
+            Assert.Equal("display: Message 1/1 #", shown[1]);
+            Assert.Contains(shown, l => l.StartsWith("display: 1/1 Please call "));
+            Assert.False(Messages.Instance.IsUnreadSMS());
+            Assert.True(PotrFixture.WaitFor(() => ConvergenceCenter.Requests.Skip(sent).Any(r => r.Contains("<READ ") && r.Contains("cid=\"R01\"")), 20000));
+
+            // long press: options; Down: answer; Menu: the first canned answer scrolls; Menu: sent, back to the list
+            shown = Run("key Menu 1500", "wait 1700", "key Down", "key Menu", "wait 2500", "key Menu", "wait 3000");
+            Assert.Equal(new[] { "display: Remove", "display: Answer", "display: Answer 1/2", "display: Answer sent" }, shown.Where(l => l == "display: Remove" || l.StartsWith("display: Answer")).Distinct());
+            Assert.Equal(new[] { "display: Answer sent", "display: Message 1/1  " }, shown.SkipWhile(l => l != "display: Answer sent").Where(l => l.StartsWith("display: ")));
+            // the answer is queued for the CC (its persisted send queue) behind what other jobs queued, or already sent
+            Assert.True(PotrFixture.WaitFor(() => ConvergenceCenter.Requests.Skip(sent).Any(r => r.Contains("<MSG-SET>")) || File.ReadAllText(@"\POTR\POTRSendQueue.xml").Contains("MSG-SET")));
+
+            shown = Run("menu 80", "key Menu", "key Menu 1500", "wait 1700", "key Menu", "key Menu", "wait 1500");
+            Assert.Equal(new[] { "display: Remove message 1?", "display: Message 1 removed", "display: No messages" }, shown.SkipWhile(l => l != "display: Remove message 1?").Where(l => l.StartsWith("display: ")));
+
+            // the notice option: the other kind, kept; its confirmation ends the messages' keys
+            hTypeOfNotice notice = Messages.Instance._TypeOfNotice;
+            shown = Run("menu 81", "key Menu", "key Down", "key Menu");
+            Assert.Contains(shown, l => l.EndsWith(" notice set"));
+            Assert.NotEqual(notice, Messages.Instance._TypeOfNotice);
+        }
+
+        [Fact]
         public void P4_ServicesMenuByKeysAndVoice_HiddenModemDiagnosis()
         {
-            SetActive(true);
-            string[] shown = Run("menu 89", "key Back", "menu-voice 89", "wait 300");
-            Assert.Equal("display: Tracking", shown[0]);
-            Assert.StartsWith("menu: ", shown[1]);
-            Assert.Equal(new[] { "display: Services", "speech: Services" }, shown.Skip(2).Take(2));
-            Assert.Contains("display: Tracking", shown.Skip(4));
+            if (!Activation.Instance.IsActivated) SetActive(true);
+            MenuManager.Instance.StopDriverIdentitySecurityCheck();
+            // the first active service (which ones, the CC's configuration says)
+            string first = Run("menu 89").First(l => l.StartsWith("display: "));
+            string[] shown = Run("key Back", "menu-voice 89", "wait 300");
+            Assert.StartsWith("menu: ", shown[0]);
+            Assert.Equal(new[] { "display: Services", "speech: Services" }, shown.Where(l => l == "display: Services" || l == "speech: Services"));
+            Assert.Contains(first, shown.SkipWhile(l => l != "speech: Services"));
 
             SetActive(false);
             shown = Run("gsm Ready Vodafone Good", "menu 89", "key ChannelUp", "key ChannelUp", "key Touch", "key ChannelUp", "key ChannelUp", "key Back");

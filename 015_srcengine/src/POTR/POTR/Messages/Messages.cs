@@ -1506,6 +1506,8 @@ namespace POTRApp
 
                 case Key.Menu:
                 case Key.ServicePressed:
+                    if (_MyMsgDisplay.IsScrolling)
+                        _MyMsgDisplay.StopScroll();
                     ActivateAnswer();
                     Thread.Sleep(1500);
                     KeyHandlerListaSMS();
