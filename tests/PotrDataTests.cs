@@ -65,7 +65,8 @@ namespace Tests
             int n = ConvergenceCenter.Requests.Length;
             File.WriteAllText("config.xml", Config.Replace(">85<", ">86<"));
             CcSms("CONFIG_UPD");
-            Assert.NotNull(WaitForCc(n, "<CONFIG cmd=\"GET\""));
+            // high priority, but behind the send in progress (5 s apart, 15 s on a retry) of what other jobs queued
+            Assert.NotNull(WaitForCc(n, "<CONFIG cmd=\"GET\"", 30000));
             Assert.True(PotrFixture.WaitFor(() => "86".Equals(CalibrationManager.Instance.Current.ParametersThresholds["OverSpeedingThreshold"])));
             Assert.Equal(1, CalibrationManager.Instance.Current.ParametersTrigger.WebRequestEvent);
             Assert.True(File.Exists(@"/POTR/POTRCalibration.xml"));

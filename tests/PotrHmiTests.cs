@@ -65,6 +65,14 @@ namespace Tests
         public void P13_DriverIdAndStateByKeysAndVoice_StatusToVprAndKpi_Persisted()
         {
             ActivateWithMenus();
+            // a deactivation earlier in the process (ACTIVE_NO) cleared the VPR list; the program builds it once, at its start (VprManager.Init)
+            if (VPRCoordinator.Instance.GetVPR("NextActivity") == null)
+            {
+                System.Type vpr = typeof(POTRApplication).Assembly.GetType("POTRApp.VprManager");
+                System.Reflection.BindingFlags inner = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+                vpr.GetMethod("InitializeVPRs", inner).Invoke(vpr.GetProperty("Instance").GetValue(null), null);
+                typeof(KPIManager).GetMethod("Init", inner).Invoke(KPIManager.Instance, null);
+            }
             try
             {
                 // keys: 1 2 0 1, then Down to "Working" and confirm
