@@ -9,7 +9,8 @@ namespace Microsoft.Automotive.CommunicationServices
 {
     public enum ConnectionStatus
     {
-        Unknown = 0, Connected, Connecting, Disconnected, Offline, Compatible, AccessDeniedByPolicy, AgreementAlteredByUser,
+        // Aliases of Connected placed so that Mono's ToString() still gives "Connected" (005 compares the name)
+        Unknown = 0, Active = 1, Connected = 1, Established = 1, Connecting, Disconnected, Offline, Compatible, AccessDeniedByPolicy, AgreementAlteredByUser,
         AuthenticationCancelled, AuthenticationFailed, Connection, ConnectionCanceled, ConnectionDisabled, ConnectionFailed,
         ConnectionLinkFailed, CouldNotSelectCoverage, DestinationAddressUnavailable, DialUpFailed, Disabled,
         Establishing, EvdoCallFailed, ExclusiveConflict, GprsCallFailed, HighPriorityBlocksSent, HighSpeedCallFailed,
@@ -17,8 +18,7 @@ namespace Microsoft.Automotive.CommunicationServices
         NotConfigured, PendingAvailability, PendingConnection, PendingConnectionAttempt, PendingDisconnection,
         PendingEstablishment, PendingRelease, PhoneOff, Released, Releasing, RoamingRestricted, SatelliteCallFailed,
         SmsCallFailed, Suspended, UnableToConnect, Unconfigured, UserAborted, WaitingConnection, WaitingForConnection,
-        WaitingForNetwork, WaitingForPath, WaitingForPhone, WimaxCallFailed,
-        Active = Connected, Established = Connected
+        WaitingForNetwork, WaitingForPath, WaitingForPhone, WimaxCallFailed
     }
 
     public enum ConnectionPriority { BestEffort, Normal, High, UpgradeAlways }
