@@ -110,6 +110,8 @@ namespace BaseTests
         }
     }
 
+    /// <summary>The VPR and DTCO tests share the CAN and rewire it: they run one after the other.</summary>
+    [Collection("CAN")]
     public class VprTests
     {
         [Fact]
@@ -262,6 +264,7 @@ namespace BaseTests
         }
     }
 
+    [Collection("CAN")]
     public class DtcoTests
     {
         const string Key = @"Software\Fenvilia\Fenvilia_Convergence";

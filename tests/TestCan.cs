@@ -1,3 +1,4 @@
+using Microsoft.Automotive.VehicleNetworking.SignalService;
 using System.Reflection;
 using Fenvilia.Convergence.VehiclePerformanceRecord;
 
@@ -14,6 +15,8 @@ static class TestCan
         lock (sa)
         {
             sa.StopCAN();
+            // A fresh start has no old service: close it, so that a thread it started just before cannot dispatch too.
+            (typeof(SignalAbstraction).GetField("_ss", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(sa) as SignalService)?.Dispose();
             typeof(SignalAbstraction).GetField("_initialized", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(sa, false);
         }
         sa.StartCAN();

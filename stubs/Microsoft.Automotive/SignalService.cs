@@ -94,7 +94,7 @@ namespace Microsoft.Automotive.VehicleNetworking.SignalService
         static readonly List<SignalService> _open = new List<SignalService>();
         readonly List<KeyValuePair<SignalFilter, SignalChangedEventHandler>> _handlers = new List<KeyValuePair<SignalFilter, SignalChangedEventHandler>>();
         readonly Queue<KeyValuePair<SignalChangedEventHandler, SignalChangedEventArgs>> _queue = new Queue<KeyValuePair<SignalChangedEventHandler, SignalChangedEventArgs>>();
-        bool _processing;
+        bool _processing, _closed;
 
         internal static void RegisterCommands()
         {
@@ -148,7 +148,7 @@ namespace Microsoft.Automotive.VehicleNetworking.SignalService
         /// <summary>Dispatches signal changes on the calling thread until EndSignalChangeProcessing.</summary>
         public void ProcessSignalChanges()
         {
-            lock (_queue) _processing = true;
+            lock (_queue) { if (_closed) return; _processing = true; }
             bool timedOut = false;
             while (true)
             {
@@ -173,6 +173,7 @@ namespace Microsoft.Automotive.VehicleNetworking.SignalService
         public void Dispose()
         {
             lock (_open) _open.Remove(this);
+            lock (_queue) _closed = true;
             EndSignalChangeProcessing();
         }
 
