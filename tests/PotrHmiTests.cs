@@ -159,5 +159,41 @@ namespace Tests
             Assert.Contains(shown, l => l.StartsWith("display: SIG:"));
             Assert.StartsWith("menu: ", shown.Last());
         }
+
+        [Fact]
+        public void P15_MissionsListed_CallStartPostponeCompleteRemove_StatusToCc_Persisted()
+        {
+            ActivateWithMenus();
+            _potr.App.Command("gps 45.5 9.25 6"); // the statuses carry the position and time
+            Assert.True(PotrFixture.WaitFor(() => C3DateTime.Instance.DateTimeSource >= hDateTimeSource.FROM_CC));
+            int sent = ConvergenceCenter.Requests.Length;
+            _potr.App.Command("sms +390003 fccr01en1M2_#MC#!202612101100!202612101800!Pick up in Turin");
+            _potr.App.Command("sms +390003 fccr01en1M1_#MC#!202612101000!202612101200!Deliver to Milan");
+            Assert.True(PotrFixture.WaitFor(() => Missions.Instance.NumOfMissions == 2));
+            DriverHandling.Instance.ResetDriverID();
+            // no driver, no missions; the driver by voice; listed by start; the first MenuSelect release chose the item, the second scrolls
+            string[] shown = Run("menu 7", "wait 2000", "say 20", "say 60 4", "say 60 7", "say 60 1", "say 60 2", "wait 200", "say 100", "wait 300",
+                "menu 7", "key MenuSelect", "key MenuSelect", "wait 1500", "key Menu");
+            Assert.Contains("display: No driver ID", shown);
+            Assert.Contains(shown, l => l.EndsWith("|Id: M1| Deliver to M"));
+            Assert.Equal("display: Id:M1 1/2", shown.Last());
+
+            const string longPress = "key MenuSelect 1300|wait 1500|";
+            shown = Run((longPress + "key Down|key MenuSelect|key MenuSelect|wait 1500|" + longPress + "key MenuSelect|key MenuSelect|wait 1500").Split('|'));
+            Assert.Equal(new[] { "display: Request call?", "display: Call requested", "display: Start mission?", "display: Mission 1 started" },
+                shown.Where(l => l.EndsWith("?") || l.EndsWith(" requested") || l.EndsWith(" started")));
+            Assert.Contains("<iMissionInProgress>0</iMissionInProgress>", File.ReadAllText(@"\POTR\POTRMissions.xml"));
+
+            // a long press on the running mission offers its states: Postponed (2 down), Completed (1 up); then Remove on the other
+            shown = Run(("menu 7|key MenuSelect|" + longPress + "key Down|key Down|key MenuSelect|key MenuSelect|wait 1500|" + longPress + "key MenuSelect|key MenuSelect|wait 1500|"
+                + "menu 7|key MenuSelect|" + longPress + "key Up|key MenuSelect|key MenuSelect|wait 1500|" + longPress + "key Up|key MenuSelect|key MenuSelect|wait 4000").Split('|'));
+            Assert.Equal(new[] { "display: Mission postponed", "display: Mission 1 started", "display: Mission completed", "display: Id:M2 1/1", "display: Mission removed", "display: No missions" },
+                shown.Where(l => l.StartsWith("display: Mission ") && !l.EndsWith("?") || l == "display: Id:M2 1/1" || l == "display: No missions"));
+            Assert.Equal(0, Missions.Instance.NumOfMissions);
+            Assert.DoesNotContain("M2", File.ReadAllText(@"\POTR\POTRMissions.xml"));
+            // each status to the CC (its send queue, persisted, or already sent)
+            string[] statuses = { "Call requested", "Start mission", "Postponed", "Completed", "Mission removed" };
+            Assert.True(PotrFixture.WaitFor(() => statuses.All(t => ConvergenceCenter.Requests.Skip(sent).Any(r => r.Contains(t)) || File.ReadAllText(@"\POTR\POTRSendQueue.xml").Contains(t)), 10000));
+        }
     }
 }

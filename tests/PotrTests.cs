@@ -29,7 +29,7 @@ namespace Tests
         {
             App.Stop();
             File.Delete("config.xml");
-            foreach (string f in new[] { "POTRCalibration.xml", "POTRSendQueue.xml", "NetworkTimeSync.xml", "VPR_DS.xml", "C3_PosHistory.xml", "C3_VPRHistory.xml", "EngOnOffStatus.xml", "POTRDriverData.xml", "PendingKPIList.xml" })
+            foreach (string f in new[] { "POTRCalibration.xml", "POTRSendQueue.xml", "NetworkTimeSync.xml", "VPR_DS.xml", "C3_PosHistory.xml", "C3_VPRHistory.xml", "EngOnOffStatus.xml", "POTRDriverData.xml", "PendingKPIList.xml", "POTRMissions.xml" })
                 File.Delete(@"\POTR\" + f);
             Registry.LocalMachine.DeleteSubKeyTree(@"Software\Fenvilia\POTR", false);
         }

@@ -1111,6 +1111,7 @@ namespace POTRApp
                 {
                     ((DisplayMessage)MenuManager.Instance.HMIPanel.Resources["HMI_040_MissionNoPresent"]).TryWrite();
                     Thread.Sleep(3000);
+                    UnregisterKeysEvents();
                     _mainWindow.Hide();
                     if (FromHotKey == false)
                     {
@@ -2517,7 +2518,7 @@ namespace POTRApp
                     case Key.VRButton:
                         ((DisplayMessage)MenuManager.Instance.HMIPanel.Resources["HMI_030_MissionCompletedNoScroll"]).TryWrite();
 
-                        missionID = _MissionsArrayList[_IDMissionToDisplay].Id.ToString();
+                        missionID = _MissionsArrayList[_MissionInProgress].Id.ToString();
                         missionState = _MissionsStateArrayList[_iChangeMissionStatusMenuItem].ToString();
 
                         try
@@ -2528,13 +2529,13 @@ namespace POTRApp
                                 ((DisplayMessage)MenuManager.Instance.HMIPanel.Resources["HMI_047_AswerNoSent"]).TryWrite();
                             System.Threading.Thread.Sleep(1000);
 
-                            if ( POTRApplicationParameters.AllowMissionRemoving == true ) _MissionsArrayList.RemoveAt( _IDMissionToDisplay );
+                            if ( POTRApplicationParameters.AllowMissionRemoving == true ) _MissionsArrayList.RemoveAt( _MissionInProgress );
                             _NumberOfMissions = _MissionsArrayList.Count;
 
                         }
                         catch (System.Exception ex1)
                         {
-                            if ( POTRApplicationParameters.AllowMissionRemoving == true ) _MissionsArrayList.RemoveAt( _IDMissionToDisplay );
+                            if ( POTRApplicationParameters.AllowMissionRemoving == true ) _MissionsArrayList.RemoveAt( _MissionInProgress );
                             _NumberOfMissions = _MissionsArrayList.Count;
 
                             LogManager.WriteLine("[Missions::SM_KeyUp_CompletingMission] Exception: " + ex1.Message);
