@@ -195,5 +195,54 @@ namespace Tests
             string[] statuses = { "Call requested", "Start mission", "Postponed", "Completed", "Mission removed" };
             Assert.True(PotrFixture.WaitFor(() => statuses.All(t => ConvergenceCenter.Requests.Skip(sent).Any(r => r.Contains(t)) || File.ReadAllText(@"\POTR\POTRSendQueue.xml").Contains(t)), 10000));
         }
+
+        [Fact]
+        public void P16_PopUpsWhileConditionsHold_ScrollReplaced_DistractionUnloadsAndReloadsMenus()
+        {
+            ActivateWithMenus();
+            MenuManager mm = MenuManager.Instance;
+            // n turns of the 8-s check's own callback, one kind a turn (GPRS, SIM, CAN, driver id, unread SMS, GSM, GPS, web): the alerts shown
+            System.Reflection.MethodInfo check = typeof(MenuManager).GetMethod("ErrorCheckCallback", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            string[] alerts = { "display: SIM error", "display: No driver ID", "display: New message" };
+            System.Func<int, string[]> checks = n =>
+            {
+                int before = Host.Lines.Length;
+                for (int i = 0; i < n; i++) check.Invoke(mm, new object[] { null });
+                _potr.App.Command("wait 200");
+                return Host.Lines.Skip(before).Where(l => alerts.Contains(l) || l.StartsWith("beep: ")).ToArray(); // (a CAN error too, when no frame came for 5 s)
+            };
+            DriverHandling.Instance.ResetDriverID();
+            mm.RestartErrorCheck();
+            try
+            {
+                // no SIM (shown from its third check in a row), no driver id, an SMS unread once announced
+                Run("gsm NotPresent - NoSignal", "sms +390003 fccr02T3R01enPlease call");
+                Assert.True(PotrFixture.WaitFor(() => Messages.Instance.IsUnreadSMS() && !Messages.Instance.SmsNotificationThreadRunning, 20000));
+                string[] shown = checks(16);
+                Assert.Equal(new[] { "display: No driver ID", "display: New message" }, shown.Where(alerts.Contains).Distinct()); // two turns of each
+                Assert.Equal("beep: 1", shown.Last());
+                Assert.Equal(alerts, checks(8).Where(alerts.Contains));
+                // the SIM back, the message removed: only the driver id is still missing
+                Run("gsm Ready Vodafone Good", "menu 80", "key Menu", "key Menu 1500", "wait 1700", "key Menu", "key Menu", "wait 1500");
+                Assert.Equal(new[] { "display: No driver ID" }, checks(8).Where(alerts.Contains));
+            }
+            finally { mm.StopDriverIdentitySecurityCheck(); Run("gsm Ready Vodafone Good"); }
+
+            // a new scroll replaces the running one: one end
+            int ended = 0;
+            Display.ScrollEndedEventHandler end = e => ended++;
+            Display.Instance.ScrollEnded += end;
+            Display.Instance.WriteString("AB", Display.DisplayMode.SCROLLED);
+            Display.Instance.WriteString("CD", Display.DisplayMode.SCROLLED);
+            Run("wait 4000");
+            Display.Instance.ScrollEnded -= end;
+            Assert.Equal(1, ended);
+
+            // distraction takes the driver, missions and messages menus away, its end brings them back
+            Run("distract on");
+            Assert.Equal(new MenuItem[3], new[] { 6, 7, 80 }.Select(MainMenu.Current.FindItem));
+            Run("distract off");
+            Assert.DoesNotContain(null, new[] { 6, 7, 80 }.Select(MainMenu.Current.FindItem));
+        }
     }
 }

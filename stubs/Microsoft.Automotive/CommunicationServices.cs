@@ -17,8 +17,9 @@ namespace Microsoft.Automotive.CommunicationServices
         Link16CallFailed, LowPriorityBlocksSent, MediumPriorityBlocksSent, NetworkSearch, NoPathToDestination, NoResources,
         NotConfigured, PendingAvailability, PendingConnection, PendingConnectionAttempt, PendingDisconnection,
         PendingEstablishment, PendingRelease, PhoneOff, Released, Releasing, RoamingRestricted, SatelliteCallFailed,
-        SmsCallFailed, Suspended, UnableToConnect, Unconfigured, UserAborted, WaitingConnection, WaitingForConnection,
-        WaitingForNetwork, WaitingForPath, WaitingForPhone, WimaxCallFailed
+        SmsCallFailed, Suspended, UnableToConnect, UserAborted, WaitingConnection, WaitingForConnection,
+        WaitingForNetwork, WaitingForPath, WaitingForPhone, WimaxCallFailed,
+        Unconfigured = NotConfigured // POTR's MenuManager reads the status ModemManager reads as NotConfigured
     }
 
     public enum ConnectionPriority { BestEffort, Normal, High, UpgradeAlways }

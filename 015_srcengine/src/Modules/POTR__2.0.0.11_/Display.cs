@@ -217,6 +217,8 @@ namespace POTRApp
             _iScrCount = 0;
             _bIsScrolling = true;
 
+            if (_ScrollTimer != null)
+                _ScrollTimer.Stop();
             _ScrollTimer = new UITimer(150);
 
             if (DispTemplate == null)
