@@ -1,10 +1,14 @@
 // TachographApplication (018): the jobs run through the program, started once for the collection through the host's
 // in-process API, with the VU stand-in on the CAN and the data-center stand-in (in-process) whose composed SMS are fed back.
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using Fenvilia.DataCenter;
+using Fenvilia.DTCO;
+using Fenvilia.TachographApplication;
 using Microsoft.Automotive;
 using Microsoft.Win32;
 using Servers;
@@ -137,7 +141,7 @@ namespace Tests
         }
 
         [Fact]
-        public void T5_CallAtKeyOffIsClearedWithKeyRequiredAndKeptAlive()
+        public void T5_CallAtKeyOffIsClearedWithKeyRequired()
         {
             _t.Activate();
             int mark = DataCenter.Received.Length, lines = Host.Lines.Length;
@@ -164,6 +168,78 @@ namespace Tests
             _t.FromDataCenter("Clear.C");
             Assert.True(TachographAppFixture.WaitFor(() => _t.State().EndsWith("AppActiveIdle ")));
             Assert.Equal(0, clear.SequenceNumber);
+        }
+
+        /// <summary>T7: at key off the unit is kept awake while a session is pending, not when idle after an ACTIVE_YES
+        /// (the 30-s power poll's own callback is called).</summary>
+        [Fact]
+        public void T7_KeyOffKeepsTheUnitAwakeOnlyWithWorkPending()
+        {
+            MethodInfo poll = _t.App.GetType().GetMethod("timer_Tick", BindingFlags.NonPublic | BindingFlags.Instance);
+            Func<bool> keptAwake = () =>
+            {
+                int lines = Host.Lines.Length;
+                poll.Invoke(_t.App, new object[] { null, EventArgs.Empty });
+                return Host.Lines.Skip(lines).Any(l => l.StartsWith("keep-alive:"));
+            };
+            int mark = DataCenter.Received.Length;
+            _t.App.Command("power KeyOff");
+            try
+            {
+                _t.FromDataCenter("ACTIVE_NO");
+                Assert.True(TachographAppFixture.WaitFor(() => !keptAwake()), "not active after ACTIVE_NO");
+                _t.Activate();
+                Assert.True(TachographAppFixture.WaitFor(() => !keptAwake()), "idle after ACTIVE_YES");
+            }
+            finally { _t.App.Command("power KeyOn"); }
+            _t.FromDataCenter("Call.R");
+            _t.Await(mark, RDTCOCmdEnum.CallC_KeyC);
+            try
+            {
+                _t.App.Command("power KeyOff");
+                Assert.True(keptAwake(), "authentication pending");
+            }
+            finally
+            {
+                _t.App.Command("power KeyOn");
+                _t.FromDataCenter("Clear.R");
+                _t.Await(mark, RDTCOCmdEnum.ClearI);
+                _t.FromDataCenter("Clear.C");
+                Assert.True(TachographAppFixture.WaitFor(() => _t.State().EndsWith("AppActiveIdle ")));
+            }
+        }
+
+        /// <summary>T1/T4: the program restarted (its own process) from a status file in a download state resumes the
+        /// transfer in the session it kept: the Download.I carries its session id and sequence number.</summary>
+        [Fact]
+        public void T4_RestartedInADownloadStateResumesInItsSession()
+        {
+            byte[] session = Enumerable.Range(0xA1, 16).Select(i => (byte)i).ToArray();
+            string dir = Path.Combine(Path.GetTempPath(), "tacho-restart-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            DownloadRequestList sections = new DownloadRequestList { Overview = true, TechnicalData = true };
+            new StatusWithDelayAndAtrAndDrl(session, Status.StatusEnum.PerformDownload, Path.Combine(dir, "TachoStatus.xml"), 0, new CardAnswerToReset(), sections).Write();
+            using (RegistryKey k = Registry.LocalMachine.CreateSubKey(@"Software\Fenvilia\TachoApplication"))
+            {
+                k.SetValue("Session", BitConverter.ToString(session).Replace("-", ""));
+                k.SetValue("RxSeq", "2");
+                k.SetValue("TxSeq", "1");
+                k.Flush();
+            }
+            int mark = DataCenter.Received.Length;
+            ProcessStartInfo start = new ProcessStartInfo("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TachographApplication.exe"))
+                { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardInput = true };
+            using (Process unit = Process.Start(start))
+            {
+                try
+                {
+                    unit.StandardInput.WriteLine("vu data " + _t.Vu);
+                    PatchMessage download = _t.Await(mark, RDTCOCmdEnum.DownloadI);
+                    Assert.Equal(session, download.Session);
+                    Assert.Equal(1, download.SequenceNumber);
+                }
+                finally { unit.StandardInput.Close(); if (!unit.WaitForExit(10000)) unit.Kill(); Directory.Delete(dir, true); }
+            }
         }
 
         [Fact]

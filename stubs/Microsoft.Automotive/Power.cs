@@ -105,7 +105,7 @@ namespace Microsoft.Automotive.Power
         }
 
         /// <summary>An application asks the unit to stay up a while longer at key off.</summary>
-        public static void SetKeyOffActivityEvent() { }
+        public static void SetKeyOffActivityEvent() { Host.Print("keep-alive:", ActivityTimeout + " ms"); }
 
         internal static void RegisterCommands()
         {

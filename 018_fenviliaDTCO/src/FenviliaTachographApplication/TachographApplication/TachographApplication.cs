@@ -619,6 +619,9 @@ namespace Fenvilia.TachographApplication
 
                     throw new Exception("Status reset");
                 }
+                // a restarted unit goes on with the session it kept
+                if (FsmStatus.StatusValue > Status.StatusEnum.AppActiveIdle)
+                    _theProtocolSession.StartNewSession(_theProtocolSession.LoadSavedSessionId(), false);
             }
             catch (Exception) 
             {
@@ -1703,6 +1706,10 @@ namespace Fenvilia.TachographApplication
             catch (Exception e)
             {
                 Logger.Write("PatchStatusAppActiveIdle: Exception = " + e.Message, TraceEventType.Error);
+            }
+            finally
+            {
+                this._theSmsManager.ActivationFlag = false;
             }
         }
 
