@@ -89,9 +89,12 @@ namespace Tests
             finally { app.Command("gprs Connected"); }
         }
 
-        // A1: the request goes by GPRS to the CC stand-in, which answers with a session; the CC's DOSSIER SMS ends it
-        [Fact]
-        public void RequestByGprs()
+        // A1, A2: the request goes by GPRS to the CC stand-in, which answers with a session; the CC's DOSSIER SMS ends it,
+        // OK_WARN!NONUM (no phone number) as a success with NO_TEL
+        [Theory]
+        [InlineData("G1!OK", "display: Assistance OK SUCCESS_NEW dossier G1")]
+        [InlineData("G2!OK_WARN!NONUM", "display: Assistance NO_TEL SUCCESS_NEW dossier G2")]
+        public void RequestByGprs(string dossier, string end)
         {
             Stopped();
             string folder = Path.Combine(Path.GetTempPath(), "cc-assistance");
@@ -106,8 +109,8 @@ namespace Tests
                 app.Command("menu " + MainApplication.MENU_ASSISTANCE);
                 Assert.NotNull(WaitFor(l => l == "display: Assistance SendRequestGPRS", 15000));
                 Assert.Contains(Servers.ConvergenceCenter.Requests, r => r.Contains("X-DstApp: ans\n") && r.Contains("<diag-set"));
-                Sms(app, "DOSSIER!G1!OK");
-                Assert.NotNull(WaitFor(l => l == "display: Assistance OK SUCCESS_NEW dossier G1"));
+                Sms(app, "DOSSIER!" + dossier);
+                Assert.NotNull(WaitFor(l => l == end));
             }
             finally
             {
@@ -147,7 +150,7 @@ namespace Tests
         }
 
         // A4: the tachograph reads the driver's card (it answers each PGN request with a BAM and two MPM packets);
-        // the driver's phone comes from the phone book
+        // the driver's phone comes from the phone book; the card taken out shows no driver
         [Fact]
         public void DriverPhoneFromCard()
         {
@@ -171,6 +174,10 @@ namespace Tests
                 }
                 Assert.Contains(expected, Host.Lines);
                 Assert.True(DriverInfo.IsDriverIDValid);
+                Host.ClearLines();
+                for (int i = 0; i < 50; i++) app.Command("signal TCO1.driver_card_1 0");
+                Assert.True(SpinWait.SpinUntil(() => !DriverInfo.IsDriverIDValid, 2000));
+                Assert.Null(WaitFor(l => l.StartsWith("display: Driver"), 1000));
             }
             finally
             {

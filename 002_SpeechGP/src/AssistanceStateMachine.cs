@@ -512,7 +512,7 @@ namespace Assistance
             Fenvilia.Convergence.Logging.LogManager.WriteLine("[AssistanceStatemachine::SendRequestGPRS] Wait for sms, else send http request ");
             if (semDossierReceived.WaitOne(ANSParameters.TIME_BEFORE_DOSSIER_REQUEST, false))
             {
-                if (_LastError == ErrorCode.OK)
+                if (_LastError == ErrorCode.OK || _LastError == ErrorCode.NO_TEL)
                 {
                     Fenvilia.Convergence.Logging.LogManager.WriteLine("[AssistanceStatemachine::SendRequestGPRS] Dossier Received via SMS");
                     DossierManager.AddDossier(stringDossier);
@@ -663,7 +663,7 @@ namespace Assistance
             Fenvilia.Convergence.Logging.LogManager.WriteLine("[AssistanceStatemachine::WaitDossier] WaitDOssier start");
             if (semDossierReceived.WaitOne(TimeOut, false))
             {
-                if (_LastError == ErrorCode.OK)
+                if (_LastError == ErrorCode.OK || _LastError == ErrorCode.NO_TEL)
                 {
                     DossierManager.AddDossier(stringDossier);
                     _LastError = ErrorCode.OK;

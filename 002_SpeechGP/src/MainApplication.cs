@@ -44,9 +44,9 @@ namespace Assistance
             C3DateTime.Instance.InitC3DateTime(APPLICATION_NAME);
             PowerEventDispatcher.Init();
             DM1Collector.Start(APPLICATION_NAME);
+            MyDriverDistraction.Init();
             DriverInfo.Init();
             DriverInfo.OnDriverCardRead += new DriverInfo.DriverIDReadEventHandler(DriverInfo_OnDriverCardRead);
-            MyDriverDistraction.Init();
 
             AssistanceStateMachine.Init();
             AssistanceStateMachine.Restore();
@@ -152,8 +152,11 @@ namespace Assistance
 
         private void AssistanceStateMachine_StatusChanged(States PreviousStatus, States ActualStatus)
         {
-            if (ActualStatus == States.End)
-                Show("Assistance " + AssistanceStateMachine.LastError + " " + AssistanceStateMachine.Success + " dossier " + DossierManager.LastDossier);
+            ErrorCode error = AssistanceStateMachine.LastError;
+            if (ActualStatus == States.End && (error == ErrorCode.OK || error == ErrorCode.NO_TEL))
+                Show("Assistance " + error + " " + AssistanceStateMachine.Success + " dossier " + DossierManager.LastDossier);
+            else if (ActualStatus == States.End)
+                Show("Assistance " + error);
             else if (ActualStatus != PreviousStatus)
                 Show("Assistance " + ActualStatus);
         }
@@ -175,7 +178,8 @@ namespace Assistance
 
         private void DriverInfo_OnDriverCardRead(string driverID)
         {
-            Show("Driver " + driverID + " phone " + DriverInfo.GetPhoneNumber(driverID));
+            if (DriverInfo.IsDriverIDValid)
+                Show("Driver " + driverID + " phone " + DriverInfo.GetPhoneNumber(driverID));
         }
     }
 }
