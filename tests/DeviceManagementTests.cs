@@ -2,6 +2,7 @@
 // Needs the machine set up as the README says for the server list (cmconvergence.example on 127.0.0.1, its HTTPS certificate).
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -19,6 +20,9 @@ public class DeviceManagementFixture : IDisposable
     public const string From = "393331234567";
     public readonly MainApplication App;
     public readonly OtaService Ota;
+    public readonly DateTime Started;
+    /// <summary>The program's log lines (PrintLog writes them through Debug).</summary>
+    public readonly LogListener Log = new LogListener();
     readonly List<string> _requests = new List<string>();
     readonly string _cabs = Path.Combine(Path.GetTempPath(), "dm-cabs-" + Guid.NewGuid().ToString("N"));
     readonly List<string> _added = new List<string>();
@@ -32,11 +36,15 @@ public class DeviceManagementFixture : IDisposable
         Install(Path.Combine(bin, "wceload.exe"), "/windows/wceload.exe");
         if (!Directory.Exists("/Temp")) { Directory.CreateDirectory("/Temp"); _added.Add("/Temp"); }
         CleanRegistry();
-        // The watcher's last list knows "Watched" at another version than the registry's
+        // The watcher's last list knows "Watched" at another version than the one installed
         Directory.CreateDirectory("/DM");
         foreach (string f in new[] { "ActionsQueue.xml", "LogsBackup.xml", "Config.xml" }) File.Delete("/DM/" + f);
         File.WriteAllText("/DM/ListApplication.dat", "Watched|0.9.0.0|1\n");
         using (RegistryKey k = Registry.LocalMachine.CreateSubKey(@"Software\Fenvilia\Watched")) { k.SetValue("Watched", "installed"); k.SetValue("Active", "1"); }
+        _added.Add(Directory.CreateDirectory("/UserData/Watched").FullName);
+        AssemblyBuilder watched = AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName("Watched") { Version = new Version(1, 0, 0, 0) }, AssemblyBuilderAccess.Save, "/UserData/Watched");
+        watched.DefineDynamicModule("Watched", "Watched.exe").DefineType("Watched").CreateType();
+        watched.Save("Watched.exe");
         // DeviceManagement itself is installed, not yet activated
         using (RegistryKey k = Registry.LocalMachine.CreateSubKey(@"Software\Fenvilia\DeviceManagement")) { k.SetValue("DeviceManagement", "installed"); k.SetValue("Active", "0"); }
 
@@ -54,7 +62,9 @@ public class DeviceManagementFixture : IDisposable
 
         // Key on (another part's tests may have left the unit off), else the start waits 30 s
         Microsoft.Automotive.Power.AutomotivePowerNotifications.Set(Microsoft.Automotive.Power.ExtendedAutomotivePowerState.KeyOn, Microsoft.Automotive.Power.PowerStates.On);
+        Trace.Listeners.Add(Log);
         App = new MainApplication();
+        Started = DateTime.UtcNow;
         App.Start();
     }
 
@@ -90,6 +100,7 @@ public class DeviceManagementFixture : IDisposable
     public void Dispose()
     {
         App.Stop();
+        Trace.Listeners.Remove(Log);
         Ota.Stop();
         CleanRegistry();
         foreach (string f in _added) { if (Directory.Exists(f)) Directory.Delete(f, true); else File.Delete(f); }
@@ -98,6 +109,14 @@ public class DeviceManagementFixture : IDisposable
         if (!_dmExisted) Directory.Delete("/DM", true);
         Directory.Delete(_cabs, true);
     }
+}
+
+public sealed class LogListener : TraceListener
+{
+    readonly List<string> _lines = new List<string>();
+    public override void Write(string message) { }
+    public override void WriteLine(string message) { lock (_lines) _lines.Add(message); }
+    public string[] Lines { get { lock (_lines) return _lines.ToArray(); } }
 }
 
 public class DeviceManagementTests : IClassFixture<DeviceManagementFixture>
@@ -179,8 +198,9 @@ public class DeviceManagementTests : IClassFixture<DeviceManagementFixture>
     [Fact]
     public void Watcher_ReportsAVersionChange()
     {
-        Assert.True(_f.WaitForRequest("ValidateApplication " + Device + " Watched", 90));
-        Assert.Contains("Watched||1", File.ReadAllText("/DM/ListApplication.dat"));
+        // its first scan at start: the version getver (another process) wrote into the registry
+        Assert.True(DeviceManagementFixture.WaitFor(() => _f.Log.Lines.Contains("[DM][MainApplication.OnNewApplicationInstalledEvent] Version change detected: Watched ---> 1.0.0.0"), 60));
+        Assert.Contains("Watched|1.0.0.0|1", File.ReadAllText("/DM/ListApplication.dat"));
     }
 
     [Fact]
@@ -193,11 +213,31 @@ public class DeviceManagementTests : IClassFixture<DeviceManagementFixture>
     [Fact]
     public void KeyOff_WhileActing_KeepsTheUnitOn()
     {
-        Host.ClearLines();
+        // past the start's 3 minutes of keep-alive: idle at key off (a 6-s window in which no action ran, the keep-alive
+        // thread looks every 5 s) the unit may sleep; an action (waiting 20 s for its connection) keeps it on
+        Thread.Sleep(Math.Max(0, (int)(_f.Started.AddSeconds(185) - DateTime.UtcNow).TotalMilliseconds));
+        PropertyInfo current = typeof(MainApplication).GetProperty("CurrentAction", BindingFlags.NonPublic | BindingFlags.Instance);
         _f.App.Command("power KeyOff");
-        Sms("OTA PAI");
-        Assert.True(DeviceManagementFixture.WaitFor(() => Host.Lines.Contains("power-set: PowerStateCoreBit " + Microsoft.Automotive.Power.ExtendedAutomotivePowerState.KeyOn + " SkipMessages"), 20));
-        _f.App.Command("power KeyOn");
+        try
+        {
+            bool idle = false;
+            for (DateTime end = DateTime.UtcNow.AddSeconds(90); !idle && DateTime.UtcNow < end; )
+            {
+                int mark = Host.Lines.Length;
+                idle = !DeviceManagementFixture.WaitFor(() => current.GetValue(_f.App) != null, 6);
+                if (idle) Assert.DoesNotContain(Host.Lines.Skip(mark), l => l.StartsWith("keep-alive:"));
+            }
+            Assert.True(idle, "an idle window");
+            _f.App.Command("gprs ConnectionFailed");
+            int acting = Host.Lines.Length;
+            Sms("OTA PAI");
+            Assert.True(DeviceManagementFixture.WaitFor(() => Host.Lines.Skip(acting).Any(l => l.StartsWith("keep-alive:")), 20));
+        }
+        finally
+        {
+            _f.App.Command("gprs Connected");
+            _f.App.Command("power KeyOn");
+        }
     }
 
     [Fact]

@@ -1,6 +1,6 @@
 // Stand-in for the unit's CAB installer \windows\wceload.exe: "/i <path>\<App>.<...>.CAB" unpacks the CAB (here a zip) into
 // \UserData\<App>\ and marks the application installed (HKLM\Software\Fenvilia\<App>, value <App> = "installed");
-// "/u <App>.<...>.CAB" removes both. Prints "wceload: ..."; exit code 0 when done, 1 on error.
+// "/u <App>.<...>.CAB" removes both. Prints "wceload: ..."; exit code 0 when done, -1 on error (its caller reads a negative code as a failure).
 using System;
 using System.IO;
 using System.IO.Compression;
@@ -36,7 +36,7 @@ static class WceLoad
         catch (Exception e)
         {
             Console.WriteLine("wceload: " + e.Message);
-            return 1;
+            return -1;
         }
     }
 }

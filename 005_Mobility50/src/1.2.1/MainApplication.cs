@@ -289,7 +289,7 @@ namespace OTA
                 {
                     if (_numberOfCoins < 0)
                     {
-                        object coins = new object();
+                        object coins = null;
                         ReadRegistry(Registry.LocalMachine, "Software\\Fenvilia\\DeviceManagement", "NumberOfCoins", ref coins);
                         if (coins != null && !string.IsNullOrEmpty((string)coins)) _numberOfCoins = int.Parse((string)coins);
                         else _numberOfCoins = 0;
@@ -1217,7 +1217,7 @@ namespace OTA
                 Thread.Sleep(5000);
             }
             Instance.PrintLog("[DM][MainApplication.CheckInstallationProgress] Exit Code:" + process.ExitCode);
-            if (process.ExitCode < 0)
+            if ((sbyte)process.ExitCode < 0) // Mono on Linux keeps an exit code's low 8 bits: -1 arrives as 255
             {
                 Instance.PrintLog("[DM][MainApplication.CheckInstallationProgress] +--------------------+");
                 Instance.PrintLog("[DM][MainApplication.CheckInstallationProgress] |                    |");
@@ -1413,6 +1413,8 @@ namespace OTA
         }
         protected override void OnStartingUp(StartingUpCancelEventArgs e)
         {
+            _installedApplicationsChecker = InstalledApplicationsChecker.Instance;
+            _installedApplicationsChecker.NewApplicationInstalledEvent += new InstalledApplicationsChecker.NewApplicationInstalled(OnNewApplicationInstalledEvent);
             KeyOnFor3Minutes();
 
             Instance.PrintLog("[DM][MainApplication.OnStartingUp]  _____             __  __                             _   ");
@@ -1436,8 +1438,6 @@ namespace OTA
             _downloadManager = new DownloadManager();
             _deviceID = _downloadManager.GetDeviceID();
 
-            _installedApplicationsChecker = InstalledApplicationsChecker.Instance;
-            _installedApplicationsChecker.NewApplicationInstalledEvent += new InstalledApplicationsChecker.NewApplicationInstalled(OnNewApplicationInstalledEvent);
             _smsManager = SMSManager.Instance;
             _smsManager.UpdateAppRequestEvent += new SMSManager.UpdateAppRequestEventHandler(OnUpdateAppRequestEvent);
             _smsManager.UninstallAppRequestEvent += new SMSManager.UninstallAppRequestEventHandler(OnUninstallAppRequestEvent);
@@ -2014,6 +2014,7 @@ namespace OTA
                 if (rk == null)
                     rk = parentKey.CreateSubKey(subKey);
                 rk.SetValue(valueName, value);
+                rk.Close();
             }
             catch (Exception exc)
             {
@@ -2027,6 +2028,7 @@ namespace OTA
                 RegistryKey rk = parentKey.OpenSubKey(subKey, true);
                 if (rk == null) throw new Exception("The registry key doesn't exist");
                 value = rk.GetValue(valueName);
+                rk.Close();
                 return;
             }
             catch (Exception exc)

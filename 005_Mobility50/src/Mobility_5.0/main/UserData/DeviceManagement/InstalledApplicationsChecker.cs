@@ -84,6 +84,9 @@ namespace OTA
 					RegistryKey rk = Registry.LocalMachine;
 					rk = rk.OpenSubKey("Software\\Fenvilia");
 					string[] sKey = rk.GetSubKeyNames();
+					// Mono keeps an open key's values per process: each key is closed after its use, so that the values
+					// other processes write (getver's and wceload's) are read
+					rk.Close();
 
 					string installedStatus = string.Empty;
 					string activeStatus = "0";
@@ -115,6 +118,7 @@ namespace OTA
 						{
 							activeStatus = "0";
 						}
+						rk.Close();
 						
 						if(installedStatus.ToLower() == "installed")
 						{

@@ -460,6 +460,7 @@ namespace OTA
                 }
 
                 value = (string)rk.GetValue(valueName);
+                rk.Close();
 
                 if (string.IsNullOrEmpty(value))
                     value = string.Empty;
