@@ -238,7 +238,9 @@ namespace Tests
                     Assert.Equal(session, download.Session);
                     Assert.Equal(1, download.SequenceNumber);
                 }
-                finally { unit.StandardInput.Close(); if (!unit.WaitForExit(10000)) unit.Kill(); Directory.Delete(dir, true); }
+                // switched off at once, as by a power loss: a unit left to quit could hang in Mono's HTTP scheduler, and
+                // waiting on it left this process's own unit unabortable when the test domain unloads (the run hung)
+                finally { if (!unit.HasExited) unit.Kill(); unit.WaitForExit(); Directory.Delete(dir, true); }
             }
         }
 
