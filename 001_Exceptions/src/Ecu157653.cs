@@ -19,6 +19,23 @@ namespace Fenvilia.UDS
 		public Ecu157653(IIndependentTransportsClient itcl)
 			: base(itcl)
 		{
+			InitializeCommunication(itcl);
+		}
+		
+		public Ecu157653(string XmlConfigPath, IIndependentTransportsClient itcl)
+			: base(XmlConfigPath, itcl)
+		{
+			InitializeCommunication(itcl);
+		}
+		
+		public Ecu157653(XmlDocument XmlConfigDocument, IIndependentTransportsClient itcl)
+			: base(XmlConfigDocument, itcl)
+		{
+			InitializeCommunication(itcl);
+		}
+		
+		private void InitializeCommunication(IIndependentTransportsClient itcl)
+		{
 			_communicationManager 			= new UdsWorker(itcl);
 			
 			diagnosticAndCommunicationManagement
@@ -35,16 +52,6 @@ namespace Fenvilia.UDS
 				= new UploadDownload_157653(_communicationManager);
 			
 			_communicationManager.Run();
-		}
-		
-		public Ecu157653(string XmlConfigPath, IIndependentTransportsClient itcl)
-			: base(XmlConfigPath, itcl)
-		{
-		}
-		
-		public Ecu157653(XmlDocument XmlConfigDocument, IIndependentTransportsClient itcl)
-			: base(XmlConfigDocument, itcl)
-		{
 		}
 		
 		public override Guid	DiagnosticSessionControl(Guid sessionID, SessionControl controlRequest)
