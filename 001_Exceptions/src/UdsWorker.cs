@@ -105,7 +105,8 @@ namespace Fenvilia.UDS
 				request.callerReference = new ManualResetEvent(false);
 				
 				// enqueue the request
-				RequestQueue.Enqueue(request);
+				lock (RequestQueue)
+					RequestQueue.Enqueue(request);
 				_eventEnqueued.Set();
 			}
 			catch(Exception e)
@@ -125,15 +126,17 @@ namespace Fenvilia.UDS
 			{
 				if (callerReference.WaitOne(serviceTimeout, false))
 				{
-					for (int i = 0; (i <= 10) && (ResponseQueue.Count > 0); i ++)
-						_response = ResponseQueue.Dequeue();
+					lock (ResponseQueue)
+						for (int i = 0; (i <= 10) && (ResponseQueue.Count > 0); i ++)
+							_response = ResponseQueue.Dequeue();
 					
 					callerReference.Reset();
 				}
 				else
 				{
-					if (ResponseQueue.Count > 0)
-						ResponseQueue.Clear();
+					lock (ResponseQueue)
+						if (ResponseQueue.Count > 0)
+							ResponseQueue.Clear();
 					
 					throw new NoUdsResponseForRequest("GetResponse timed out");
 				}
@@ -229,9 +232,11 @@ namespace Fenvilia.UDS
 							else
 							{
 								Logger.Write("Ecu157653: else branch: rc[0] = " + r.Items[0].responseContent[0], TraceEventType.Verbose);
+								lock (RequestQueue)
 								while(RequestQueue.Count > 0){
 									RequestQueue.Dequeue();
 								}
+								lock (ResponseQueue)
 								while(ResponseQueue.Count > 0){
 									ResponseQueue.Dequeue();   //in case responder is faster than dequeing operations
 								}
@@ -304,7 +309,8 @@ namespace Fenvilia.UDS
 					UdsWorkerRequest _request;
 					try
 					{
-						_request = RequestQueue.Dequeue();
+						lock (RequestQueue)
+							_request = RequestQueue.Dequeue();
 						if (_request.expectedResponses < 0)
 						{
 							Logger.Write("_request.expectedResponses < 0", TraceEventType.Error);
@@ -333,6 +339,7 @@ namespace Fenvilia.UDS
 							// Loop is necessary to handle a ResponsePending and diferrentiate it
 							// from a SocketTimeout exception
 							bool repeatLoop = true;
+							uint resendCount = 0;
 							while(repeatLoop)
 							{
 								repeatLoop = false;
@@ -345,7 +352,7 @@ namespace Fenvilia.UDS
 										{
 											itStream.Write(new byte[] {0x10, 0x7e}, 0, 2);
 											byte[] dummyResponseBuffer = new byte[maxResponseByteSize];
-											responseBytes = itStream.ReadWithTimestamp(dummyResponseBuffer, 0, 4095, out returnCode);
+											responseBytes = itStream.ReadWithTimestamp(dummyResponseBuffer, 0, Math.Min(4095, dummyResponseBuffer.Length), out returnCode);
 											broadcastRequest = false;
 										}
 										
@@ -362,7 +369,7 @@ namespace Fenvilia.UDS
 								
 								try
 								{
-									responseBytes = itStream.ReadWithTimestamp(responseBuffer, 0, 4095, out returnCode);
+									responseBytes = itStream.ReadWithTimestamp(responseBuffer, 0, Math.Min(4095, responseBuffer.Length), out returnCode);
 
 									PowerStates systemPowerState = AutomotivePowerNotifications.GetSystemPowerState (out connection, out eapsDetails);
 									if (((systemPowerState & PowerStates.POWER_STATE_ON) == PowerStates.POWER_STATE_ON) && ((eapsDetails == ExtendedAutomotivePowerState.Off) || (eapsDetails == ExtendedAutomotivePowerState.Unknown)))
@@ -415,9 +422,12 @@ namespace Fenvilia.UDS
 											
 										// 0x7f 0x0 0x2 = timeout on a non-broadcast request: send it again
 										case 0x2:
-											keepGoing = true;
-											repeatLoop = true;
-											broadcastRequest = true;
+											if (resendCount++ < maxRetry)
+											{
+												keepGoing = true;
+												repeatLoop = true;
+												broadcastRequest = true;
+											}
 											break;
 									}
 								}
@@ -445,14 +455,17 @@ namespace Fenvilia.UDS
 						}
 					}
 				
-					ResponseQueue.Enqueue(_response);
+					lock (ResponseQueue)
+						ResponseQueue.Enqueue(_response);
 				
 					_response.callerReference.Set();
 				}
 				catch (Exception)
 				{
+					lock (RequestQueue)
 					while (RequestQueue.Count > 0) 
 					{RequestQueue.Dequeue();}
+					lock (ResponseQueue)
 					while (ResponseQueue.Count > 0) 
 					{ResponseQueue.Dequeue();}
 				}
