@@ -330,12 +330,16 @@ namespace Assistance
                                     _Success = SuccessCode.SUCCESS_NEW;
                                     if (sms[3] == "NONUM")
                                         _LastError = ErrorCode.NO_TEL;
+                                    else
+                                        _LastError = ErrorCode.OK;
                                 }
                                 else if (sms[2] == "UP_WARN")
                                 {
                                     _Success = SuccessCode.SUCCESS_UPDATE;
                                     if (sms[3] == "NONUM")
                                         _LastError = ErrorCode.NO_TEL;
+                                    else
+                                        _LastError = ErrorCode.OK;
                                 }
 
                                 _NextStatus = States.WaitForSMSEstimatedTime;
@@ -562,7 +566,7 @@ namespace Assistance
                 {
                     if (semGPRSResponse.WaitOne(TimeOut, false))
                     {
-                        if (_NextStatus == States.WaitForSMSEstimatedTime && _LastError == ErrorCode.OK)
+                        if (_NextStatus == States.WaitForSMSEstimatedTime && (_LastError == ErrorCode.OK || _LastError == ErrorCode.NO_TEL))
                         {
                             DossierManager.AddDossier(stringDossier);
                         }
