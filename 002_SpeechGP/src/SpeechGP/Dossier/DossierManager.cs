@@ -226,7 +226,7 @@ namespace Assistance
             get
             {
                 Index++;
-                if (Index == _Count) Index = 0; // wrap
+                if (Index >= Count) Index = 0; // wrap
                 if(DossierStrings != null) return DossierStrings[Index];
                 return null;
             }
@@ -237,7 +237,7 @@ namespace Assistance
             get
             {
                 Index--;
-                if (Index < 0) Index = _Count - 1; // wrap
+                if (Index < 0) Index = Count - 1; // wrap
                 if (DossierStrings != null) return DossierStrings[Index];
                 return null;
             }
