@@ -126,7 +126,7 @@ namespace Fenvilia.Configuration
                     {
                         if (childNode != null)
                         {
-                            if (childNode.Attributes != null && childNode.Attributes != null)
+                            if (childNode.Attributes != null && childNode.Attributes["key"] != null && childNode.Attributes["value"] != null)
                                 AppSettings.Add(childNode.Attributes["key"].Value, childNode.Attributes["value"].Value);
 
                         }
