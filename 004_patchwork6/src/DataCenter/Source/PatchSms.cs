@@ -89,6 +89,7 @@ namespace Fenvilia.DataCenter
             {
                 Logger.Write("SetRawPayload exception: " + ex.Message, Logging.TraceEventType.Error);
                 Logger.Write("--> Payload size: " + tempPayloadSize, Logging.TraceEventType.Information);
+                throw;
             }
         }
 
