@@ -785,10 +785,15 @@ namespace Fenvilia.DataCenter
 					
 					// get the length of the memory stream
 					Stream responseStream = response.GetResponseStream();
-					responseData = new byte[response.ContentLength];
+					MemoryStream responseBuffer = new MemoryStream();
+					byte[] readBuffer = new byte[1024];
+					int bytesRead;
+					while ((bytesRead = responseStream.Read(readBuffer, 0, readBuffer.Length)) > 0)
+						responseBuffer.Write(readBuffer, 0, bytesRead);
+					responseData = responseBuffer.ToArray();
 
 					// Work-around for Bluetooth HTTP
-					int customResponseStreamLength = responseStream.Read ( responseData, 0, responseData.Length);
+					int customResponseStreamLength = responseData.Length;
 
 					// Check if there is an X-DataCenter Status error
 					string xStatus=response.Headers["X-Status"];
@@ -969,6 +974,8 @@ namespace Fenvilia.DataCenter
 
 			// Once the request is ready it's ready to send it
 			byte[] dataReceived = sendRequest(dataToSend.ToArray());
+			if (dataReceived == null)
+				throw new DataCenterCommunicationException("HTTP communication problem. Data center returned an error status.");
             				
 			// Then if there is an answer process it according to the QDC spec
 			if (dataReceived.Length == 0)
