@@ -159,6 +159,7 @@ namespace Fenvilia.DataCenter
             }
             catch (Exception e)
             {
+                throw;
             }
         }
 
@@ -229,12 +230,28 @@ namespace Fenvilia.DataCenter
                 _smsMessage = new Sms();
                 _smsMessage.DstApp = strMessage.Substring(dstAppIndex, dstAppLength);
                 _smsMessage.SrcApp = strMessage.Substring(srcAppIndex, srcAppLength);
-                _smsMessage.CenterCallMode = Convert.ToByte(strMessage.Substring(centerCallModeIndex, centerCallModeLength));
+                try
+                {
+                    _smsMessage.CenterCallMode = Convert.ToByte(strMessage.Substring(centerCallModeIndex, centerCallModeLength));
+                }
+                catch (FormatException)
+                {
+                    return;
+                }
 
                 if (_smsMessage.CenterCallMode == centerCallMode_ONEWAY)
                 {
+                    if (strMessage.Length < bodyIndex_ONEWAY)
+                        return;
                     IFormatProvider provider = CultureInfo.CurrentCulture;
-                    _smsMessage.TimeStamp = DateTime.ParseExact(strMessage.Substring(timeStampIndex, timeStampLength), "yyyyMMddHHmmss", provider);
+                    try
+                    {
+                        _smsMessage.TimeStamp = DateTime.ParseExact(strMessage.Substring(timeStampIndex, timeStampLength), "yyyyMMddHHmmss", provider);
+                    }
+                    catch (FormatException)
+                    {
+                        return;
+                    }
                     _smsMessage.Version = strMessage.Substring(versionIndex, versionLength);
                     _smsMessage.Check = Encoding.UTF8.GetBytes(strMessage.Substring(checkIndex, checkLength));
 
@@ -243,6 +260,10 @@ namespace Fenvilia.DataCenter
                 else if (_smsMessage.CenterCallMode == centerCallMode_FREE)
                 {
                     _bodyIndex = bodyIndex_FREE;
+                }
+                else
+                {
+                    return;
                 }
 
                 if (strMessage.Length > _bodyIndex)
