@@ -71,8 +71,8 @@ namespace OTA
                     string[] paramspart = new string[4];
 
                     int index = 0;
-                    foreach (string p in parts) paramspart[index++] = p;
-                    action = new Action(actionType, parts[0], parts[1], parts[2], parts[3]);
+                    for (int i = 1; i < parts.Length && index < paramspart.Length; i++) paramspart[index++] = parts[i];
+                    action = new Action(actionType, paramspart[0], paramspart[1], paramspart[2], paramspart[3]);
                 }
                 catch (Exception exc)
                 {
