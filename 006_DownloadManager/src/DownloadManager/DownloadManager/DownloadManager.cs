@@ -189,7 +189,7 @@ namespace downloadManager
 					
 				WebProxy myProxy = new WebProxy(proxy, false);
 				Debug.WriteLine("[DM][DownloadManager.GetFile] Proxy address: " +myProxy.Address);
-				_isDownloading = false;
+				_isDownloading = true;
 				req.Proxy = myProxy;
 				
 				req.AllowAutoRedirect = true;
@@ -225,6 +225,13 @@ namespace downloadManager
 					count += res1;
 					bytes -= res1;
 					kbCount += res1;
+					if (bytes == 0)
+					{
+						byte[] bigger = new byte[buffer.Length * 2];
+						Array.Copy(buffer, bigger, count);
+						buffer = bigger;
+						bytes = buffer.Length - count;
+					}
 
 					if (kbCount > 40000)
 					{
