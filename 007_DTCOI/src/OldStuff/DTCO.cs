@@ -1227,6 +1227,7 @@ namespace Fenvilia.DTCO
                 {
                     if (this.downloadInProgress == true)
                     {
+                        if (this.interruptDataDownloadRequested == true) throw new ClearRequestedException();
                         loop = true;
                         Logger.Write("Retrying after a NoUdsResponseForRequest exception while starting session", TraceEventType.Warning);
                     }
@@ -1907,6 +1908,7 @@ namespace Fenvilia.DTCO
             int coutner = 0;
             while ( !IsKeyOn )
             {
+                if (this.interruptDataDownloadRequested == true) throw new ClearRequestedException();
                 Thread.Sleep(1500);
                 if (coutner == 0)
                 {
@@ -2258,9 +2260,19 @@ namespace Fenvilia.DTCO
         {            
             Logger.Write("The Download Status File exists", TraceEventType.Information);
             XmlSerializer deserializer = new XmlSerializer(typeof(DownloadStatus), new Type[] { typeof(BasicStatus), typeof(List<DailyActivityStatus>) });
-            using (FileStream stream = new FileStream(this.downloadStatusFilename, FileMode.Open, FileAccess.Read))
+            try
             {
-                this.downloadStatus = (DownloadStatus)deserializer.Deserialize(stream);
+                using (FileStream stream = new FileStream(this.downloadStatusFilename, FileMode.Open, FileAccess.Read))
+                {
+                    this.downloadStatus = (DownloadStatus)deserializer.Deserialize(stream);
+                }
+            }
+            catch (Exception ex)
+            {
+                Logger.Write("The Download Status File could not be loaded: " + ex.Message, TraceEventType.Error);
+                this.deleteStatus();
+                this.CreateNewDownloadStatus();
+                return;
             }
             Logger.Write("The Download Status has been loaded from file " + this.downloadStatusFilename, TraceEventType.Information);            
         }
