@@ -167,7 +167,7 @@ namespace Fenvilia.Convergence.VehiclePerformanceRecord
                 string s;
                 lock (this)
                 {
-					aux = (Int64)(_vprValue.dValue * 10);
+					aux = (Int64)_vprValue.dValue;
 					}
                 s = base.Value;
                 return aux.ToString();
@@ -820,9 +820,15 @@ namespace Fenvilia.Convergence.VehiclePerformanceRecord
 			SignalVal fuel_rate = _signalAbstraction.GetSignalValue("FUELE.t_fuel_rate");
 
 			if (wheel_vehicle_speed == null || brake_ped_pos == null || fuel_rate == null)
+			{
+				_lastTickCount = curTickCount;
 				return;
+			}
 			if ((int)wheel_vehicle_speed < 0 || (int)wheel_vehicle_speed > 200)
+			{
+				_lastTickCount = curTickCount;
 				return;
+			}
 
 			if ((int)wheel_vehicle_speed > 0 &&
 				(int)brake_ped_pos == 0 &&
