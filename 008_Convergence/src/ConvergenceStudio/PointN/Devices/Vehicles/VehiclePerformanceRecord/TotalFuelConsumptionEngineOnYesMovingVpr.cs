@@ -5,6 +5,8 @@ namespace Fenvilia.Convergence.VehiclePerformanceRecord
 {
     public class TotalFuelConsumptionEngineOnYesMovingVpr : VprEngine
     {
+        private int _lastEnableTime;
+
         public TotalFuelConsumptionEngineOnYesMovingVpr(Dictionary<string, Object> calibrationParams)
             : base(calibrationParams)
         {
@@ -35,16 +37,20 @@ namespace Fenvilia.Convergence.VehiclePerformanceRecord
                 double temp = (double)((double)e); 
                 if (_lastTickCount != 0)
                 {
-                    int currentTime = enableTime - Math.Abs(_lastTickCount);
+                    int currentTime = unchecked(enableTime - _lastEnableTime);
                     lock (this)
                     {
                         _vprValue.dValue += (temp * currentTime) / 3600000; // normalize and convert sec in l
                     }
                 }
                 _lastTickCount = enableTime;
+                _lastEnableTime = enableTime;
             }
             else
-                _lastTickCount = -enableTime;
+            {
+                _lastTickCount = unchecked(-enableTime);
+                _lastEnableTime = enableTime;
+            }
             CheckForOverflow();
         }
     }
