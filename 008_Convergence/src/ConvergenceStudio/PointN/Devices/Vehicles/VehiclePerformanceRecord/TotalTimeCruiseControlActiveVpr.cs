@@ -53,14 +53,14 @@ namespace Fenvilia.Convergence.VehiclePerformanceRecord
         {
             base.OnSignalReceived(e);
 
-            int enableTime = System.Environment.TickCount;
+            int enableTime = System.Environment.TickCount & Int32.MaxValue;
             if ((int)e == 1)
             {
                 if (_lastTickCount != 0)
                 {
                     lock (this)
                     {
-                        _vprValue.lValue += enableTime - Math.Abs(_lastTickCount);
+                        _vprValue.lValue += (enableTime - Math.Abs(_lastTickCount)) & Int32.MaxValue;
                     }
                 }
                 _lastTickCount = enableTime;
