@@ -76,6 +76,7 @@ namespace Fenvilia.Convergence.TimeDispatcher
             if (_theThread == null)
             {
                 _theThread = new Thread(new ThreadStart(TimeHandlerThread));
+                _theThread.IsBackground = true;
                 _theThread.Start();
             }
         }
