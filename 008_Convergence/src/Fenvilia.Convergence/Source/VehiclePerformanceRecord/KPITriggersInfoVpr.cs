@@ -143,6 +143,8 @@ namespace Fenvilia.Convergence.VehiclePerformanceRecord
             // Update trip
             if (odometer > _lastOdometer && _lastOdometer != 0)
                 _trip = odometer - _lastOdometer;
+            else
+                _trip = 0;
             _lastOdometer = odometer;
             if (DistanceEvent != null && _trip != 0) DistanceEvent(this, _trip, odometer);
         }
