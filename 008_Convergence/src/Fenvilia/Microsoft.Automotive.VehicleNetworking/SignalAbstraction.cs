@@ -265,6 +265,7 @@ namespace Fenvilia.Convergence.VehiclePerformanceRecord
                 if (signalEventHandler != null)
                     se.SignalEvent += signalEventHandler;
                 _signalEntities.Add(se);
+                _signalEntities.Sort();
             }
         }
 
@@ -314,7 +315,7 @@ namespace Fenvilia.Convergence.VehiclePerformanceRecord
             Signal signal = se.Signal;
             try
             {
-                SignalValue signalValue = new SignalValue(signal, 65131);
+                SignalValue signalValue = new SignalValue(signal, val);
                 SignalService ss = _canRef.ssh.service;
                 ss.SetSignal(signalValue);
             }
