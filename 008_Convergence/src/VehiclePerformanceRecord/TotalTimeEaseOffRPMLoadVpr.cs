@@ -88,7 +88,7 @@ namespace Fenvilia.Convergence.VehiclePerformanceRecord
                 {
                     lock (this)
                     {
-                        _vprValue.lValue += (currentTickCount - Math.Abs(_lastTickCount));
+                        _vprValue.lValue += unchecked(currentTickCount - _lastTickCount);
                     }
                 }
 
@@ -97,7 +97,7 @@ namespace Fenvilia.Convergence.VehiclePerformanceRecord
             else
             {
                 // reset timer
-                _lastTickCount = -currentTickCount;
+                _lastTickCount = currentTickCount;
             }
 
             // check overflow
