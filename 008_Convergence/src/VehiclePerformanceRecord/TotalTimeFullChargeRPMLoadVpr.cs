@@ -71,7 +71,7 @@ namespace Fenvilia.Convergence.VehiclePerformanceRecord
         {
             base.OnSignalReceived(e);            
 
-            int currentTickCount = Environment.TickCount;
+            int currentTickCount = Environment.TickCount & int.MaxValue;
 
             SignalVal signalFuelRate = _signalAbstraction.GetSignalValue("FUELE.t_fuel_rate");
 
@@ -88,7 +88,7 @@ namespace Fenvilia.Convergence.VehiclePerformanceRecord
                 {
                     lock (this)
                     {
-                        _vprValue.lValue += (currentTickCount - Math.Abs(_lastTickCount));
+                        _vprValue.lValue += ((currentTickCount - Math.Abs(_lastTickCount)) & int.MaxValue);
                     }
                 }
 
