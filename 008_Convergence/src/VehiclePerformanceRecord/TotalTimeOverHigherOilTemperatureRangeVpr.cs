@@ -62,7 +62,7 @@ namespace Fenvilia.Convergence.VehiclePerformanceRecord
         {
             base.OnSignalReceived(e);            
 
-            int currentTickCount = Environment.TickCount;  
+            int currentTickCount = Environment.TickCount & Int32.MaxValue;  
             
             if ((long)e > _threshold && (int)e < 1735)
             {
@@ -71,7 +71,7 @@ namespace Fenvilia.Convergence.VehiclePerformanceRecord
                 {
                     lock (this)
                     {
-                        _vprValue.lValue += (currentTickCount - Math.Abs(_lastTickCount));
+                        _vprValue.lValue += ((currentTickCount - Math.Abs(_lastTickCount)) & Int32.MaxValue);
                     }
                 }
 
