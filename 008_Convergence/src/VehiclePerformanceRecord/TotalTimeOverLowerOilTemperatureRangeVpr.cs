@@ -9,6 +9,8 @@ namespace Fenvilia.Convergence.VehiclePerformanceRecord
     {
         protected long _threshold = long.MaxValue;
 
+        private int _lastRawTickCount;
+
         // Contructor
         public TotalTimeOverLowerOilTemperatureRangeVpr(Dictionary<string, object> calibrationParams)
             : base(calibrationParams)
@@ -71,7 +73,7 @@ namespace Fenvilia.Convergence.VehiclePerformanceRecord
                 {
                     lock (this)
                     {
-                        _vprValue.lValue += (currentTickCount - Math.Abs(_lastTickCount));
+                        _vprValue.lValue += unchecked((uint)(currentTickCount - _lastRawTickCount));
                     }
                 }
 
@@ -82,6 +84,8 @@ namespace Fenvilia.Convergence.VehiclePerformanceRecord
                 // reset timer
                 _lastTickCount = -currentTickCount;
             }            
+
+            _lastRawTickCount = currentTickCount;
 
             CheckForOverflow();
         }
