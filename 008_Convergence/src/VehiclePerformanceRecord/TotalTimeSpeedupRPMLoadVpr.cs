@@ -89,7 +89,7 @@ namespace Fenvilia.Convergence.VehiclePerformanceRecord
                 {
                     lock (this)
                     {
-                        _vprValue.lValue += (currentTickCount - Math.Abs(_lastTickCount));
+                        _vprValue.lValue += unchecked(currentTickCount - _lastTickCount);
                     }
                 }
 
@@ -98,7 +98,7 @@ namespace Fenvilia.Convergence.VehiclePerformanceRecord
             else
             {
                 // reset timer
-                _lastTickCount = -currentTickCount;
+                _lastTickCount = currentTickCount;
             }
 
             // check overflow
