@@ -94,6 +94,11 @@ namespace Fenvilia.Convergence.VehiclePerformanceRecord
             LogManager.WriteLine("[VprCoordinator::SaveVPRs] Saving current VPR values into FS...");
 
             string vprXml = XmlSerialize(null, "", true, true, VprEngine.IdPrintType.NAME_ONLY);
+            if (vprXml == null)
+            {
+                LogManager.WriteLine("[VprCoordinator::SaveVPRs] Unable to serialize VPR values, keeping previous file.");
+                return;
+            }
             using (StreamWriter vprFile = new StreamWriter(fileName))
             {
                 vprFile.Write(vprXml);
@@ -304,7 +309,8 @@ namespace Fenvilia.Convergence.VehiclePerformanceRecord
 
                 lock (this._vprList)
                 {
-                    _vprList.Clear();
+                    foreach (KeyValuePair<string, VprEngine> p in _vprList)
+                        p.Value.Reset();
                 }
             }
             return retVal;
