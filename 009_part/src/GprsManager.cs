@@ -23,6 +23,7 @@ namespace Fenvilia.Convergence.Logging
 		public GprsManager()
 		{
 			networkDestinationArray = new ArrayList();
+			ResultArray = new ArrayList();
 			networkDestinationArray.Add(new NetworkDestination(new Guid("436EF144-ABCD-4863-A041-8F905A62C572")));
 			networkDestinationIndex = 0;
 		}
@@ -49,6 +50,7 @@ namespace Fenvilia.Convergence.Logging
 			if (networkDestinationIndex >= 0 && networkDestinationIndex < this.networkDestinationArray.Count)
 			{
 				connessione = new Connection((NetworkDestination)networkDestinationArray[0], ConnectionPriority.BestEffort);
+				connessione.StatusChanged += ConnectionStatusChanged;
 				ConnectionTime = Environment.TickCount; connessione.Establish();
 			}
 			else
