@@ -381,7 +381,7 @@ namespace Fenvilia.Convergence.Logging
 			{
 				for (int i = 0; i < strFiles.Length; i++)
 				{
-					strFiles = System.IO.Directory.GetFileSystemEntries(strRootPath);
+					if (System.IO.File.Exists(strFiles[i]) == false) continue;
 					strFile = System.IO.Path.GetFileName(strFiles[i]);
 					if (strFile.EndsWith(@".zip") == true) continue;
 					for (iCounter = 0; iCounter < 5; iCounter++)
