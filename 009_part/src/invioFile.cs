@@ -194,6 +194,7 @@ namespace Fenvilia.Convergence.Logging
 						if (counter_grps_tentativi == 30)
 						{
 							errore = 1;
+							counter++;
 							_retcode = false;
 							break;
 						}
@@ -285,7 +286,8 @@ namespace Fenvilia.Convergence.Logging
 				LogManager.WriteLine(Ex.Message);
 			}
 			//Elimino il file Zip 
-			File.Delete(Path + _nomefile);
+			if (_nomefile != "")
+				File.Delete(Path + _nomefile);
 
 			LogManager.WriteLine("");
 			LogManager.WriteLine("");
