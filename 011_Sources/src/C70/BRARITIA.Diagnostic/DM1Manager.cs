@@ -187,6 +187,7 @@ namespace BRARITIA.Diagnostic
 						if (_bIsInitialized)
 						{
 							//attach the event handler for DM1 event reception
+							CANGrabber.Instance.DM1Event -= new CANGrabber.DM1EventHandler(DM1EventHandler);
 							CANGrabber.Instance.DM1Event += new CANGrabber.DM1EventHandler(DM1EventHandler);
 
 							LogManager.WriteLine(" _______ _____   _____ _             _   ");
