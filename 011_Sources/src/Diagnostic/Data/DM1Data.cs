@@ -103,7 +103,8 @@ namespace BRARITIA.Diagnostic
                         LogManager.WriteLine("[DM1Data.AddDM1] Wrong CurrentUTCTime: cannot add DM1!");
                         return true;
                     }
-                    if (date.CurrentUTCTime != 0)
+                    bool isRestored = !string.IsNullOrEmpty(gmt);
+                    if (!isRestored)
                         gmt = FormatDateToSend(date.CurrentUTCTime);
 
                     string x = actualGPSPosition.Latitude.ToString(CultureInfo.InvariantCulture);
@@ -111,9 +112,12 @@ namespace BRARITIA.Diagnostic
                     string gpsQuality = actualGPSPosition.Quality.ToString();
 
                     dm1.GMT = gmt;
-                    dm1.X = x;
-                    dm1.Y = y;
-                    dm1.GPS = gpsQuality;
+                    if (!isRestored)
+                    {
+                        dm1.X = x;
+                        dm1.Y = y;
+                        dm1.GPS = gpsQuality;
+                    }
 
                     dm1DataDictionary[dm1.ECU_ID] = dm1;
                 }
@@ -267,9 +271,12 @@ namespace BRARITIA.Diagnostic
             try
             {
                 // --- Save XML data into the file ---
+                string xmlData = GetSerializedXMLData(true);
+                if (xmlData == null)
+                    return false;
                 using (TextWriter writer = new StreamWriter(DefaultDM1BackupFile, false, Encoding.UTF8))
                 {
-                    writer.Write(GetSerializedXMLData(true));
+                    writer.Write(xmlData);
                     writer.Flush();
                     writer.Close();
                 }
