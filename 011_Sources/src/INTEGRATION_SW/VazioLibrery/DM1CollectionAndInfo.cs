@@ -80,6 +80,9 @@ namespace BRARITIA.Diagnostic
         #region Private fields
 
         private int TimerCount = 0;
+        private readonly object FilterLock = new object();
+        private List<System.Threading.Timer> AppearTimers = new List<System.Threading.Timer>();
+        private List<object> AppearTimerStates = new List<object>();
         #endregion
         #region Constructor
         public DM1CollectionAndInfo()
@@ -666,6 +669,8 @@ namespace BRARITIA.Diagnostic
         }
         public bool AddDM1(DM1DataStruct DM1Data)
         {
+          lock (FilterLock)
+          {
             bool AddRetVal = false;
             DM1Record dm1NEW;
             bool bFound;
@@ -769,6 +774,7 @@ namespace BRARITIA.Diagnostic
                 }
           
             return AddRetVal;
+          }
         }
 
         private uint CurrentElapsed
@@ -806,6 +812,8 @@ namespace BRARITIA.Diagnostic
 
         public void TimerAppearElapsed(object Dm1Info)
         {
+          lock (FilterLock)
+          {
             DM1InfoForFiltering fltinfo = (DM1InfoForFiltering)Dm1Info;
             foreach (DM1InfoForFiltering info in DM1ArrayToFilter)
             {
@@ -823,12 +831,30 @@ namespace BRARITIA.Diagnostic
                 }
             }
 
+            ReleaseAppearTimer(Dm1Info);
             TimerCount--;
+          }
+        }
+
+        private void ReleaseAppearTimer(object state)
+        {
+            for (int k = 0; k < AppearTimerStates.Count; k++)
+            {
+                if (Object.ReferenceEquals(AppearTimerStates[k], state))
+                {
+                    AppearTimers[k].Dispose();
+                    AppearTimers.RemoveAt(k);
+                    AppearTimerStates.RemoveAt(k);
+                    break;
+                }
+            }
         }
 
        public void DM1StatusChanged (DM1Record rec)
            
         {
+          lock (FilterLock)
+          {
             bool DM1Found = false;
             for (int i = 0; i < DM1ArrayToFilter.Count; i++)
             {
@@ -859,7 +885,10 @@ namespace BRARITIA.Diagnostic
 
                                 System.Threading.TimerCallback timCb = new System.Threading.TimerCallback(TimerAppearElapsed);
                                 TimerCount++;
-                                System.Threading.Timer timAppear = new System.Threading.Timer(timCb, DM1ArrayToFilter[i], DiagnosticParameters.TIME_OUT_APPEAR, -1);
+                                object timState = DM1ArrayToFilter[i];
+                                System.Threading.Timer timAppear = new System.Threading.Timer(timCb, timState, DiagnosticParameters.TIME_OUT_APPEAR, -1);
+                                AppearTimers.Add(timAppear);
+                                AppearTimerStates.Add(timState);
                             }
                         }
                     }
@@ -892,6 +921,7 @@ namespace BRARITIA.Diagnostic
                     DM1ArrayToFilter.Add(info);
                 }
             }
+          }
         }
         static private int ToUnixTime(DateTime dt)
         {
