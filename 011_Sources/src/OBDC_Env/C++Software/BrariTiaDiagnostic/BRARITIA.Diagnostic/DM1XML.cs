@@ -222,15 +222,17 @@ namespace BRARITIA.Diagnostic
 
         public static bool operator ==(DM1DataStruct dm1Left, DM1DataStruct dm1Right)
         { 
+            List<DM1ECUFaultStruct> leftErrors = dm1Left.errorList ?? new List<DM1ECUFaultStruct>();
+            List<DM1ECUFaultStruct> rightErrors = dm1Right.errorList ?? new List<DM1ECUFaultStruct>();
             if (dm1Left.ecu_id != dm1Right.ecu_id ||
-                dm1Left.errorList.Count != dm1Right.errorList.Count)
+                leftErrors.Count != rightErrors.Count)
                 return false;
 
             bool equalErrors = true;
-            foreach (DM1ECUFaultStruct dm1ECUFault in dm1Left.errorList)
+            foreach (DM1ECUFaultStruct dm1ECUFault in leftErrors)
             {
                 equalErrors = false;
-                foreach (DM1ECUFaultStruct dm1ECUFaultTest in dm1Right.errorList)
+                foreach (DM1ECUFaultStruct dm1ECUFaultTest in rightErrors)
                 {
                     if (dm1ECUFault == dm1ECUFaultTest)
                     {
@@ -261,11 +263,16 @@ namespace BRARITIA.Diagnostic
         {
             int i_fill = 0;
 
+            if (reader.NodeType == XmlNodeType.Element && reader.Name == "dm1")
+                readDm1Attributes(reader);
+
             while (reader.Read())
             {
                 switch (reader.NodeType)
                 {
                     case XmlNodeType.Element:
+                        if (reader.Name == "dm1")
+                            readDm1Attributes(reader);
                         if (reader.Name == "DTC")
                         {
                             if (i_fill++ >= 10)
@@ -290,16 +297,27 @@ namespace BRARITIA.Diagnostic
             throw new XmlException("Unexpected end of XML document!");
         }
 
+        private void readDm1Attributes(XmlReader reader)
+        {
+            string address = reader.GetAttribute("address");
+            if (address != null)
+                ecu_id = XmlConvert.ToByte(address);
+            gmt = reader.GetAttribute("gmt") ?? "";
+            x = reader.GetAttribute("x") ?? "";
+            y = reader.GetAttribute("y") ?? "";
+            gps = reader.GetAttribute("gps") ?? "";
+        }
+
         public void WriteXml(XmlWriter writer)
         {
             writer.WriteStartElement("dm1");
             writer.WriteAttributeString("address", XmlConvert.ToString(ecu_id));
             writer.WriteAttributeString("gmt", gmt);
-            writer.WriteAttributeString("x", x.ToString(System.Globalization.CultureInfo.InvariantCulture));
-            writer.WriteAttributeString("y", y.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            writer.WriteAttributeString("x", x);
+            writer.WriteAttributeString("y", y);
             writer.WriteAttributeString("gps", gps);
 
-            foreach (DM1ECUFaultStruct DTC in errorList)
+            foreach (DM1ECUFaultStruct DTC in errorList ?? new List<DM1ECUFaultStruct>())
             {
                 writer.WriteStartElement("DTC");
                 DTC.WriteXml(writer);
