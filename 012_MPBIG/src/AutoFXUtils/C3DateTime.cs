@@ -354,7 +354,7 @@ namespace BRARITIA.Utils
                     LogManager.WriteLine("[C3DateTime::LoadNetworkTimeSync] Firing ValidUTCTimeAvailable event...");
                     try
                     {
-                        ValidUTCTimeAvailable(null, new ValidUTCTimeAvailableEventArgs(p.DateTimeReadFromNetwork + spDiff));
+                        ValidUTCTimeAvailable(null, new ValidUTCTimeAvailableEventArgs(dtExpected));
                     }
                     catch (Exception exU)
                     {
@@ -861,6 +861,8 @@ namespace BRARITIA.Utils
                     if (_bExitDateTimePollingThread)
                     {
                         LogManager.WriteLine("[C3DateTime::DateTimePollingThread] Aborting thread!");
+                        _bExitDateTimePollingThread = false;
+                        _bIsDateTimePolling = false;
                         return;
                     }
                     LogManager.WriteLine("[C3DateTime::DateTimePollingThread] Polling on DateTime");
@@ -903,6 +905,7 @@ namespace BRARITIA.Utils
             catch (Exception ex)
             {
                 LogManager.WriteLine("[C3DateTime::DateTimePollingThread] Exception: " + ex.Message);
+                _bIsDateTimePolling = false;
             }
         }
 
