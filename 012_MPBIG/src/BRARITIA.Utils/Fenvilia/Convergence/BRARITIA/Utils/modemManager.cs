@@ -440,6 +440,7 @@ namespace BRARITIA.Utils
                     return;
                 }
 
+                _IsSendingThreadRunning = true;
                 LoadSendingQueue();
                 _TxThread = new Thread(ThreadSendData);
                 _TxThread.IsBackground = true;
@@ -448,6 +449,7 @@ namespace BRARITIA.Utils
             }
             catch
             {
+                _IsSendingThreadRunning = false;
                 LogManager.WriteLine("[ModemManager::StartSendingThread] Cannot start _TxThread");
             }
 
@@ -1259,16 +1261,23 @@ namespace BRARITIA.Utils
                 QueueToSave.SendQueue.Add((DataToSendStruct)_QueueDataToSend[i]);
             }
 
-            Stream writer = File.Create("\\" + ApplicationName + "\\SendQueue.xml");
-
-            using (writer)
+            try
             {
-                XmlSerializer serializer = new XmlSerializer(typeof(SendQueueStructToSave));
-                serializer.Serialize(writer, QueueToSave);
-                writer.Close();
-            }
+                Stream writer = File.Create("\\" + ApplicationName + "\\SendQueue.xml");
 
-            LogManager.WriteLine("[ModemManager::SaveSendingQueue] Sending queue saved !");
+                using (writer)
+                {
+                    XmlSerializer serializer = new XmlSerializer(typeof(SendQueueStructToSave));
+                    serializer.Serialize(writer, QueueToSave);
+                    writer.Close();
+                }
+
+                LogManager.WriteLine("[ModemManager::SaveSendingQueue] Sending queue saved !");
+            }
+            catch (Exception Exc)
+            {
+                LogManager.WriteLine("[ModemManager::SaveSendingQueue] Exception: " + Exc.Message);
+            }
 
             _mutSending.ReleaseMutex();
 
@@ -1595,6 +1604,7 @@ namespace BRARITIA.Utils
                             (int)webResponse.StatusCode);
                     LogManager.WriteLine("[ModemManager::SendFirstElementInQueue] Status Description: " +
                             webResponse.StatusDescription);
+                    webResponse.Close();
                 }
 
                 if (WebExc.Status == WebExceptionStatus.TrustFailure)
@@ -1639,6 +1649,8 @@ namespace BRARITIA.Utils
                             do
                             {
                                 bytes = responseStream.Read(response, 0, (int)length);
+                                if (bytes <= 0)
+                                    break;
                                 receivedData += Encoding.ASCII.GetString(response, 0, bytes);
                             }
                             while (receivedData.Length < length);
