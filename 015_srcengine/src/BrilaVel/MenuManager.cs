@@ -254,6 +254,7 @@ namespace POTRApp
         private void OnSpeechServiceShutdown(object sender, EventArgs e)
         {
             _SpeechPanel = null;
+            _previousSpeech = string.Empty;
         }
         #endregion
 
@@ -373,6 +374,8 @@ namespace POTRApp
         {
             Fenvilia.Convergence.Logging.LogManager.WriteLine("[MenuManager::ErrorCheckCallback] _ErrorCheckType = " + _ErrorCheckType.ToString());
             PowerStatesManager myPSM = PowerStatesManager.Instance;
+            if (_HmiPanel == null)
+                return;
 
             switch (_ErrorCheckType)
             {
