@@ -509,6 +509,9 @@ namespace POTRApp
             _AutoSaveVPRTimer.Change(POTRApplicationParameters.AutoSaveIntervalTime, POTRApplicationParameters.AutoSaveIntervalTime);
             _started = true;
 
+            SignalAbstraction.Instance.SignalTimedout -= new SignalAbstraction.SignalTimeoutEventHandler(this.OnSignalTimedout);
+            SignalAbstraction.Instance.SignalTimedout += new SignalAbstraction.SignalTimeoutEventHandler(this.OnSignalTimedout);
+
             InitializeTriggers();
             return true;
         }
@@ -1566,7 +1569,7 @@ namespace POTRApp
 
                 // Avoid a continuous "send" cycle
                 // Typical case: a complex calibration cycle with many trigger events fired at the same IGN ON occurrence
-                if (Environment.TickCount >= _TickOfLastSending + _SendInhibitTime || _TickOfLastSending == 0)
+                if (unchecked(Environment.TickCount - _TickOfLastSending) >= _SendInhibitTime || _TickOfLastSending == 0)
                 {
                     try
                     {
@@ -2545,7 +2548,10 @@ namespace POTRApp
                         else if (CalibrationManager.Instance.RequestConfigurationDownload() == false)
                             LogManager.WriteLine("[VprManager::SendSMSResponseToCC] Cannot request CFG download before activation");
                         else
+                        {
+                            CalibrationManager.Instance.ConfigurationUpdated -= OnActivationUpdated;
                             CalibrationManager.Instance.ConfigurationUpdated += OnActivationUpdated;
+                        }
 
                         break;
                     }
@@ -2590,6 +2596,7 @@ namespace POTRApp
             {
                 Display myDisp = Display.Instance;
                 LogManager.WriteLine("[VprManager::OnActivationUpdated] Ready to activate !!!");
+                CalibrationManager.Instance.ConfigurationUpdated -= OnActivationUpdated;
                 Activation myReg = Activation.Instance;
                 myReg.ActivateApplication();
                 myDisp.PlayTritticoBeep();
