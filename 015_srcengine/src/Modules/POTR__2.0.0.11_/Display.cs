@@ -159,7 +159,7 @@ namespace POTRApp
         }
         public void StopScroll()
         {
-            if (_ScrollTimer.IsEnabled)
+            if (_ScrollTimer != null && _ScrollTimer.IsEnabled)
             {
                 _ScrollTimer.Stop();
                 _ScrollTimer.IsEnabled = false;
