@@ -302,7 +302,7 @@ namespace POTRApp
           if ((ValidUTCTimeAvailable != null) && (Activation.Instance.IsActivated))
           {
             LogManager.WriteLine("[C3DateTime::LoadNetworkTimeSync] Firing ValidUTCTimeAvailable event...");
-            ValidUTCTimeAvailableEventArgs vuEventArgs = new ValidUTCTimeAvailableEventArgs(readData.DateTimeReadFromNetwork+actualDiff);
+            ValidUTCTimeAvailableEventArgs vuEventArgs = new ValidUTCTimeAvailableEventArgs(adjustedDate);
             try
             {
               ValidUTCTimeAvailable(null, vuEventArgs);
@@ -858,6 +858,8 @@ namespace POTRApp
           if (_bExitDateTimePollingThread)
           {
             LogManager.WriteLine("[C3DateTime::DateTimePollingThread] Aborting thread!");
+            _bExitDateTimePollingThread = false;
+            _bIsDateTimePolling = false;
             return;
           }
 
@@ -904,6 +906,7 @@ namespace POTRApp
       catch (Exception e)
       {
         LogManager.WriteLine("[C3DateTime::DateTimePollingThread] Exception: " + e.Message);
+        _bIsDateTimePolling = false;
       }
     }
     #endregion DateTimePollingThread
