@@ -283,14 +283,16 @@ namespace POTRApp
 
         public static bool operator ==(DM1DataStruct dm1Left, DM1DataStruct dm1Right)
         {
+            List<DM1ECUFaultStruct> leftErrors = dm1Left.errorList ?? new List<DM1ECUFaultStruct>();
+            List<DM1ECUFaultStruct> rightErrors = dm1Right.errorList ?? new List<DM1ECUFaultStruct>();
             if ((dm1Left.ecu_id == dm1Right.ecu_id)
-                && (dm1Left.errorList.Count == dm1Right.errorList.Count))
+                && (leftErrors.Count == rightErrors.Count))
             {
                 bool faultExists;
-                foreach (DM1ECUFaultStruct dm1LeftRight in dm1Left.errorList)
+                foreach (DM1ECUFaultStruct dm1LeftRight in leftErrors)
                 {
                     faultExists = false;
-                    foreach (DM1ECUFaultStruct dm1RightLeft in dm1Right.errorList)
+                    foreach (DM1ECUFaultStruct dm1RightLeft in rightErrors)
                     {
                         if (dm1LeftRight == dm1RightLeft)
                         {
@@ -379,12 +381,12 @@ namespace POTRApp
 
             // Set the strings for other attributes
             writer.WriteAttributeString("gmt", gmt);
-            writer.WriteAttributeString("x", x.ToString(CultureInfo.InvariantCulture));
-            writer.WriteAttributeString("y", y.ToString(CultureInfo.InvariantCulture));
+            writer.WriteAttributeString("x", x);
+            writer.WriteAttributeString("y", y);
             writer.WriteAttributeString("gps", gps);
 
             // Write the errors seen by this ECU
-            foreach (DM1ECUFaultStruct fault in errorList)
+            foreach (DM1ECUFaultStruct fault in errorList ?? new List<DM1ECUFaultStruct>())
             {
                 writer.WriteStartElement("DTC");
                 fault.WriteXml(writer);
