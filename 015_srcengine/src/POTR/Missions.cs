@@ -579,9 +579,17 @@ namespace POTRApp
                 else
                 {
                     _NumberOfMissions = _MissionsArrayList.Count + 1;
+                    MissionReceivedData? missionInProgress = null;
+                    if (_MissionInProgress >= 0 && _MissionInProgress < _MissionsArrayList.Count)
+                        missionInProgress = _MissionsArrayList[_MissionInProgress];
                     _MissionsArrayList.Add(receivedMission);
                     // Sort mission by start date
                     SortMissionsByDate();
+                    if (missionInProgress != null)
+                    {
+                        _MissionInProgress = _MissionsArrayList.IndexOf(missionInProgress.Value);
+                        _IDMissionToDisplay = _MissionInProgress;
+                    }
                     return _NumberOfMissions;
                 }
 
@@ -1796,7 +1804,7 @@ namespace POTRApp
         private void ShowMissionInfo()
         {
             int nDateForm = 6;
-            if (System.Globalization.CultureInfo.CurrentUICulture.Name == "en-GB")
+            if (System.Globalization.CultureInfo.CurrentUICulture.Name == "en-US")
                 nDateForm = 7;
 
             LogManager.WriteLine("[Missions::ShowMissionInfo] ShowMissionInfo");

@@ -1232,7 +1232,7 @@ namespace POTRApp
 
             string s = string.Empty;
             int len = 6;
-            if (CultureInfo.CurrentUICulture.Name == "en-GB")
+            if (CultureInfo.CurrentUICulture.Name == "en-US")
                 len = 7;
             int i = iSMSIndex + 1;
             TextSmsReceived temp;
@@ -2287,7 +2287,7 @@ namespace POTRApp
             CheckAndSetEnvelopeIcon();
 
             int len = 6;
-            if (CultureInfo.CurrentUICulture.Name == "en-GB")
+            if (CultureInfo.CurrentUICulture.Name == "en-US")
                 len = 7;
             _mainWindow.Content = (FrameworkElement)MenuManager.Instance.HMIPanel;
             _mainWindow.RequestActivation();
