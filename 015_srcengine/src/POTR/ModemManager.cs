@@ -661,14 +661,20 @@ namespace POTRApp
 				sendQueue.SendQueue.Add((DataToSendStruct)_QueueDataToSend[i]);
 			}
 
-			using (Stream stream = File.Create("\\POTR\\POTRSendQueue.xml"))
+			try
 			{
-				XmlSerializer serializer = new XmlSerializer(typeof(SendQueueStructToSave));
-				serializer.Serialize(stream, sendQueue);
-				stream.Close();
+				using (Stream stream = File.Create("\\POTR\\POTRSendQueue.xml"))
+				{
+					XmlSerializer serializer = new XmlSerializer(typeof(SendQueueStructToSave));
+					serializer.Serialize(stream, sendQueue);
+					stream.Close();
+				}
+				LogManager.WriteLine("[ModemManager::SaveSendingQueue] Sending queue saved !");
 			}
-			LogManager.WriteLine("[ModemManager::SaveSendingQueue] Sending queue saved !");
-			_mutSending.ReleaseMutex();
+			finally
+			{
+				_mutSending.ReleaseMutex();
+			}
 		}
 		public static void LoadSendingQueue()
 		{
@@ -936,6 +942,7 @@ namespace POTRApp
 					LogManager.WriteLine("\n[ModemManager::SendFirstElementInQueue] Authentication Failed, " + errorResponse.StatusCode);
 					LogManager.WriteLine("[ModemManager::SendFirstElementInQueue] Status Code: " + (int)errorResponse.StatusCode);
 					LogManager.WriteLine("[ModemManager::SendFirstElementInQueue] Status Description: " + errorResponse.StatusDescription);
+					errorResponse.Close();
 				}
 
 				if (ex.Status == WebExceptionStatus.TrustFailure)
@@ -966,6 +973,8 @@ namespace POTRApp
 							do
 							{
 								int iRead = fenviLia_ReceiveStream.Read(bBuffer, 0, (int)lSize);
+								if (iRead <= 0)
+									break;
 								strResponse += Encoding.ASCII.GetString(bBuffer, 0, iRead);
 							}
 							while (strResponse.Length < lSize);
