@@ -74,6 +74,7 @@ namespace POTRApp
             catch (Exception ex)
             {
                 LogManager.WriteLine("[ProvisioningManager::ProvisioningIDAutistaByXML] Exception: " + ex.Message);
+                if (_reader != null) { _reader.Close(); _reader = null; }
                 return false;
             }
         }
@@ -147,6 +148,7 @@ namespace POTRApp
             catch (Exception ex)
             {
                 LogManager.WriteLine("[ProvisioningManager::ProvisioningMissioniByXML] Exception: " + ex.Message);
+                if (_reader != null) { _reader.Close(); _reader = null; }
             }
         }
 
@@ -234,6 +236,7 @@ namespace POTRApp
             catch (Exception ex)
             {
                 LogManager.WriteLine("[ProvisioningManager::ProvisioningMessaggiByXML] Exception: " + ex.Message);
+                if (_reader != null) { _reader.Close(); _reader = null; }
             }
 
         }
