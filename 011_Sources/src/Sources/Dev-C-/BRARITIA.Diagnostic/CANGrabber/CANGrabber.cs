@@ -257,7 +257,7 @@ namespace BRARITIA.Diagnostic
 			}
 
 			// Wait for the CAN Grabber acquisition thread to end.
-			_bIsInitialized = !canAcquisitionThread.Join( 3000 );
+			_bIsInitialized = canAcquisitionThread != null && !canAcquisitionThread.Join( 3000 );
 			if( _bIsInitialized == false )
 			{
 				Fenvilia.Convergence.Logging.LogManager.WriteLine( "[CANGrabber::Dispose] Acquisition thread has been terminated successfully." );
@@ -323,6 +323,7 @@ namespace BRARITIA.Diagnostic
 				if( canAcquisitionThread != null )
 				{
 					canAcquisitionThread.IsBackground = true;
+					acquisitionThreadRunning = true;
 					canAcquisitionThread.Start();
 					Fenvilia.Convergence.Logging.LogManager.WriteLine( "[CANGrabber::LaunchCANAcquisitionThread] Thread launched successfully." );
 					bStarted = true;
@@ -409,8 +410,6 @@ namespace BRARITIA.Diagnostic
 		/// </summary>
 		private unsafe void CANAcquisitionThreadProcedure()
 		{
-			acquisitionThreadRunning = true;
-
 			DM1Message dm1message = new DM1Message();
 			CANMessage canMessage = new CANMessage();
 			

@@ -116,7 +116,7 @@ namespace POTRApp
             else
                 LogManager.WriteLine("[CANGrabber::Dispose] Unable to finalize CANGrabber.");
 
-            _bIsInitialized = !canAcquisitionThread.Join(3000);
+            _bIsInitialized = canAcquisitionThread != null && !canAcquisitionThread.Join(3000);
             if (!_bIsInitialized)
                 LogManager.WriteLine("[CANGrabber::Dispose] Acquisition thread has been terminated successfully.");
             else
@@ -167,6 +167,7 @@ namespace POTRApp
                 if (canAcquisitionThread != null)
                 {
                     canAcquisitionThread.IsBackground = true;
+                    acquisitionThreadRunning = true;
                     canAcquisitionThread.Start();
                     LogManager.WriteLine("[CANGrabber::LaunchCANAcquisitionThread] Thread launched successfully.");
                     bResult = true;
@@ -203,8 +204,6 @@ namespace POTRApp
 
         private unsafe void CANAcquisitionThreadProcedure()
         {
-            acquisitionThreadRunning = true;
-
             DM1Message dm1Message = new DM1Message();
             CANMessage canMessage = new CANMessage();
 
