@@ -211,7 +211,7 @@ namespace POTRApp
 										dm1Struct.ReadXml(xmlSourceXML);
 
 									// To add struct to list
-									AddDM1(dm1Struct);
+									lock (dm1DataDictionary) { dm1DataDictionary[dm1Struct.ECU_ID] = dm1Struct; }
 								}
 								break;
 							default: break;
