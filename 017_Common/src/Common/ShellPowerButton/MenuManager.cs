@@ -72,7 +72,7 @@ namespace ShellPowerButton
             NonVisualPanel auxPanel = new NonVisualPanel();
             RegistryKey rk = Registry.LocalMachine;
             rk = rk.OpenSubKey(MAIN_REGISTRY);
-            MenuManager.ApplicationArray = rk.GetSubKeyNames();
+            MenuManager.ApplicationArray = rk != null ? rk.GetSubKeyNames() : new string[0];
             _MainMenuItems.Clear();
             _ServicesMenuItems.Clear();
 
