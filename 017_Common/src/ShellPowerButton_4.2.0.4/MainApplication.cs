@@ -306,6 +306,8 @@ namespace ShellPowerButton
                         _mainWindow.Content.KeyDown += Content_KeyDown;
                         Microsoft.Automotive.Windows.Application.Current.UnregisterHotkey(Key.TEL);
                         KeepAlive.Continue();
+                        CurrentMenutype = MenuType.Main;
+                        CurrentMenuIndex = 0;
                         MyRequestActivation();
                         ((DisplayMessage)_mainPanel.Resources[MenuManager.MainMenuItems[CurrentMenuIndex].strName]).TryWrite();
                         LogManager.WriteLine("[MainApp::SPB_HotKey]DeregisterHotkey");
