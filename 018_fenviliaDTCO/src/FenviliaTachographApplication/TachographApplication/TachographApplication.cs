@@ -910,8 +910,11 @@ namespace Fenvilia.TachographApplication
                                             FsmStatus.StatusValue = Status.StatusEnum.Clearing;
                                         }
                                     }
-                                    Logger.Write("## Download failed (1)", TraceEventType.Information);
-                                    _theDataCenterClient.SendClearToQfv(_theProtocolSession, ClearReasonCodeEnum.SessionCannotBeFinalised);
+                                    else
+                                    {
+                                        Logger.Write("## Download failed (1)", TraceEventType.Information);
+                                        _theDataCenterClient.SendClearToQfv(_theProtocolSession, ClearReasonCodeEnum.SessionCannotBeFinalised);
+                                    }
                                 } // end of test on IL
                             }
                             catch (System.Xml.XmlException)
