@@ -92,6 +92,8 @@ namespace Fenvilia.Transport
         #region private methods
         void IDisposable.Dispose()
         {
+            this.Dispose(true);
+            GC.SuppressFinalize(this);
         }
 
         private static void ThreadProc()
