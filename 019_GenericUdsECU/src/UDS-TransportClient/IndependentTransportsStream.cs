@@ -32,6 +32,7 @@ namespace Fenvilia.Transport
 
         void IDisposable.Dispose()
         {
+            base.Dispose();
         }
 
         protected void ThrowIfDisposed()
