@@ -45,7 +45,7 @@ namespace Fenvilia.Convergence.VehiclePerformanceRecord
         public override void OnSignalReceived(SignalVal e)
         {
             base.OnSignalReceived(e);
-            int currTick = Environment.TickCount;
+            int currTick = Environment.TickCount & int.MaxValue;
             double currBrakeState = (double)e;
             if (currBrakeState > 0)
             {
@@ -53,7 +53,7 @@ namespace Fenvilia.Convergence.VehiclePerformanceRecord
                 {
                     lock (this)
                     {
-                        _vprValue.lValue += currTick - Math.Abs(_lastTickCount);
+                        _vprValue.lValue += (currTick - Math.Abs(_lastTickCount)) & int.MaxValue;
                     }
                 }
                 _lastTickCount = currTick;

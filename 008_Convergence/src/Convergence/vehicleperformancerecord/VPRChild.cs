@@ -120,7 +120,7 @@ namespace Fenvilia.Convergence.VehiclePerformanceRecord
             base.OnSignalReceived(aSignalValue);
 
             // Acumula tempo em PTO
-            int curTickCount = Environment.TickCount;
+            int curTickCount = Environment.TickCount & int.MaxValue;
             Int64 f_pto_state = (Int64)aSignalValue;
 
             if (f_pto_state > 0 && f_pto_state <= 13 && f_pto_state != 3 && f_pto_state != 4)
@@ -131,7 +131,7 @@ namespace Fenvilia.Convergence.VehiclePerformanceRecord
                 {
                     lock (this)
                     {
-                            _vprValue.lValue += curTickCount - Math.Abs(_lastTickCount);
+                            _vprValue.lValue += (curTickCount - Math.Abs(_lastTickCount)) & int.MaxValue;
                         }
                 }
 
@@ -182,7 +182,7 @@ namespace Fenvilia.Convergence.VehiclePerformanceRecord
         {
             base.OnSignalReceived(aSignalValue);
 
-            int curTickCount = Environment.TickCount;
+            int curTickCount = Environment.TickCount & int.MaxValue;
             SignalVal f_pto_state = _signalAbstraction.GetSignalValue("CCVS.f_pto_state");
 
             if (f_pto_state == null)
@@ -196,7 +196,7 @@ namespace Fenvilia.Convergence.VehiclePerformanceRecord
                 if (_lastTickCount != 0)
                 {
                     // Keep VPR value up to date
-                    int diffTime = ((int)curTickCount) - Math.Abs(((int)_lastTickCount));
+                    int diffTime = (((int)curTickCount) - Math.Abs(((int)_lastTickCount))) & int.MaxValue;
                     lock (this)
                     {
 						_vprValue.dValue += fuel_rate * diffTime / (3600 * 100); //dl

@@ -59,7 +59,7 @@ namespace Fenvilia.Convergence.VehiclePerformanceRecord
             base.OnSignalReceived(e);
 
             // Get Actual Time
-            int currentTickCount = Environment.TickCount;
+            int currentTickCount = Environment.TickCount & int.MaxValue;
 
             SignalVal wheelVehicleSpeed = _signalAbstraction.GetSignalValue("CCVS.wheel_vehicle_speed");
 
@@ -84,7 +84,7 @@ namespace Fenvilia.Convergence.VehiclePerformanceRecord
                             // With range of 32 bits this adition is overflows in 24,9 days. For this reason each time is checked
                             lock (this)
                             {
-                                _vprValue.lValue += (currentTickCount - Math.Abs(_lastTickCount));
+                                _vprValue.lValue += ((currentTickCount - Math.Abs(_lastTickCount)) & int.MaxValue);
                             }
                         }
                     }

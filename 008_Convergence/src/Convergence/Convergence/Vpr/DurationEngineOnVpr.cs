@@ -103,7 +103,7 @@ namespace Fenvilia.Convergence.VehiclePerformanceRecord
         public override void OnSignalReceived(SignalVal obj)
         {
             base.OnSignalReceived(obj);
-            int now = System.Environment.TickCount;
+            int now = System.Environment.TickCount & int.MaxValue;
 
             if ((int)obj > 100 && (int)obj < 10000)
             {
@@ -111,7 +111,7 @@ namespace Fenvilia.Convergence.VehiclePerformanceRecord
                 {
                     lock (this)
                     {
-                        _vprValue.lValue += now - Math.Abs(_lastTickCount);
+                        _vprValue.lValue += (now - Math.Abs(_lastTickCount)) & int.MaxValue;
                     }
                 }
                 _lastTickCount = now;

@@ -52,7 +52,7 @@ namespace Fenvilia.Convergence.VehiclePerformanceRecord
         public override void OnSignalReceived(SignalVal obj)
         {
             base.OnSignalReceived(obj);
-            int now = System.Environment.TickCount;
+            int now = System.Environment.TickCount & int.MaxValue;
 
             SignalVal speed = _signalAbstraction.GetSignalValue("CCVS.wheel_vehicle_speed");					
 			if (speed == null)
@@ -68,7 +68,7 @@ namespace Fenvilia.Convergence.VehiclePerformanceRecord
             {
                 if (_lastTickCount != 0)
                 {
-                    int delta = now - Math.Abs(_lastTickCount);
+                    int delta = (now - Math.Abs(_lastTickCount)) & int.MaxValue;
 
                     lock (this)
                     {

@@ -57,7 +57,7 @@ namespace Fenvilia.Convergence.VehiclePerformanceRecord
 		public override void OnSignalReceived(SignalVal obj)
 		{
 			base.OnSignalReceived(obj);
-			int now = Environment.TickCount;
+			int now = Environment.TickCount & int.MaxValue;
 
 			long rpm = (long)obj;
 
@@ -67,7 +67,7 @@ namespace Fenvilia.Convergence.VehiclePerformanceRecord
 				{
 					lock (this)
 					{
-						_vprValue.lValue += now - Math.Abs(_lastTickCount);
+						_vprValue.lValue += (now - Math.Abs(_lastTickCount)) & int.MaxValue;
 					}
 				}
 				_lastTickCount = now;

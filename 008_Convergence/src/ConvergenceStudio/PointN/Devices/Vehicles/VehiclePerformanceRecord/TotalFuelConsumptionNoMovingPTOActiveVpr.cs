@@ -23,7 +23,7 @@ namespace Fenvilia.Convergence.VehiclePerformanceRecord
         {
             base.OnSignalReceived(e);
 
-            int enableTime = System.Environment.TickCount;
+            int enableTime = System.Environment.TickCount & int.MaxValue;
             SignalVal ptoSignal = _signalAbstraction.GetSignalValue("CCVS.f_pto_state");
             SignalVal driveWheelSpeedSignal = _signalAbstraction.GetSignalValue("CCVS.wheel_vehicle_speed");
 
@@ -38,7 +38,7 @@ namespace Fenvilia.Convergence.VehiclePerformanceRecord
                 double temp = (double)((double)e);
                 if (_lastTickCount != 0)
                 {
-                    int currentTime = enableTime - Math.Abs(_lastTickCount);
+                    int currentTime = (enableTime - Math.Abs(_lastTickCount)) & int.MaxValue;
                     lock (this)
                     {
                         _vprValue.dValue += (temp * currentTime) / 3600000; // normalize and convert sec in l

@@ -37,7 +37,7 @@ namespace Fenvilia.Convergence.VehiclePerformanceRecord
 		{
             base.OnSignalReceived(e);
 
-            int enableTime = System.Environment.TickCount;
+            int enableTime = System.Environment.TickCount & int.MaxValue;
             SignalVal signal = _signalAbstraction.GetSignalValue("EEC1.engine_speed");
             if (signal == null)
                return;
@@ -48,7 +48,7 @@ namespace Fenvilia.Convergence.VehiclePerformanceRecord
 
                 if (_lastTickCount != 0)
                 {
-                    int currentTime = enableTime - Math.Abs(_lastTickCount);
+                    int currentTime = (enableTime - Math.Abs(_lastTickCount)) & int.MaxValue;
                     lock (this)
                     {
                         _vprValue.dValue += (temp * currentTime) / 3600000; // normalize and convert sec in l

@@ -62,7 +62,7 @@ namespace Fenvilia.Convergence.VehiclePerformanceRecord
         public override void OnSignalReceived(SignalVal e)
 		{
             base.OnSignalReceived(e);
-            int enableTime = System.Environment.TickCount;
+            int enableTime = System.Environment.TickCount & int.MaxValue;
 
             if ((long)e > (long)_threshold)
             {
@@ -71,7 +71,7 @@ namespace Fenvilia.Convergence.VehiclePerformanceRecord
                 {
                     lock (this)
                     {
-                        _vprValue.lValue += enableTime - Math.Abs(_lastTickCount);
+                        _vprValue.lValue += (enableTime - Math.Abs(_lastTickCount)) & int.MaxValue;
                     }
                 }
                 _lastTickCount = enableTime;

@@ -61,7 +61,7 @@ namespace Fenvilia.Convergence.VehiclePerformanceRecord
         public override void OnSignalReceived(SignalVal e)
 		{
 			base.OnSignalReceived(e);
-            int enableTime = System.Environment.TickCount;
+            int enableTime = System.Environment.TickCount & int.MaxValue;
 
             if ((long)e > (long)_threshold)
             {
@@ -69,7 +69,7 @@ namespace Fenvilia.Convergence.VehiclePerformanceRecord
                 {
                     lock (this)
                     {
-                        _vprValue.lValue += enableTime - Math.Abs(_lastTickCount);
+                        _vprValue.lValue += (enableTime - Math.Abs(_lastTickCount)) & int.MaxValue;
                     }
                 }
                 _lastTickCount = enableTime;
