@@ -72,9 +72,12 @@ namespace Tests
             app.Command("power KeyOn");
         }
 
-        // A1: GPRS fails, the request goes by SMS to the CC; the CC's DOSSIER SMS ends it
-        [Fact]
-        public void RequestBySmsWhenGprsFails()
+        // A1: GPRS fails, the request goes by SMS to the CC; the CC's DOSSIER SMS ends it, a warning without the
+        // no-number marker as a success (the GPRS try's timeout is no longer the last error)
+        [Theory]
+        [InlineData("A1!OK", "display: Assistance OK SUCCESS_NEW dossier A1")]
+        [InlineData("A2!OK_WARN!", "display: Assistance OK SUCCESS_NEW dossier A2")]
+        public void RequestBySmsWhenGprsFails(string dossier, string end)
         {
             Stopped();
             Host.ClearLines();
@@ -83,8 +86,8 @@ namespace Tests
             {
                 app.Command("menu " + MainApplication.MENU_ASSISTANCE);
                 Assert.NotNull(WaitFor(l => l.StartsWith("sms-out +390000000000: acas0"), 10000));
-                Sms(app, "DOSSIER!A1!OK");
-                Assert.NotNull(WaitFor(l => l == "display: Assistance OK SUCCESS_NEW dossier A1"));
+                Sms(app, "DOSSIER!" + dossier);
+                Assert.NotNull(WaitFor(l => l == end));
             }
             finally { app.Command("gprs Connected"); }
         }

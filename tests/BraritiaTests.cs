@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Xml.Serialization;
 using BRARITIA.Diagnostic;
@@ -452,7 +453,9 @@ public class BraritiaTests : IDisposable
             // Suspended and started again: the stored DM1 is taken back, so the same frame is no change; its end is.
             Host.Execute("power None ReadyToSuspend");
             Host.Execute("power KeyOn");
+            File.WriteAllText("/TELEDIAG/DM1Data.xml", Regex.Replace(File.ReadAllText("/TELEDIAG/DM1Data.xml"), "gmt=\"\\d+\"", "gmt=\"20200101000000\""));
             DM1Manager.InitDM1Manager(App);
+            Assert.Contains("gmt=\"20200101000000\"", DM1Data.GetSerializedXMLData(true)); // its own stamp, not the time of the start
             Host.Execute("dm1 0x31 0x1234 3 5 0");
             Host.Execute("dm1 0x31");
             Assert.True(WaitFor(() => { lock (changes) return changes.Count >= 2; }, 3000));

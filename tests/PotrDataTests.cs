@@ -189,17 +189,19 @@ namespace Tests
             }
         }
 
-        /// <summary>LOG ON to the FTP server on 127.0.0.1 (user potrlog, home /home/potrlog; .ci/run starts it), GET LOG uploads the log.</summary>
+        /// <summary>LOG ON to the FTP server on 127.0.0.1 (user potrlog, home /home/potrlog; .ci/run starts it), GET LOG uploads the log,
+        /// and a log file still waiting from before.</summary>
         [Fact]
         public void P18_LogOnThenGetLogUploadsTheLogByFtp()
         {
             string[] before = Directory.GetFiles("/POTRLog");
+            File.WriteAllText("/POTRLog/POTRLog_000000.txt", "an earlier log\n");
             try
             {
                 Assert.StartsWith("sms-out ++390001: POTR LOG ON OK", _potr.CommandAndWait("sms +390001 POTR LOG ON 127.0.0.1 potrlog potrlog", "sms-out"));
                 Assert.StartsWith("sms-out ++390001: POTR GET LOG OK", _potr.CommandAndWait("sms +390001 POTR GET LOG", "sms-out"));
                 Assert.True(PotrFixture.WaitFor(() => Directory.Exists("/home/potrlog/POTRLog")
-                    && Directory.GetFiles("/home/potrlog/POTRLog", "*.zip", SearchOption.AllDirectories).Length > 0, 20000));
+                    && Directory.GetFiles("/home/potrlog/POTRLog", "*.zip", SearchOption.AllDirectories).Length >= 2, 40000));
             }
             finally
             {
