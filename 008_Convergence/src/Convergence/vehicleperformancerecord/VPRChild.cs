@@ -120,7 +120,7 @@ namespace Fenvilia.Convergence.VehiclePerformanceRecord
             base.OnSignalReceived(aSignalValue);
 
             // Acumula tempo em PTO
-            int curTickCount = Environment.TickCount;
+            int curTickCount = Environment.TickCount & int.MaxValue;
             Int64 f_pto_state = (Int64)aSignalValue;
 
             if (f_pto_state > 0 && f_pto_state <= 13 && f_pto_state != 3 && f_pto_state != 4)
@@ -131,7 +131,7 @@ namespace Fenvilia.Convergence.VehiclePerformanceRecord
                 {
                     lock (this)
                     {
-                            _vprValue.lValue += curTickCount - Math.Abs(_lastTickCount);
+                            _vprValue.lValue += (curTickCount - Math.Abs(_lastTickCount)) & int.MaxValue;
                         }
                 }
 
@@ -167,7 +167,7 @@ namespace Fenvilia.Convergence.VehiclePerformanceRecord
                 string s;
                 lock (this)
                 {
-					aux = (Int64)(_vprValue.dValue * 10);
+					aux = (Int64)_vprValue.dValue;
 					}
                 s = base.Value;
                 return aux.ToString();
@@ -182,7 +182,7 @@ namespace Fenvilia.Convergence.VehiclePerformanceRecord
         {
             base.OnSignalReceived(aSignalValue);
 
-            int curTickCount = Environment.TickCount;
+            int curTickCount = Environment.TickCount & int.MaxValue;
             SignalVal f_pto_state = _signalAbstraction.GetSignalValue("CCVS.f_pto_state");
 
             if (f_pto_state == null)
@@ -196,7 +196,7 @@ namespace Fenvilia.Convergence.VehiclePerformanceRecord
                 if (_lastTickCount != 0)
                 {
                     // Keep VPR value up to date
-                    int diffTime = ((int)curTickCount) - Math.Abs(((int)_lastTickCount));
+                    int diffTime = (((int)curTickCount) - Math.Abs(((int)_lastTickCount))) & int.MaxValue;
                     lock (this)
                     {
 						_vprValue.dValue += fuel_rate * diffTime / (3600 * 100); //dl
@@ -820,9 +820,15 @@ namespace Fenvilia.Convergence.VehiclePerformanceRecord
 			SignalVal fuel_rate = _signalAbstraction.GetSignalValue("FUELE.t_fuel_rate");
 
 			if (wheel_vehicle_speed == null || brake_ped_pos == null || fuel_rate == null)
+			{
+				_lastTickCount = curTickCount;
 				return;
+			}
 			if ((int)wheel_vehicle_speed < 0 || (int)wheel_vehicle_speed > 200)
+			{
+				_lastTickCount = curTickCount;
 				return;
+			}
 
 			if ((int)wheel_vehicle_speed > 0 &&
 				(int)brake_ped_pos == 0 &&
