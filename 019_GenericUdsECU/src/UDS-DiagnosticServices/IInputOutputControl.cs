@@ -1,7 +1,0 @@
-namespace Fenvilia.UDS
-{
-    public interface IInputOutputControl
-    {
-        void InputOutputControlByidentifier();
-    }
-}

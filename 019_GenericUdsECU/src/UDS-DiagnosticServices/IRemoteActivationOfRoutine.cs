@@ -1,7 +1,0 @@
-namespace Fenvilia.UDS
-{
-    public interface IRemoteActivationOfRoutine
-    {
-        RoutineControlResponseData[] RoutineControl(RoutineControlTypeEnum subFunctionId, uint routineId, byte[] routineControlOptionRecord);
-    }
-}
