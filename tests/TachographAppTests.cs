@@ -43,6 +43,11 @@ namespace Tests
 
         public void Dispose()
         {
+            // the unit ends deactivated, as it began: under Mono an abort that finds the state machine's thread in the idle
+            // state's 1-s wait is lost in that state's catch, and the test domain's unload then waits for the thread for good
+            FromDataCenter("ACTIVE_NO");
+            WaitFor(() => State().EndsWith("AppNotActive "));
+            Thread.Sleep(1600);
             App.Stop();
             Host.Execute("power KeyOn");
             File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App.config"));
