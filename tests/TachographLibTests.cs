@@ -113,6 +113,19 @@ namespace TachographLibTests
         }
 
         [Fact]
+        public void ServicesBuiltOnTheTransportAloneReachTheVehicleUnit()
+        {
+            CanC3DiagnosticsClient client = new CanC3DiagnosticsClient(new CanC3DiagnosticsEndPoint(0xF1, 1));
+            client.Connect(new CanC3DiagnosticsEndPoint(0xEE, 1));
+            Assert.Equal(0x7Eu, new DiagnosticAndCommunicationManagement_157653(client).DiagnosticSessionControl(0x7E).diagnosticSessionType);
+            Assert.Equal(0x180u, new RemoteActivationOfRoutine_157653(client).RoutineControl(RoutineControlTypeEnum.startRoutine, 0x180, new byte[] { 0x01, 0x3B })[0].routineId);
+            Assert.Equal(0xFF, new UploadDownload_157653(client).RequestUpload(0, 4, new byte[4], 4, new byte[] { 0xFF, 0xFF, 0xFF, 0xFF })[0].maxNumberOfBlockLength[0]);
+            // The VU has no DID or DTC service: its refusal is the answer
+            Assert.Throws<serviceNotSupportedException>(() => new DataTransmission_157653(client).ReadDataByIdentifier(new uint[] { 0xF190 }));
+            Assert.Throws<serviceNotSupportedException>(() => new StoredDataTransmission_157653(client).ReadDTCInformation(ReadDTCInformationSubFunctionEnum.reportDTCByStatusMask, new DTCStatusMask { value = 0x08 }));
+        }
+
+        [Fact]
         public void NegativeResponseRaisesItsTypedException()
         {
             Ecu157653 ecu = NewEcu();

@@ -20,6 +20,8 @@ namespace Fenvilia.UDS
 		public DataTransmission_157653(IIndependentTransportsClient usedTransport) : base(usedTransport)
 		{
 			_transportClient	= usedTransport;
+			_communicationManager = new UdsWorker(usedTransport);
+			_communicationManager.Run();
 		}
 		
 		public DataTransmission_157653(UdsWorker communicationManager) : base(null)

@@ -21,6 +21,8 @@ namespace Fenvilia.UDS
             : base(usedTransport)
         {
             _transportClient = usedTransport;
+            _communicationManager = new UdsWorker(usedTransport);
+            _communicationManager.Run();
         }
 
         public RemoteActivationOfRoutine_157653(UdsWorker communicationManager)
@@ -135,6 +137,8 @@ namespace Fenvilia.UDS
             : base(usedTransport)
         {
             _transportClient = usedTransport;
+            _communicationManager = new UdsWorker(usedTransport);
+            _communicationManager.Run();
         }
 
         public DiagnosticAndCommunicationManagement_157653(UdsWorker communicationManager)

@@ -22,6 +22,8 @@ namespace Fenvilia.UDS
             : base(usedTransport)
         {
             _transportClient = usedTransport;
+            _communicationManager = new UdsWorker(usedTransport);
+            _communicationManager.Run();
         }
 
 		public StoredDataTransmission_157653(UdsWorker communicationManager)
