@@ -262,6 +262,31 @@ namespace BaseTests
                 POTRMessageMap.RequestedSignals.AddRange(requested);
             }
         }
+
+        [Fact]
+        public void ASignalsHandlerHearsItsChanges()
+        {
+            Can.Start();
+            ArrayList requested = new ArrayList(POTRMessageMap.RequestedSignals);
+            POTRMessageMap map = new POTRMessageMap();
+            try
+            {
+                map.AddSegnale("EEC1.engine_speed");
+                map.POTRMessageMapStart();
+                double heard = -1;
+                map.signalHandler.NewSignalValue += (o, e) => heard = e.Value;
+                map.STARTCAN();
+                SignalService.Set("EEC1.engine_speed", 1400);
+                Assert.True(Can.WaitFor(() => heard == 1400, 3000));
+            }
+            finally
+            {
+                map.STOPCAN();
+                map.ssh.service.Dispose();
+                POTRMessageMap.RequestedSignals.Clear();
+                POTRMessageMap.RequestedSignals.AddRange(requested);
+            }
+        }
     }
 
     [Collection("CAN")]

@@ -107,7 +107,7 @@ namespace Fenvilia.Convergence.CanReflection
         #region Methods
 
         /// <summary>
-        /// Reads the raw value of a sigle signal with the service and call Process_Signal method.
+        /// Reads the raw value of a sigle signal with the service and call Process_Signal method, or registers the filters' changes for it.
         /// </summary>
         /// <param name="service">signal reader</param>       
         public void RegisterForSignalProcessing(SignalService service)
@@ -116,6 +116,10 @@ namespace Fenvilia.Convergence.CanReflection
             {
                 if (signal != null)
                     this.Process_Signal(service.GetSignal(signal).ToDouble());
+                if (filters != null && handler != null)
+                    foreach (SignalFilter filter in filters)
+                        service.RegisterSignalChangeHandler(filter, handler);
+                handler = null; // the service keeps it across a stop and a new start
             }
             catch (InactiveNetworkException)
             {
