@@ -495,6 +495,14 @@ public class BraritiaTests : IDisposable
             Assert.Equal(2, DM1Collector.DM1Count);
             xml = DM1Collector.Dm1XMLStream("AssistanceRequest", "393331234567", "393339876543", 12346);
             sms = DM1Collector.Dm1SMSStream("AssistanceRequest", "393331234567", "393339876543", 12346);
+            // The CAN falls silent with the key on: after three 3-s timeouts its subscribers hear of it.
+            bool lost = false;
+            CANTimeOutEventHandler h = () => lost = true;
+            DM1Collector.CANTimeOut += h;
+            for (int i = 0; i < 32; i++)
+                Host.Execute("can 18FEF100 00");
+            Assert.True(WaitFor(() => lost, 15000));
+            DM1Collector.CANTimeOut -= h;
         }
         finally
         {

@@ -427,6 +427,8 @@ namespace BRARITIA.Diagnostic
                         Thread.Sleep(500);
                    
                 }
+                if (m != null)
+                    m();
                 CANTimeOutControllerStarted = false;
             }
             catch(Exception ex){
