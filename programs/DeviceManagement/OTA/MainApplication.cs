@@ -1217,7 +1217,7 @@ namespace OTA
                 Thread.Sleep(5000);
             }
             Instance.PrintLog("[DM][MainApplication.CheckInstallationProgress] Exit Code:" + process.ExitCode);
-            if ((sbyte)process.ExitCode < 0) // Mono on Linux keeps an exit code's low 8 bits: -1 arrives as 255
+            if (process.ExitCode < 0 || (sbyte)process.ExitCode < 0) // Mono on Linux keeps an exit code's low 8 bits: -1 arrives as 255
             {
                 Instance.PrintLog("[DM][MainApplication.CheckInstallationProgress] +--------------------+");
                 Instance.PrintLog("[DM][MainApplication.CheckInstallationProgress] |                    |");
